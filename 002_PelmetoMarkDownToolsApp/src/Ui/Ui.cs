@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using Pelmeto.MarkDownTools.App;
+
+namespace Pelmeto.MarkDownTools.App.Ui;
+
+/// <summary>
+/// Simple record describing one selectable UI language.
+/// </summary>
+public sealed record LanguageOption(string Code, string Display);
+
+/// <summary>
+/// Row view-model for the About window's Templates tab.
+/// </summary>
+public sealed record TemplateRow(string Name, string Source, string Path);

@@ -1,0 +1,32 @@
+namespace Pelmeto.MarkDownTools.Core.Settings;
+
+/// <summary>Which layer a profile was found in.</summary>
+public enum ProfileSource
+{
+    /// <summary>The user layer.</summary>
+    User,
+    /// <summary>The installation layer.</summary>
+    App
+}
+
+/// <summary>Why a keyboard shortcut was not accepted.</summary>
+public enum ShortcutProblem
+{
+    /// <summary>The shortcut is acceptable.</summary>
+    None,
+    /// <summary>The text is not a valid shortcut.</summary>
+    Invalid,
+    /// <summary>The shortcut needs a modifier key.</summary>
+    NeedsModifier,
+    /// <summary>The shortcut is reserved.</summary>
+    Reserved
+}
+
+/// <summary>Which layer a template was found in (XC-35).</summary>
+public enum TemplateSource
+{
+    /// <summary>The user layer under AppData.</summary>
+    User,
+    /// <summary>The installation's Templates folder.</summary>
+    App
+}

@@ -1,0 +1,27 @@
+namespace Pelmeto.MarkDownTools.Core.Snippets
+{
+    public enum TableAlignment
+    {
+        Left,
+        Center,
+        Right,
+        Auto
+    }
+
+    public enum TableSeparator
+    {
+        /// <summary>
+        /// Auto comes first, so it is the default (zero) for any unset separator.
+        /// </summary>
+        Auto,
+
+        Tab,
+        Semicolon,
+        Comma,
+        Pipe,
+
+        Spaces,
+
+        Other,
+    }
+}
