@@ -2914,10 +2914,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>The separator symbols and the overall way they line up, read from the dialog</summary>
     internal static TextTableOptions TableOptions(FormValues v) => new()
     {
-        Separator = Enum.TryParse(v.Text("separator"), out TableSeparator separator) ? separator : TableSeparator.CarriageReturn,
+        Separator = Enum.TryParse(v.Text("separator"), out TableSeparator separator) ? separator : TableSeparator.Auto,
         Other = v.Text("other"),
         FirstLineIsHeader = v.Check("header"),
-        Alignment = Enum.TryParse(v.Text("align"), out TableAlignment align) ? align : TableAlignment.AsIs,
+        Alignment = Enum.TryParse(v.Text("align"), out TableAlignment align) ? align : TableAlignment.Left,
         Quotes = v.Check("quotes"),
         Trim = v.Check("trim"),
         Pad = v.Check("pad"),

@@ -14,7 +14,7 @@ public sealed record ProfileRow(StyleProfile Profile, bool IsActive, bool Overri
 
     /// <summary>Le nom, l'étiquette intégré/personnalisé, et "●" pour le profil en cours.</summary>
     public string Display => Profile.Name
-        + (Profile.Source is ProfileSource.BuiltIn ? "  " + Loc.T("Profile_BuiltIn")
+        + (Profile.Source is ProfileSource.App ? "  " + Loc.T("Profile_BuiltIn")
             : OverridesApp ? "  " + Loc.T("Profile_Customized") : string.Empty)
         + (IsActive ? "  ●" : string.Empty);
 }
@@ -64,7 +64,7 @@ public sealed partial class ProfileViewModel : ObservableObject
     public string Info => Selected switch
     {
         null => string.Empty,
-        { Profile.Source: ProfileSource.BuiltIn } => Loc.T("Profile_InfoBuiltIn"),
+        { Profile.Source: ProfileSource.App } => Loc.T("Profile_InfoBuiltIn"),
         { Profile.FilePath: { } path } => Loc.F("Profile_InfoUser", path),
         _ => Loc.T("Profile_InfoEmpty"),
     };

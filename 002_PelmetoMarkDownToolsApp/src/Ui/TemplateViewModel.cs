@@ -17,8 +17,8 @@ public sealed record TemplateListRow(TemplateInfo Info, bool OverridesApp, bool 
     public bool IsType => TemplateLocator.IsTypeTemplate(Info.Name);
 
     /// <summary>The plain display name, with the built-in / modified markers.</summary>
-    public string Display => TemplateNames.Display(FileName) + (IsType ? "  " + Loc.T("Template_TypeMark") : "")
-                                                             + (Info.Source == TemplateSource.Built_in ? "  " + Loc.T("Profile_BuiltIn")
+    public string Display => TemplateLocator.DisplayName(FileName) + (IsType ? "  " + Loc.T("Template_TypeMark") : "")
+                                                             + (Info.Source == TemplateSource.App ? "  " + Loc.T("Profile_BuiltIn")
                                                                 : OverridesApp ? "  " + Loc.T("Profile_Customized") : "");
 }
 
@@ -60,7 +60,7 @@ public sealed partial class TemplateViewModel : ObservableObject
     /// <summary>The source description plus the file it was loaded from.</summary>
     public string Info => Selected is { } row
         ? (row.IsType ? Loc.T("Template_InfoType") + " " : "")
-          + (row.Info.Source == TemplateSource.Built_in ? Loc.T("Template_InfoBuiltIn") : (row.HasAppVersion ? Loc.F("Template_InfoCopy", row.Info.Path) : Loc.F("Template_InfoUser", row.Info.Path))) : "";
+          + (row.Info.Source == TemplateSource.App ? Loc.T("Template_InfoBuiltIn") : (row.HasAppVersion ? Loc.F("Template_InfoCopy", row.Info.Path) : Loc.F("Template_InfoUser", row.Info.Path))) : "";
 
     /// <summary>Where new and customized templates go.</summary>
     public string FolderText => Loc.F("Template_Folder", Store.UserFolder);

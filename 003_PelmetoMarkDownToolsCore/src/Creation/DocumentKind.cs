@@ -15,5 +15,11 @@ public enum DocumentKind
     Practice,
 
     /// <summary>The answer key.</summary>
-    Solution
+    Solution,
+
+    /// <summary>An empty document, made without a template.</summary>
+    Empty,
+
+    /// <summary>The plain Markdown document: <see cref="Common"/> under another name.</summary>
+    Markdown = Common
 }

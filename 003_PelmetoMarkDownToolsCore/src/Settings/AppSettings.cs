@@ -94,7 +94,7 @@ public sealed record AppSettings
     /// <summary>
     /// The document that was last active
     /// </summary>
-    public string ActiveFile { init; get; } = string.Empty;
+    public string? ActiveFile { init; get; }
 
     /// <summary>
     /// The caps apply only through WithRecentFolder and WithRecentFile; lists set directly on init

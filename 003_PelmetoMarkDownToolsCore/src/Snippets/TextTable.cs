@@ -107,9 +107,8 @@ public static partial class TextTable
     public static TextTableResult? Convert(string text, TextTableOptions options)
     {
         List<string> lines = Lines(text); if(lines.Count == 0) return null;
-        // Tab doubles as the automatic choice, so an explicit tab request is detected again and
-        // may come back as another separator.
-        TableSeparator separator = options.Separator == TableSeparator.Tab ? Detect(text, options.Quotes) : options.Separator;
+        // Auto, the default, detects the separator from the text.
+        TableSeparator separator = options.Separator == TableSeparator.Auto ? Detect(text, options.Quotes) : options.Separator;
         // Without trimming, only a stray carriage return is removed, keeping deliberate leading
         // and trailing spaces.
         List<List<string>> rows = lines.Select(l => SplitLine(l, separator, options.Other, options.Quotes).Select(c => Escape(options.Trim ? c.Trim() : c.TrimEnd('\r'))).ToList()).ToList();
