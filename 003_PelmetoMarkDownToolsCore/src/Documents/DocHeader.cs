@@ -31,7 +31,7 @@ public sealed partial class DocHeader
     public IReadOnlyList<DocHeaderEntry> Entries { get; }
 
     /// <summary>A leaf's value by dotted key ("metadata.author"), or <c>null</c>.</summary>
-    public string this[string key] => _entries.TryGetValue(key, out var e) ? e.Value : null;
+    public string? this[string key] => _entries.TryGetValue(key, out var e) ? e.Value : null;
 
     /// <summary>
     /// The lazy value stops before trailing spaces and a comma, which the tail group captures, so
@@ -40,7 +40,7 @@ public sealed partial class DocHeader
     [GeneratedRegex(@"^(?<indent>\s*)(?<key>[A-Za-z_][A-Za-z0-9_]*)\s*:\s?(?<value>.*?)(?<tail>\s*,?\s*)$")]
     private static partial Regex Entry();
 
-    public static DocHeader Parse(TextDocument document)
+    public static DocHeader? Parse(TextDocument document)
     {
         // Without a "DOCUMENT HEADER" section the whole document is searched for the first json
         // fence.

@@ -10,17 +10,17 @@ namespace Pelmeto.MarkDownTools.Core.Documents;
 public sealed record DocumentInfo(
     string FilePath,
     IReadOnlyList<MdSection> Sections,
-    DocHeader Header,
+    DocHeader? Header,
     IReadOnlyList<MdHeading> Headings,
     FigureScan Figures,
     int LineCount)
 {
     /// <summary>The header block's document type and title, when there is one.</summary>
-    public string Type => Header?["Type"];
+    public string? Type => Header?["Type"];
     /// <summary>
     /// Key lookup ignores case, so "title" in the header also fills this.
     /// </summary>
-    public string Title => Header?["Title"];
+    public string? Title => Header?["Title"];
 
     public static DocumentInfo Load(string path)
     {

@@ -15,7 +15,7 @@ public static class ExplorerTarget
     ///   showable. <paramref name="currentFolder"/> is the document panel's
     ///   current folder and the last resort.
     /// </summary>
-    public static string Folder(
+    public static string? Folder(
         string? activeFile,
         IEnumerable<string> recentFiles,
         string? currentFolder,

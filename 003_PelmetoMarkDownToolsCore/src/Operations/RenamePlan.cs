@@ -19,12 +19,6 @@ public sealed record RenamePlan(
     IReadOnlyList<DocumentEdit> LinkEdits,
     IReadOnlyList<string> Messages);
 
-/// <summary>Options for <see cref="DocumentRenamer"/>.</summary>
-public sealed record RenameOptions(bool UpdateTitle, bool UpdateLinksInOtherDocuments, string? ResourceFolderName = null);
-
-/// <summary>A reference to the renamed document found in another MarkDown file.</summary>
-public sealed record LinkReference(string FilePath, int Number, string FullText);
-
 /// <summary>
 /// Raised by Plan before anything changes, for an invalid title or an occupied target.
 /// </summary>

@@ -51,12 +51,7 @@ public static class PreviewPage
             settings.Width,
             new Features(settings.Content.Emoji, settings.Content.Mathjax, settings.Content.Mermaid,
                 settings.Content.Syntax, settings.Content.Toc),
-            new MarkdownIt(settings.MarkdownIt.Breaks, settings.MarkdownIt.Html, settings.MarkdownIt.Linkify,
-                settings.MarkdownIt.Typographer, settings.MarkdownIt.XhtmlOut, settings.MarkdownIt.LangPrefix,
-                settings.MarkdownIt.Quotes, settings.MarkdownIt.Abbr, settings.MarkdownIt.Attrs,
-                settings.MarkdownIt.Cjk, settings.MarkdownIt.Deflist, settings.MarkdownIt.Footnote,
-                settings.MarkdownIt.Ins, settings.MarkdownIt.Mark, settings.MarkdownIt.Sub, settings.MarkdownIt.Sup,
-                settings.MarkdownIt.Tasklists),
+            settings.MarkdownIt,
             assetPrefix,
             px.Alerts, px.Containers, px.CopyCodeInPreview, px.CopyCodeInExport,
             CoreText.T("Preview_CopyCode"), CoreText.T("Preview_CodeCopied"),
@@ -137,4 +132,14 @@ public static class PreviewPage
 
     private static void Script(StringBuilder sb, string src) =>
         sb.AppendLine($"<script src=\"{src}\"></script>");
+
+    /// <summary>The page configuration, serialized into <c>window.NAFMD_CONFIG</c>.</summary>
+    /// <param name="Color">"dark" or "light", after the theme.</param>
+    private sealed record Config(
+        string Theme, string Color, string Width, Features Features, MarkdownItSettings MarkdownIt,
+        string AssetPrefix, bool Alerts, bool Containers, bool CopyCodeInPreview, bool CopyCodeInExport,
+        string CopyCodeLabel, string CodeCopiedLabel, string ResizeImageLabel);
+
+    /// <summary>The content features the viewer switches on.</summary>
+    private sealed record Features(bool Emoji, bool Mathjax, bool Mermaid, bool Syntax, bool Toc);
 }

@@ -81,10 +81,10 @@ public static class PreviewPaths
     /// Maps an asset address to a file inside the preview folder. Returns null
     /// for other addresses and for any that would leave that folder.
     /// </summary>
-    public static string AssetFile(string previewFolder, string urlPath)
+    public static string? AssetFile(string previewFolder, string urlPath)
     {
         if (!urlPath.StartsWith(AssetPrefix, StringComparison.Ordinal))
-            return null!;
+            return null;
 
         var relative = Uri.UnescapeDataString(urlPath[AssetPrefix.Length..]).Replace('/', '\\');
         // The trailing separator makes the prefix test below match whole folders only, so a
@@ -94,7 +94,7 @@ public static class PreviewPaths
 
         // The full path is resolved before this test, so ".." segments that climb out of the
         // folder fail it.
-        return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null!;
+        return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null;
     }
 
     /// <summary>

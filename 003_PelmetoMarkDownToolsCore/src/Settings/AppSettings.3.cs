@@ -21,12 +21,3 @@ public enum ShortcutProblem
     /// <summary>The shortcut is reserved.</summary>
     Reserved
 }
-
-/// <summary>Which layer a template was found in (XC-35).</summary>
-public enum TemplateSource
-{
-    /// <summary>The user layer under AppData.</summary>
-    User,
-    /// <summary>The installation's Templates folder.</summary>
-    App
-}

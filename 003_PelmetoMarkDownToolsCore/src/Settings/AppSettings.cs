@@ -58,23 +58,23 @@ public sealed record AppSettings
     /// </summary>
     public string UiLanguage { init; get; } = string.Empty;
 
-    public ViewerSettings Viewer { init; get; } = new();
+    public ViewerSettings Viewer { set; get; } = new();
 
-    public PdfSettings Pdf { init; get; } = new();
+    public PdfSettings Pdf { set; get; } = new();
 
-    public SetupSettings Setup { init; get; } = new();
+    public SetupSettings Setup { set; get; } = new();
 
-    public PreviewSettings Preview { init; get; } = new();
+    public PreviewSettings Preview { set; get; } = new();
 
     /// <summary>
     /// User defined shortcut and custom key bindings (command identifier mapped to the bound key chords)
     /// </summary>
-    public Dictionary<string, List<string>> Shortcuts { get; init; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, List<string>> Shortcuts { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// How the editor panes are arranged
     /// </summary>
-    public LayoutSettings Layout { init; get; } = new();
+    public LayoutSettings Layout { set; get; } = new();
 
     /// <summary>
     /// Most recently opened folders (maximum 10)

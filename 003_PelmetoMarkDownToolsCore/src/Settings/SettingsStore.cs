@@ -125,7 +125,7 @@ public sealed class SettingsStore
         var defaults = new AppSettings();
 
         // The with expression copies the record shallowly, so properties not listed here, such as
-        // ExternalPrograms, are carried over as loaded. The deserialized dictionaries use the
+        // OpenFiles, are carried over as loaded. The deserialized dictionaries use the
         // default comparer, which is why TypeCodes is rebuilt case-insensitive.
         var normalized = s with
         {

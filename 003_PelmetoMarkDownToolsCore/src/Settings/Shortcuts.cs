@@ -99,7 +99,7 @@ public static class Shortcuts
 	/// A blank gesture, an empty token (doubled "+"), two non-modifier keys or nothing
 	/// but modifiers all normalize to null - such a line is rejected, never partially read.
 	/// </summary>
-	public static string? Normalize( string gesture )
+	public static string? Normalize( string? gesture )
 	{
 		if (string.IsNullOrWhiteSpace(gesture))
 			return null; // nothing was asked for, which is not a gesture at all
