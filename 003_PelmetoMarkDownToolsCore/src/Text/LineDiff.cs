@@ -9,6 +9,9 @@ public sealed record DiffHunk(IReadOnlyList<DiffLine> Lines);
 /// <summary>A line diff (Myers) for the change previews and the save-point compare.</summary>
 public static class LineDiff
 {
+    /// <summary>The most removed plus added lines searched for; the trace kept for the walk back grows with its square.</summary>
+    private const int MaxEdits = 2000;
+
     /// <summary>
     /// Every line of both texts, split like <see cref="TextDocument.Parse"/>: unchanged lines, and
     /// in each changed run the removed lines before the added ones.
@@ -74,6 +77,13 @@ public static class LineDiff
         var trace = new List<int[]>();
         for (int d = 0; d <= max; d++)
         {
+            if (d > MaxEdits)
+            {
+                // Beyond this the trace grows too large: the rest is shown as replaced whole.
+                lines.AddRange(Enumerable.Range(start, n).Select(i => new DiffLine(DiffKind.Removed, i + 1, null, a[i])));
+                lines.AddRange(Enumerable.Range(start, m).Select(i => new DiffLine(DiffKind.Added, null, i + 1, b[i])));
+                return;
+            }
             trace.Add(v.AsSpan(max - d, 2 * d + 1).ToArray());
             bool done = false;
             for (int k = -d; k <= d && !done; k += 2)
