@@ -18,7 +18,7 @@ public static class AiDiscovery
     /// server does not delay the menu.
     /// </summary>
     public static async Task<AiDiscoveryResult> DiscoverAsync(
-        AiSettings settings, string appName, CancellationToken cancellationToken)
+        AiSettings settings, string appName, CancellationToken cancellationToken = default)
     {
         var notFound = new List<string>();
         var probes = settings.LocalServers
@@ -112,10 +112,10 @@ public static class AiDiscovery
         }
         // Every provider other than Anthropic goes through the OpenAI-style client with the
         // configured endpoint; a missing endpoint becomes an empty string.
-        IAiClient client = service.Provider != AiCloudProvider.Anthropic
+        IAiClient client = service.Provider != CloudProvider.Anthropic
             ? new OpenAiChatClient(service.Endpoint ?? string.Empty, service.Model, apiKey)
             : new AnthropicChatClient(service.Model, apiKey);
-        var host = service.Provider != AiCloudProvider.Anthropic
+        var host = service.Provider != CloudProvider.Anthropic
             ? service.Endpoint ?? string.Empty
             : "api.anthropic.com";
         return new AiInstance(

@@ -44,7 +44,7 @@ public static class EdgeBrowser
     }
 
     /// <summary>
-    /// Edge's profile folders - "Default" and "Profile 1..n". "Default" is returned as the empty string.
+    /// Edge's profile folders - "Default" and "Profile 1..n".
     /// </summary>
     public static IReadOnlyList<string> Profiles()
     {
@@ -57,7 +57,6 @@ public static class EdgeBrowser
             .Select(Path.GetFileName)
             .OfType<string>()
             .Where(name => name == "Default" || name.StartsWith("Profile ", StringComparison.Ordinal))
-            .Select(name => name == "Default" ? string.Empty : name)
             .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }

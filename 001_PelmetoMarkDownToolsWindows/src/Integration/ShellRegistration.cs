@@ -27,7 +27,7 @@ public static class ShellRegistration
 
     public static readonly IReadOnlyList<ShellEntry> Entries =
     [
-        Protocol("zenmetra-openeditor"),
+        Protocol("naf-openeditor"),
         Protocol("open-markdown"),
         new("folder-menu", @"Directory\shell\ZENMETRA-MarkDown",
             @"Directory\shell\ZENMETRA-MarkDown\command", false, @"--folder ""%1"""),
