@@ -268,6 +268,21 @@ public partial class AiSettingsWindow : Window
         { ShowStatus(false, ex.Message); }
     }
 
+    /// <summary>Writes the edited catalog to the settings file and closes; a failed write is shown and the window stays.</summary>
+    private void Save_Click(object sender, RoutedEventArgs e)
+    {
+        ApplyEdits();
+        try
+        {
+            _settings.Save(_options.SettingsPath);
+            DialogResult = true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ShowStatus(false, ex.Message);
+        }
+    }
+
     /// <summary>Displays the status information in the MarkdownTools view.</summary>
     private void ShowStatus(bool? success, string text)
     {

@@ -13,28 +13,18 @@ using CommunityToolkit.Mvvm.Input;
 using Pelmeto.MarkDownTools.App.Cli;
 using Pelmeto.MarkDownTools.App.Preview;
 using Pelmeto.MarkDownTools.Core.Bulk;
-using Pelmeto.MarkDownTools.Core.Bibliography;
-using Pelmeto.MarkDownTools.Core.Caption;
 using Pelmeto.MarkDownTools.Core.Creation;
-using Pelmeto.MarkDownTools.Core.CrossReference;
-using Pelmeto.MarkDownTools.Core.Diagnostics;
 using Pelmeto.MarkDownTools.Core.Documents;
 using Pelmeto.MarkDownTools.App.Host;
-using Pelmeto.MarkDownTools.Core.Editing;
 using Pelmeto.MarkDownTools.Core.Figures;
 using Pelmeto.MarkDownTools.Core.Headers;
-using Pelmeto.MarkDownTools.Core.Links;
-using Pelmeto.MarkDownTools.Core.Markdown;
 using Pelmeto.MarkDownTools.Core.Operations;
 using Pelmeto.MarkDownTools.Core.SavePoints;
 using Pelmeto.MarkDownTools.Core.Snippets;
 using Pelmeto.MarkDownTools.Core.Settings;
-using Pelmeto.MarkDownTools.Core.Statistics;
-using Pelmeto.MarkDownTools.Core.Table;
 using Pelmeto.MarkDownTools.Core.Text;
 using Pelmeto.MarkDownTools.Core.Updates;
 using Pelmeto.MarkDownTools.Windows.Ai;
-using Pelmeto.MarkDownTools.Windows.Structure;
 using Zenmetra.About;
 
 namespace Pelmeto.MarkDownTools.App.Ui;
@@ -2909,6 +2899,58 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             return ex.Message;
         }
+    }
+
+    /// <summary>The selection, or else the clipboard, as a Markdown table: separator, header and alignment chosen in the
+    /// dialog, with the table as the live preview</summary>
+    private void InsertTableFromTextCore()
+    {
+        if (Document == null || Editor == null)
+        {
+            return;
+        }
+
+        string source = Editor.SelectedText.Length > 0 ? Editor.SelectedText : ClipboardService.GetTextOrFile();
+        if (source.Trim().Length == 0)
+        {
+            _dialogs.Info(Loc.T("Insert_QuotedEmpty"));
+            return;
+        }
+
+        FormValues? form = _dialogs.Form(Loc.T("TextTable_Title"),
+            new FormField[]
+            {
+                new ChoiceField("separator", Loc.T("TextTable_Separator"),
+                    Enum.GetValues<TableSeparator>().Select(s => (s.ToString(), SeparatorName(s))).ToList(),
+                    TextTable.Detect(source).ToString()),
+                new TextField("other", Loc.T("TextTable_Other")),
+                new CheckField("header", Loc.T("TextTable_Header"), true),
+                new ChoiceField("align", Loc.T("TextTable_Align"),
+                    Enum.GetValues<TableAlignment>().Select(a => (a.ToString(), AlignmentName(a))).ToList(),
+                    nameof(TableAlignment.Auto)),
+                new CheckField("quotes", Loc.T("TextTable_Quotes"), true),
+                new CheckField("trim", Loc.T("TextTable_Trim"), true),
+                new CheckField("pad", Loc.T("TextTable_Pad"), true),
+            },
+            v => v.Text("separator") == nameof(TableSeparator.Other) && v.Text("other").Length == 0 ? Loc.T("TextTable_NoOther")
+               : TextTable.Convert(source, TableOptions(v)) == null ? Loc.T("TextTable_NoData") : null,
+            v => TextTable.Convert(source, TableOptions(v))?.Markdown,
+            null,
+            null,
+            Loc.T("Table_Ok"));
+
+        if (form == null || TextTable.Convert(source, TableOptions(form)) is not { } table)
+        {
+            return;
+        }
+
+        if (!Layout.ShowEditor)
+        {
+            Layout.ShowEditor = true;
+        }
+        // A selection is replaced, so the selected text becomes the table.
+        Editor.InsertBlockAtCaret(table.Markdown, true);
+        StatusText = Loc.F("Table_Done", table.Columns, table.Rows);
     }
 
     /// <summary>The separator symbols and the overall way they line up, read from the dialog</summary>

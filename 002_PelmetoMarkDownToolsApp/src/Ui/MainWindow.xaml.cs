@@ -226,7 +226,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
                     // FormatTextCommand. If several ids match, the last one in the map wins.
                     if (ReferenceEquals(cmd, command) && Equals(param, item.CommandParameter))
                         item.InputGestureText = gestures.Count == 0 ? string.Empty
-                            : ShortcutList.Display([gestures[0]], markup: false);
+                            : ShortcutList.Display([gestures[0]], localized: false);
                 }
             }
             // This recurses into submenus. Items without a command are still descended into.
@@ -514,29 +514,29 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
     {
         switch (e.PropertyName)
         {
-            case nameof(LayoutViewModel.ShowLeft):
+            case nameof(LayoutState.ShowLeft):
                 ApplyLeft();
                 break;
-            case nameof(LayoutViewModel.ShowEditor) or nameof(LayoutViewModel.ShowPreview):
+            case nameof(LayoutState.ShowEditor) or nameof(LayoutState.ShowPreview):
                 ApplyPanes();
                 // Showing the preview pane catches up on changes made while it was hidden:
                 if (ViewModel.Layout.ShowPreview && _renderPending)
                     _ = ShowPreviewAsync();
                 break;
-            case nameof(LayoutViewModel.ScrollSync):
+            case nameof(LayoutState.ScrollSync):
                 if (ViewModel.Layout.ScrollSync)
                     SyncPreviewToEditor();
                 break;
-            case nameof(LayoutViewModel.ShowStructure):
+            case nameof(LayoutState.ShowStructure):
                 ShowTab(StructureTab, ViewModel.Layout.ShowStructure);
                 break;
-            case nameof(LayoutViewModel.ShowSavePoints):
+            case nameof(LayoutState.ShowSavePoints):
                 ShowTab(SavePointsTab, ViewModel.Layout.ShowSavePoints);
                 break;
-            case nameof(LayoutViewModel.Zoom):
+            case nameof(LayoutState.Zoom):
                 ApplyZoom();
                 break;
-            case nameof(LayoutViewModel.ShowToc):
+            case nameof(LayoutState.ShowToc):
                 if (_preview != null)
                     _ = _preview.SetTocAsync(ViewModel.Layout.ShowToc);
                 break;
@@ -828,7 +828,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         ExitFullScreen(); // a window left without a frame would not leave it on the next start
         // If any document is not saved and the user cancels, closing stops before the session or
         // layout is stored.
-        if (!ViewModel.EnsureAllSaved(includeUntracked: null)) { e.Cancel = true; return; } // the user answered cancel
+        if (!ViewModel.EnsureAllSaved()) { e.Cancel = true; return; } // the user answered cancel
         ViewModel.SaveSession();
         RememberShare();
         if (ViewModel.Layout.ShowLeft && LeftColumn.ActualWidth >= 160)

@@ -77,10 +77,10 @@ public sealed partial class SetupItemViewModel : ObservableObject
 public sealed partial class SetupViewModel : ObservableObject
 {
     private readonly IDialogs dialogs;
-    private readonly InstallInfo install;
+    private readonly InstallInfo? install;
     private CancellationTokenSource? cancel;
 
-    public SetupViewModel(IDialogs dialogs, InstallInfo install, bool firstStart)
+    public SetupViewModel(IDialogs dialogs, InstallInfo? install, bool firstStart)
     {
         this.dialogs = dialogs;
         this.install = install;

@@ -39,7 +39,7 @@ public sealed partial class TemplateViewModel : ObservableObject
         _currentDocumentText = currentDocumentText;
     }
 
-    private static TemplateLocator Store => App.Host.AppState.Templates;
+    private static TemplateLocator Store => Host.AppState.Templates;
 
     public ObservableCollection<TemplateListRow> Templates { get; } = new();
 
