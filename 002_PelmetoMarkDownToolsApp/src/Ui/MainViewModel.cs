@@ -2922,7 +2922,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 new ChoiceField("separator", Loc.T("TextTable_Separator"),
                     Enum.GetValues<TableSeparator>().Select(s => (s.ToString(), SeparatorName(s))).ToList(),
-                    TextTable.Detect(source).ToString()),
+                    nameof(TableSeparator.Auto)),
                 new TextField("other", Loc.T("TextTable_Other")),
                 new CheckField("header", Loc.T("TextTable_Header"), true),
                 new ChoiceField("align", Loc.T("TextTable_Align"),
