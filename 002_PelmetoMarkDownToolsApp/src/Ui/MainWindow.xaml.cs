@@ -78,6 +78,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         DataContext = viewModel;
         ApplyShortcuts();
         viewModel.ShortcutsChanged += ApplyShortcuts;
+        BindZoomKeys();
 
         var settings = AppState.Settings.Layout;
         _leftWidth = settings.LeftWidth;
@@ -207,6 +208,27 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
             var notations = map[id];
             button.ToolTip = Loc.F(tip,
                 notations.Count == 0 ? Loc.T("Sc_None") : ShortcutList.Display(notations, true));
+        }
+    }
+
+    /// <summary>The zoom keys that <see cref="ShortcutList.Fixed"/> lists, bound to the layout's zoom commands.</summary>
+    private void BindZoomKeys()
+    {
+        foreach (var (_, action, gestures) in ShortcutList.Fixed)
+        {
+            ICommand? command = action switch
+            {
+                "Sc_ZoomIn" => ViewModel.Layout.ZoomInCommand,
+                "Sc_ZoomOut" => ViewModel.Layout.ZoomOutCommand,
+                "Sc_ZoomReset" => ViewModel.Layout.ZoomResetCommand,
+                _ => null,
+            };
+            if (command == null) continue;
+            foreach (var gesture in gestures.Split('|'))
+            {
+                if (ShortcutList.Binding(gesture, command, null) is { } binding)
+                    InputBindings.Add(binding);
+            }
         }
     }
 
@@ -536,6 +558,9 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
             case nameof(LayoutState.Zoom):
                 ApplyZoom();
                 break;
+            case nameof(LayoutState.WordWrap):
+                Editor.WordWrap = ViewModel.Layout.WordWrap;
+                break;
             case nameof(LayoutState.ShowToc):
                 if (_preview != null)
                     _ = _preview.SetTocAsync(ViewModel.Layout.ShowToc);
@@ -849,6 +874,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         Editor.Options.EnableEmailHyperlinks = false;
         Editor.Options.EnableRectangularSelection = true;
         Editor.Options.AllowScrollBelowDocument = false;
+        Editor.WordWrap = ViewModel.Layout.WordWrap;
         _searchPanel = SearchPanel.Install(Editor.TextArea); // AvalonEdit's own search panel
 
         // TextChanged also fires when ShowInEditor swaps in another document's buffer: those
