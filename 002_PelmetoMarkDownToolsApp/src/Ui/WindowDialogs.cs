@@ -6,7 +6,7 @@ using System.Windows;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Win32;
 using Pelmeto.MarkDownTools.App.Ai;
-using Pelmeto.MarkDownTools.Core.Settings;
+using Pelmeto.MarkDownTools.App.Host;
 using Pelmeto.MarkDownTools.Core.Snippets;
 using Pelmeto.MarkDownTools.Windows.Ai;
 using Pelmeto.MarkDownTools.Windows.Integration;
@@ -110,7 +110,7 @@ public sealed class WindowDialogs : IDialogs
     private static AiOptions AiOptions => new()
     {
         AppName = AiAppName,
-        SettingsPath = Path.Combine(Path.GetDirectoryName(SettingsStore.DefaultPath) ?? string.Empty, "ai.json"),
+        SettingsPath = Path.Combine(Path.GetDirectoryName(AppState.Store.Path) ?? string.Empty, "ai.json"),
         ResultExtractor = AiMarkdown.Extract,
         CodeLanguages = ["markdown", "md"],
     };
