@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Windows;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Win32;
@@ -169,21 +168,6 @@ public sealed class WindowDialogs : IDialogs
         }
     }
 
-    /// <summary>The about text: product, version, description, licence state and the third-party parts.</summary>
-    public void ShowAbout()
-    {
-        var about = AboutConfig.About;
-        var text = new StringBuilder()
-            .AppendLine(about.Product + " " + MainViewModel.Version)
-            .AppendLine("© " + about.FirstYear + (DateTime.Now.Year > about.FirstYear ? "–" + DateTime.Now.Year : string.Empty))
-            .AppendLine()
-            .AppendLine(about.Description)
-            .AppendLine(about.ProductPage)
-            .AppendLine()
-            .AppendLine(about.LicenseState())
-            .AppendLine();
-        foreach (var part in about.ThirdParties)
-            text.AppendLine(part.Name + " – " + part.License);
-        ShowText(about.Product, text.ToString());
-    }
+    /// <summary>The about text of <see cref="AboutConfig.About"/>: product, version, licence state, third parties.</summary>
+    public void ShowAbout() => ShowText(AboutConfig.About.Product, AboutConfig.About.ToString());
 }
