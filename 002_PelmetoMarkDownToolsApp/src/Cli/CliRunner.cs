@@ -279,7 +279,7 @@ public sealed class CliRunner
     {
         var dryRun = cmd.HasFlag("dry-run");
         return Report("figures", DocumentOperations.NumberFigures(cmd.RequireOption("file"),
-            toc: !cmd.HasFlag("no-toc"), dryRun), dryRun);
+            updateFigureToc: !cmd.HasFlag("no-toc"), dryRun), dryRun);
     }
 
     private static int Report(string command, OperationResult r, bool dryRun)

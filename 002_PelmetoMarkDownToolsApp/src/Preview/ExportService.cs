@@ -6,6 +6,7 @@ using Microsoft.Web.WebView2.Wpf;
 using Pelmeto.MarkDownTools.App.Cli;
 using Pelmeto.MarkDownTools.App.Host;
 using Pelmeto.MarkDownTools.App.Ui;
+using Pelmeto.MarkDownTools.Core.Settings;
 
 namespace Pelmeto.MarkDownTools.App.Preview;
 

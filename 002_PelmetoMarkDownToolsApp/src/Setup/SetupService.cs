@@ -249,7 +249,7 @@ public sealed class SetupService(
     /// Makes sure the extension is installed, installing it through Edge when it is not:
     /// the policy in the current user's registry, then Edge run once so it fetches it.
     /// </summary>
-    public async Task<bool> InstallViewerAsync(CancellationToken cancel)
+    public async Task<bool> InstallViewerAsync(CancellationToken cancel = default)
     {
         string edge = EdgeBrowser.FindExe()
             ?? throw new InvalidOperationException(Loc.T("Setup_EdgeMissing"));
@@ -298,7 +298,7 @@ public sealed class SetupService(
     /// Installs the extension when missing, then writes the `rendering settings` into its storage.
     /// Edge must be closed (it locks that file), asked about first — the only interactive step.
     /// </summary>
-    public async Task<bool> ConfigureViewerAsync(CancellationToken cancel)
+    public async Task<bool> ConfigureViewerAsync(CancellationToken cancel = default)
     {
         string edge = EdgeBrowser.FindExe()
             ?? throw new InvalidOperationException(Loc.T("Setup_EdgeMissing"));
