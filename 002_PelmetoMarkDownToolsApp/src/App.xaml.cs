@@ -14,9 +14,9 @@ namespace Pelmeto.MarkDownTools.App
     {
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
 
-        public string StartFolder { get; init; }
+        public string? StartFolder { get; init; }
 
-        public string StartFile { get; init; }
+        public string? StartFile { get; init; }
 
         public bool ShowLicense { get; init; }
 

@@ -29,12 +29,10 @@ public static class SnippetService
     public static IReadOnlyList<string> Names { get; } =
     [
         .. BuiltIn.Keys,
-        .. Directory.Exists(FormattingFolder)
-            ? Directory.EnumerateFiles(FormattingFolder, "*.md")
-                .Select(f => Path.GetFileNameWithoutExtension(f).ToLowerInvariant())
-                .Where(n => !BuiltIn.ContainsKey(n))
-                .Order(StringComparer.Ordinal)
-            : [],
+        .. (Directory.Exists(FormattingFolder) ? Directory.EnumerateFiles(FormattingFolder, "*.md") : [])
+            .Select(f => Path.GetFileNameWithoutExtension(f).ToLowerInvariant())
+            .Where(n => !BuiltIn.ContainsKey(n))
+            .Order(StringComparer.Ordinal),
     ];
 
     /// <summary>The names for the window's "Insert snippet" menu.</summary>
