@@ -300,9 +300,9 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         {
             var key = "Emoji_Cat_" + category.Name;
             var localized = Loc.T(key);
-            // A category without a translation shows its own name, because Loc.T returns the key
+            // A category without a translation shows its own name, because Loc.T returns "[key]"
             // when nothing is found.
-            var sub = new MenuItem { Header = localized == key ? category.Name : localized };
+            var sub = new MenuItem { Header = localized == $"[{key}]" ? category.Name : localized };
             sub.ItemsPanel = (ItemsPanelTemplate)FindResource("EmojiPanel");
             // The placeholder gives the submenu an arrow. The real items are built only on first
             // opening.
