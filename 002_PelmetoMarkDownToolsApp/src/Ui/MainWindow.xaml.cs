@@ -78,6 +78,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         DataContext = viewModel;
         ApplyShortcuts();
         viewModel.ShortcutsChanged += ApplyShortcuts;
+        BindZoomKeys();
 
         var settings = AppState.Settings.Layout;
         _leftWidth = settings.LeftWidth;
@@ -210,6 +211,27 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         }
     }
 
+    /// <summary>The zoom keys that <see cref="ShortcutList.Fixed"/> lists, bound to the layout's zoom commands.</summary>
+    private void BindZoomKeys()
+    {
+        foreach (var (_, action, gestures) in ShortcutList.Fixed)
+        {
+            ICommand? command = action switch
+            {
+                "Sc_ZoomIn" => ViewModel.Layout.ZoomInCommand,
+                "Sc_ZoomOut" => ViewModel.Layout.ZoomOutCommand,
+                "Sc_ZoomReset" => ViewModel.Layout.ZoomResetCommand,
+                _ => null,
+            };
+            if (command == null) continue;
+            foreach (var gesture in gestures.Split('|'))
+            {
+                if (ShortcutList.Binding(gesture, command, null) is { } binding)
+                    InputBindings.Add(binding);
+            }
+        }
+    }
+
     /// <summary>Shows every action's current primary shortcut in the menus next to its label;
     /// a custom setting (or none) replaces the built-in gesture text.</summary>
     private void UpdateGestureTexts(ItemsControl root)
@@ -226,7 +248,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
                     // FormatTextCommand. If several ids match, the last one in the map wins.
                     if (ReferenceEquals(cmd, command) && Equals(param, item.CommandParameter))
                         item.InputGestureText = gestures.Count == 0 ? string.Empty
-                            : ShortcutList.Display([gestures[0]], markup: false);
+                            : ShortcutList.Display([gestures[0]], localized: false);
                 }
             }
             // This recurses into submenus. Items without a command are still descended into.
@@ -300,9 +322,9 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         {
             var key = "Emoji_Cat_" + category.Name;
             var localized = Loc.T(key);
-            // A category without a translation shows its own name, because Loc.T returns the key
+            // A category without a translation shows its own name, because Loc.T returns "[key]"
             // when nothing is found.
-            var sub = new MenuItem { Header = localized == key ? category.Name : localized };
+            var sub = new MenuItem { Header = localized == $"[{key}]" ? category.Name : localized };
             sub.ItemsPanel = (ItemsPanelTemplate)FindResource("EmojiPanel");
             // The placeholder gives the submenu an arrow. The real items are built only on first
             // opening.
@@ -514,29 +536,32 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
     {
         switch (e.PropertyName)
         {
-            case nameof(LayoutViewModel.ShowLeft):
+            case nameof(LayoutState.ShowLeft):
                 ApplyLeft();
                 break;
-            case nameof(LayoutViewModel.ShowEditor) or nameof(LayoutViewModel.ShowPreview):
+            case nameof(LayoutState.ShowEditor) or nameof(LayoutState.ShowPreview):
                 ApplyPanes();
                 // Showing the preview pane catches up on changes made while it was hidden:
                 if (ViewModel.Layout.ShowPreview && _renderPending)
                     _ = ShowPreviewAsync();
                 break;
-            case nameof(LayoutViewModel.ScrollSync):
+            case nameof(LayoutState.ScrollSync):
                 if (ViewModel.Layout.ScrollSync)
                     SyncPreviewToEditor();
                 break;
-            case nameof(LayoutViewModel.ShowStructure):
+            case nameof(LayoutState.ShowStructure):
                 ShowTab(StructureTab, ViewModel.Layout.ShowStructure);
                 break;
-            case nameof(LayoutViewModel.ShowSavePoints):
+            case nameof(LayoutState.ShowSavePoints):
                 ShowTab(SavePointsTab, ViewModel.Layout.ShowSavePoints);
                 break;
-            case nameof(LayoutViewModel.Zoom):
+            case nameof(LayoutState.Zoom):
                 ApplyZoom();
                 break;
-            case nameof(LayoutViewModel.ShowToc):
+            case nameof(LayoutState.WordWrap):
+                Editor.WordWrap = ViewModel.Layout.WordWrap;
+                break;
+            case nameof(LayoutState.ShowToc):
                 if (_preview != null)
                     _ = _preview.SetTocAsync(ViewModel.Layout.ShowToc);
                 break;
@@ -828,7 +853,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         ExitFullScreen(); // a window left without a frame would not leave it on the next start
         // If any document is not saved and the user cancels, closing stops before the session or
         // layout is stored.
-        if (!ViewModel.EnsureAllSaved(includeUntracked: null)) { e.Cancel = true; return; } // the user answered cancel
+        if (!ViewModel.EnsureAllSaved()) { e.Cancel = true; return; } // the user answered cancel
         ViewModel.SaveSession();
         RememberShare();
         if (ViewModel.Layout.ShowLeft && LeftColumn.ActualWidth >= 160)
@@ -849,6 +874,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         Editor.Options.EnableEmailHyperlinks = false;
         Editor.Options.EnableRectangularSelection = true;
         Editor.Options.AllowScrollBelowDocument = false;
+        Editor.WordWrap = ViewModel.Layout.WordWrap;
         _searchPanel = SearchPanel.Install(Editor.TextArea); // AvalonEdit's own search panel
 
         // TextChanged also fires when ShowInEditor swaps in another document's buffer: those
