@@ -167,20 +167,28 @@
       try { await window.mermaid.run({ nodes: root.querySelectorAll('pre.mermaid') }); } catch (e) { /* shown in place */ }
     }
     if (features.Mathjax && window.MathJax && window.MathJax.startup) {
-      await window.MathJax.startup.promise;
-      window.MathJax.typesetClear([root]);
-      await window.MathJax.typesetPromise([root]);
+      try {
+        await window.MathJax.startup.promise;
+        window.MathJax.typesetClear([root]);
+        await window.MathJax.typesetPromise([root]);
+      } catch (e) { /* the formula stays as its source */ }
     }
     var broken = brokenLinks();
     if (mine === generation) post({ type: 'rendered', broken: broken });
     return broken;
   }
 
+  /** The id an in-page link names; a malformed escape is taken as it stands. */
+  function fragment(link) {
+    var raw = link.getAttribute('href').slice(1);
+    try { return decodeURIComponent(raw); } catch (e) { return raw; }
+  }
+
   /** The fragments of in-page links that name no element. */
   function brokenLinks() {
     var broken = [];
     root.querySelectorAll('a[href^="#"]').forEach(function (a) {
-      var id = decodeURIComponent(a.getAttribute('href').slice(1));
+      var id = fragment(a);
       if (id && !document.getElementById(id) && !document.getElementsByName(id).length && broken.indexOf(id) < 0)
         broken.push(id);
     });
@@ -322,7 +330,7 @@
     if (link && (root.contains(link) || (toc && toc.contains(link)))) {
       // In-page links scroll here rather than navigate, so the host never sees a navigation.
       event.preventDefault();
-      var id = decodeURIComponent(link.getAttribute('href').slice(1));
+      var id = fragment(link);
       var goal = document.getElementById(id) || document.getElementsByName(id)[0];
       if (goal) goal.scrollIntoView();
       if (goal && goal.hasAttribute('data-heading') && toc && toc.contains(link))
@@ -389,17 +397,19 @@
     }).catch(function () { return url; });
   }
 
-  /** The sheet's rules as text, with each url(...) it names fetched into a data URL. */
-  async function sheetText(sheet) {
-    var css;
-    try { css = Array.prototype.map.call(sheet.cssRules, function (r) { return r.cssText; }).join('\n'); }
-    catch (e) { return ''; }
-    var base = sheet.href || document.baseURI, urls = {};
-    css.replace(/url\(\s*["']?([^"')]+)["']?\s*\)/g, function (_, u) { if (!/^data:/.test(u)) urls[u] = true; });
+  /** A style element's or linked sheet's text, with each url(...) it names fetched into a data URL. */
+  async function styleText(node) {
+    var css = node.tagName === 'STYLE' ? node.textContent : '';
+    // Linked sheets, and styles added through the CSSOM (MathJax's), have no text of their own.
+    if (!css.trim() && node.sheet) {
+      try { css = Array.prototype.map.call(node.sheet.cssRules, function (r) { return r.cssText; }).join('\n'); }
+      catch (e) { return ''; }
+    }
+    var base = (node.sheet && node.sheet.href) || document.baseURI, urls = {};
+    var pattern = /url\(\s*["']?([^"')]+)["']?\s*\)/g;
+    css.replace(pattern, function (_, u) { if (!/^(data:|#)/.test(u)) urls[u] = true; });
     for (var u in urls) urls[u] = await dataUrl(new URL(u, base).href);
-    return css.replace(/url\(\s*["']?([^"')]+)["']?\s*\)/g, function (all, u) {
-      return urls[u] ? 'url("' + urls[u] + '")' : all;
-    });
+    return css.replace(pattern, function (all, u) { return urls[u] ? 'url("' + urls[u] + '")' : all; });
   }
 
   async function exportHtml() {
@@ -407,10 +417,8 @@
     var sheets = document.querySelectorAll('link[rel="stylesheet"], style');
     var copies = page.querySelectorAll('link[rel="stylesheet"], style');
     for (var i = 0; i < sheets.length; i++) {
-      // Styles added through the CSSOM (MathJax's) have no text of their own; linked sheets are inlined.
-      if (sheets[i].tagName === 'STYLE' && sheets[i].textContent.trim()) continue;
       var style = document.createElement('style');
-      style.textContent = sheets[i].sheet ? await sheetText(sheets[i].sheet) : '';
+      style.textContent = await styleText(sheets[i]);
       copies[i].replaceWith(style);
     }
     page.querySelectorAll('script, #_zoom').forEach(function (el) { el.remove(); });
