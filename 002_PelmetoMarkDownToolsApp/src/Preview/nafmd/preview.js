@@ -154,11 +154,12 @@
 
   // --- Rendering.
 
-  var root, toc, generation = 0;
+  var root, toc, generation = 0, rendering = false;
 
   /** Renders the text, then diagrams, formulas and code; resolves with the broken internal links. */
   async function render(text) {
     var mine = ++generation;
+    rendering = true;
     root.innerHTML = md.render(text);
     buildToc();
     if (window.nafmdExtensions && window.nafmdExtensions.decorate) window.nafmdExtensions.decorate(root, config, true);
@@ -174,7 +175,10 @@
       } catch (e) { /* the formula stays as its source */ }
     }
     var broken = brokenLinks();
-    if (mine === generation) post({ type: 'rendered', broken: broken });
+    if (mine === generation) {
+      rendering = false;
+      post({ type: 'rendered', broken: broken });
+    }
     return broken;
   }
 
@@ -212,9 +216,14 @@
   // --- Scroll sync: source lines (0-based, fractional) to page offsets and back.
 
   function blocks() {
-    return Array.prototype.map.call(root.querySelectorAll('[data-line]'), function (el) {
-      return { line: +el.getAttribute('data-line'), top: el.getBoundingClientRect().top + window.scrollY };
-    }).filter(function (b, i, all) { return i === 0 || b.line > all[i - 1].line; });
+    // Only blocks whose lines rise in page order count: footnotes, listed at the end, come from earlier lines.
+    var list = [];
+    root.querySelectorAll('[data-line]').forEach(function (el) {
+      var line = +el.getAttribute('data-line');
+      if (!list.length || line > list[list.length - 1].line)
+        list.push({ line: line, top: el.getBoundingClientRect().top + window.scrollY });
+    });
+    return list;
   }
 
   var scrolledTo = null;
@@ -240,8 +249,8 @@
     requestAnimationFrame(function () {
       scrollQueued = false;
       var page = document.scrollingElement, y = page.scrollTop;
-      // A scroll the host asked for is not echoed back.
-      if (scrolledTo !== null && Math.abs(y - scrolledTo) < 2) return;
+      // A scroll the host asked for, or one that a render's changing height causes, is not sent back.
+      if (rendering || (scrolledTo !== null && Math.abs(y - scrolledTo) < 2)) return;
       scrolledTo = null;
       var list = blocks(), a = { line: 0, top: 0 }, b = null;
       for (var i = 0; i < list.length; i++) {
