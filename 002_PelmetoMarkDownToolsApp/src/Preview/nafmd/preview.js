@@ -154,11 +154,12 @@
 
   // --- Rendering.
 
-  var root, toc, generation = 0;
+  var root, toc, generation = 0, rendering = false;
 
   /** Renders the text, then diagrams, formulas and code; resolves with the broken internal links. */
   async function render(text) {
     var mine = ++generation;
+    rendering = true;
     root.innerHTML = md.render(text);
     buildToc();
     if (window.nafmdExtensions && window.nafmdExtensions.decorate) window.nafmdExtensions.decorate(root, config, true);
@@ -167,20 +168,31 @@
       try { await window.mermaid.run({ nodes: root.querySelectorAll('pre.mermaid') }); } catch (e) { /* shown in place */ }
     }
     if (features.Mathjax && window.MathJax && window.MathJax.startup) {
-      await window.MathJax.startup.promise;
-      window.MathJax.typesetClear([root]);
-      await window.MathJax.typesetPromise([root]);
+      try {
+        await window.MathJax.startup.promise;
+        window.MathJax.typesetClear([root]);
+        await window.MathJax.typesetPromise([root]);
+      } catch (e) { /* the formula stays as its source */ }
     }
     var broken = brokenLinks();
-    if (mine === generation) post({ type: 'rendered', broken: broken });
+    if (mine === generation) {
+      rendering = false;
+      post({ type: 'rendered', broken: broken });
+    }
     return broken;
+  }
+
+  /** The id an in-page link names; a malformed escape is taken as it stands. */
+  function fragment(link) {
+    var raw = link.getAttribute('href').slice(1);
+    try { return decodeURIComponent(raw); } catch (e) { return raw; }
   }
 
   /** The fragments of in-page links that name no element. */
   function brokenLinks() {
     var broken = [];
     root.querySelectorAll('a[href^="#"]').forEach(function (a) {
-      var id = decodeURIComponent(a.getAttribute('href').slice(1));
+      var id = fragment(a);
       if (id && !document.getElementById(id) && !document.getElementsByName(id).length && broken.indexOf(id) < 0)
         broken.push(id);
     });
@@ -204,9 +216,14 @@
   // --- Scroll sync: source lines (0-based, fractional) to page offsets and back.
 
   function blocks() {
-    return Array.prototype.map.call(root.querySelectorAll('[data-line]'), function (el) {
-      return { line: +el.getAttribute('data-line'), top: el.getBoundingClientRect().top + window.scrollY };
-    }).filter(function (b, i, all) { return i === 0 || b.line > all[i - 1].line; });
+    // Only blocks whose lines rise in page order count: footnotes, listed at the end, come from earlier lines.
+    var list = [];
+    root.querySelectorAll('[data-line]').forEach(function (el) {
+      var line = +el.getAttribute('data-line');
+      if (!list.length || line > list[list.length - 1].line)
+        list.push({ line: line, top: el.getBoundingClientRect().top + window.scrollY });
+    });
+    return list;
   }
 
   var scrolledTo = null;
@@ -232,8 +249,8 @@
     requestAnimationFrame(function () {
       scrollQueued = false;
       var page = document.scrollingElement, y = page.scrollTop;
-      // A scroll the host asked for is not echoed back.
-      if (scrolledTo !== null && Math.abs(y - scrolledTo) < 2) return;
+      // A scroll the host asked for, or one that a render's changing height causes, is not sent back.
+      if (rendering || (scrolledTo !== null && Math.abs(y - scrolledTo) < 2)) return;
       scrolledTo = null;
       var list = blocks(), a = { line: 0, top: 0 }, b = null;
       for (var i = 0; i < list.length; i++) {
@@ -322,7 +339,7 @@
     if (link && (root.contains(link) || (toc && toc.contains(link)))) {
       // In-page links scroll here rather than navigate, so the host never sees a navigation.
       event.preventDefault();
-      var id = decodeURIComponent(link.getAttribute('href').slice(1));
+      var id = fragment(link);
       var goal = document.getElementById(id) || document.getElementsByName(id)[0];
       if (goal) goal.scrollIntoView();
       if (goal && goal.hasAttribute('data-heading') && toc && toc.contains(link))
@@ -389,17 +406,19 @@
     }).catch(function () { return url; });
   }
 
-  /** The sheet's rules as text, with each url(...) it names fetched into a data URL. */
-  async function sheetText(sheet) {
-    var css;
-    try { css = Array.prototype.map.call(sheet.cssRules, function (r) { return r.cssText; }).join('\n'); }
-    catch (e) { return ''; }
-    var base = sheet.href || document.baseURI, urls = {};
-    css.replace(/url\(\s*["']?([^"')]+)["']?\s*\)/g, function (_, u) { if (!/^data:/.test(u)) urls[u] = true; });
+  /** A style element's or linked sheet's text, with each url(...) it names fetched into a data URL. */
+  async function styleText(node) {
+    var css = node.tagName === 'STYLE' ? node.textContent : '';
+    // Linked sheets, and styles added through the CSSOM (MathJax's), have no text of their own.
+    if (!css.trim() && node.sheet) {
+      try { css = Array.prototype.map.call(node.sheet.cssRules, function (r) { return r.cssText; }).join('\n'); }
+      catch (e) { return ''; }
+    }
+    var base = (node.sheet && node.sheet.href) || document.baseURI, urls = {};
+    var pattern = /url\(\s*["']?([^"')]+)["']?\s*\)/g;
+    css.replace(pattern, function (_, u) { if (!/^(data:|#)/.test(u)) urls[u] = true; });
     for (var u in urls) urls[u] = await dataUrl(new URL(u, base).href);
-    return css.replace(/url\(\s*["']?([^"')]+)["']?\s*\)/g, function (all, u) {
-      return urls[u] ? 'url("' + urls[u] + '")' : all;
-    });
+    return css.replace(pattern, function (all, u) { return urls[u] ? 'url("' + urls[u] + '")' : all; });
   }
 
   async function exportHtml() {
@@ -407,10 +426,8 @@
     var sheets = document.querySelectorAll('link[rel="stylesheet"], style');
     var copies = page.querySelectorAll('link[rel="stylesheet"], style');
     for (var i = 0; i < sheets.length; i++) {
-      // Styles added through the CSSOM (MathJax's) have no text of their own; linked sheets are inlined.
-      if (sheets[i].tagName === 'STYLE' && sheets[i].textContent.trim()) continue;
       var style = document.createElement('style');
-      style.textContent = sheets[i].sheet ? await sheetText(sheets[i].sheet) : '';
+      style.textContent = await styleText(sheets[i]);
       copies[i].replaceWith(style);
     }
     page.querySelectorAll('script, #_zoom').forEach(function (el) { el.remove(); });
