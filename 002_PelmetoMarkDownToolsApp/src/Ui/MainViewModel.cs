@@ -2643,6 +2643,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (_dialogs.ShowSettings())
         {
             RefreshRecent();
+            // The templates folder may have changed, and the "New" menu lists its templates.
+            RefreshTemplates();
             OnSettingsSaved();
         }
     }
