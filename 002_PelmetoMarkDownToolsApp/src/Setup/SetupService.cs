@@ -33,7 +33,7 @@ public sealed class SetupService(
 
     /// <summary>The application this instance was loaded from.</summary>
     public static string Exe =>
-        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "EvroRa.exe");
+        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "ZenmetraMarkDownTools.exe");
 
     /// <summary>Backup location for registries and thirdparty files.</summary>
     public static string BackupFolder => Path.Combine(
