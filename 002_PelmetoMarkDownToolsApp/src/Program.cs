@@ -80,11 +80,11 @@ public static class Program
         var path = ProtocolLinks.PathOf(uri);
         switch (ProtocolLinks.Scheme(uri))
         {
-            case "naf-openeditor" when path is not null:
+            case ProtocolLinks.EditorScheme when path is not null:
                 if (!File.Exists(path)) return CliRunner.ReportError(Loc.F("Cli_FileNotFound", path));
                 EditorLauncher.Open(path, AppState.Settings.Editor);
                 return 0;
-            case "open-markdown" when path is not null:
+            case ProtocolLinks.AppScheme when path is not null:
                 // A directory wins over a file when both checks could apply; the URI target
                 // replaces any folder or file option given earlier.
                 if (Directory.Exists(path)) folder = path;

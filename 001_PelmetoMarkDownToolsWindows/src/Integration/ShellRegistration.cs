@@ -3,6 +3,7 @@ namespace Pelmeto.MarkDownTools.Windows.Integration;
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
+using Pelmeto.MarkDownTools.Core.Preview;
 
 public sealed record ShellEntry(string Id, string KeyPath, string CommandKeyPath, bool IsProtocol, string Arguments)
 {
@@ -27,8 +28,8 @@ public static class ShellRegistration
 
     public static readonly IReadOnlyList<ShellEntry> Entries =
     [
-        Protocol("naf-openeditor"),
-        Protocol("open-markdown"),
+        Protocol(ProtocolLinks.EditorScheme),
+        Protocol(ProtocolLinks.AppScheme),
         new("folder-menu", @"Directory\shell\ZENMETRA-MarkDown",
             @"Directory\shell\ZENMETRA-MarkDown\command", false, @"--folder ""%1"""),
         new("md-menu", @"SystemFileAssociations\.md\shell\ZENMETRA-MarkDown",

@@ -593,10 +593,10 @@ public sealed class PreviewHost : IDisposable
         if (!Uri.TryCreate(link, UriKind.Absolute, out var uri)) return;
         switch (uri.Scheme.ToLowerInvariant())
         {
-            case "naf-openeditor":
+            case ProtocolLinks.EditorScheme:
                 if (ProtocolPath(link) is { } file) OpenEditorRequested?.Invoke(file);
                 break;
-            case "open-markdown":
+            case ProtocolLinks.AppScheme:
                 if (ProtocolPath(link) is { } folder) OpenFolderRequested?.Invoke(folder);
                 break;
             // This case comes before the generic https case so that links to the virtual host open
