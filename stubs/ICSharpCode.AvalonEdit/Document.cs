@@ -164,10 +164,6 @@ public sealed class UndoStack : INotifyPropertyChanged
     /// <summary>Whether the text is the one last marked as the file's content.</summary>
     public bool IsOriginalFile => _isOriginalFile;
 
-    public bool CanUndo => _undo.Count > 0;
-
-    public bool CanRedo => _redo.Count > 0;
-
     public void MarkAsOriginalFile()
     {
         _originalAt = _undo.Count;

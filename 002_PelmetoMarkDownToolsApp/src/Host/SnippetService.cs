@@ -23,7 +23,7 @@ public static class SnippetService
     };
 
     /// <summary>The formatting snippets beside the exe.</summary>
-    public static string FormattingFolder => Path.Combine(AppContext.BaseDirectory, "Assets", "Snippets", "Formatting");
+    private static string FormattingFolder => Path.Combine(AppContext.BaseDirectory, "Assets", "Snippets", "Formatting");
 
     /// <summary>All snippet names, lower case: the built-in ones first, then the formatting files in name order.</summary>
     public static IReadOnlyList<string> Names { get; } =
