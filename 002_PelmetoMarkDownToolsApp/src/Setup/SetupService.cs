@@ -367,7 +367,7 @@ public sealed class SetupService(
     private bool OpenExtensionPage(string? edge = null)
     {
         edge ??= EdgeBrowser.FindExe() ?? throw new InvalidOperationException(Loc.T("Setup_EdgeMissing"));
-        EdgeBrowser.Start(edge, Profile, "edge://extensions/?id=cgfmehpekedojlmjepoimbfcafopimdg");
+        EdgeBrowser.Start(edge, Profile, "edge://extensions/?id=" + EdgeExtensionPolicy.ExtensionId);
         if (Viewer.FileAccessAllowed() != true)
             report(Loc.T("Setup_FileAccessHint"));
         return true;
