@@ -33,7 +33,7 @@ public sealed class SetupService(
 
     /// <summary>The application this instance was loaded from.</summary>
     public static string Exe =>
-        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "EvroRa.exe");
+        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "ZenmetraMarkDownTools.exe");
 
     /// <summary>Backup location for registries and thirdparty files.</summary>
     public static string BackupFolder => Path.Combine(
@@ -367,7 +367,7 @@ public sealed class SetupService(
     private bool OpenExtensionPage(string? edge = null)
     {
         edge ??= EdgeBrowser.FindExe() ?? throw new InvalidOperationException(Loc.T("Setup_EdgeMissing"));
-        EdgeBrowser.Start(edge, Profile, "edge://extensions/?id=cgfmehpekedojlmjepoimbfcafopimdg");
+        EdgeBrowser.Start(edge, Profile, "edge://extensions/?id=" + EdgeExtensionPolicy.ExtensionId);
         if (Viewer.FileAccessAllowed() != true)
             report(Loc.T("Setup_FileAccessHint"));
         return true;
