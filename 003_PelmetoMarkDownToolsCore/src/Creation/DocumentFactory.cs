@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using Pelmeto.MarkDownTools.Core.Documents;
+using Pelmeto.MarkDownTools.Core.Operations;
 using Pelmeto.MarkDownTools.Core.Settings;
 using Pelmeto.MarkDownTools.Core.Text;
 
@@ -13,8 +14,25 @@ namespace Pelmeto.MarkDownTools.Core.Creation;
 /// </summary>
 /// <param name="settings">Type codes, course names, the new-document defaults and the resource-folder name.</param>
 /// <param name="templates">Where the type templates are looked up.</param>
-public sealed partial class DocumentFactory(AppSettings settings, TemplateLocator templates)
+public sealed class DocumentFactory(AppSettings settings, TemplateLocator templates)
 {
+    /// <summary>
+    /// Checks that <paramref name="title"/> can serve as a document's title and file name (without ".md").
+    /// Returns <see langword="null"/> when it can, else the reason as a localized message.
+    /// </summary>
+    public static string? ValidateTitle(string title)
+    {
+        if (string.IsNullOrWhiteSpace(title))
+            return CoreText.T("Title_Empty");
+        var invalid = title.Where(c => Path.GetInvalidFileNameChars().Contains(c)).Distinct().ToArray();
+        if (invalid.Length > 0)
+            return CoreText.F("Title_InvalidChars", string.Join(" ", invalid.Select(c => char.IsControl(c) ? $"U+{(int)c:X4}" : c.ToString())));
+        // Windows drops a trailing dot or space from a file name, so the file would not get the title's name.
+        if (title.EndsWith('.') || title.EndsWith(' '))
+            return CoreText.T("Title_BadEnd");
+        return null;
+    }
+
     /// <summary>The file a document with this title gets in the folder.</summary>
     public static string TargetPath(string folder, string title) =>
         Path.GetFullPath(Path.Combine(folder, title.Trim() + ".md"));
@@ -86,7 +104,7 @@ public sealed partial class DocumentFactory(AppSettings settings, TemplateLocato
         string folder = Path.GetDirectoryName(path)!;
         string title = NonEmpty(header["Title"]) ?? Path.GetFileNameWithoutExtension(path);
         PracticeReference practice = SolutionInfo.Derive(folder, header["Practice.Id"]?.Trim() ?? string.Empty, settings.CourseNames);
-        return new SolutionPlan(path, folder, SolutionInfo.Title(practice.Path, title), NonEmpty(header["Language"]) ?? settings.NewDocument.Language, practice);
+        return new SolutionPlan(folder, SolutionInfo.Title(practice.Path, title), NonEmpty(header["Language"]) ?? settings.NewDocument.Language, practice);
     }
 
     /// <summary>Writes the planned solution; an existing file is replaced only with <paramref name="overwrite"/>.</summary>
@@ -131,10 +149,7 @@ public sealed partial class DocumentFactory(AppSettings settings, TemplateLocato
     {
         title = title.Trim();
         // The same rule as a rename: the first level-1 heading inside DOCUMENT HEADER is the title.
-        MdSection? section = Sections.Find(Sections.Parse(document), SectionNames.DocumentHeader);
-        MdHeading? heading = section is null ? null
-            : Headings.Parse(document).FirstOrDefault(h => h.Level == 1 && h.Line >= section.ContentStart && h.Line < section.ContentEnd);
-        if (heading is not null)
+        if (DocumentRenamer.TitleHeading(document) is { } heading)
         {
             document.SetLine(heading.Line, "# " + title);
         }

@@ -335,16 +335,21 @@ public sealed class DocumentRenamer(
         messages.Add(CoreText.F("Rename_ReferenceLines", replaced));
     }
 
-    private void UpdateTitle(TextDocument doc, string newName, List<LineChange> changes, List<string> messages)
+    /// <summary>The document's title line, or null when there is none.</summary>
+    internal static MdHeading? TitleHeading(TextDocument doc)
     {
         IReadOnlyList<MdSection> sections = Sections.Parse(doc);
         // The title is only the first level-1 heading inside the "DOCUMENT HEADER" section;
         // headings elsewhere are ignored.
         MdSection? header = Sections.Find(sections, "DOCUMENT HEADER");
-        MdHeading? heading = header is null ? null
+        return header is null ? null
             : Headings.Parse(doc).FirstOrDefault(h => h.Level == 1
                 && h.Line >= header.ContentStart && h.Line < header.ContentEnd);
+    }
 
+    private void UpdateTitle(TextDocument doc, string newName, List<LineChange> changes, List<string> messages)
+    {
+        MdHeading? heading = TitleHeading(doc);
         if (heading is not null)
         {
             string before = doc[heading.Line];
