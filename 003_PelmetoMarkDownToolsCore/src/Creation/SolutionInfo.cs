@@ -4,7 +4,7 @@ namespace Pelmeto.MarkDownTools.Core.Creation;
 public static class SolutionInfo
 {
     /// <summary>The value of a scope when the folder lies in no course folder.</summary>
-    public const string NoScope = "n/a";
+    private const string NoScope = "n/a";
 
     /// <summary>
     /// The reference of a practice in <paramref name="folder"/>: the scope is the first folder
