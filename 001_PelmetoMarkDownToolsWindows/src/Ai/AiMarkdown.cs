@@ -13,7 +13,7 @@ public static class AiMarkdown
     /// A Markdown answer: the body when the whole answer is one <c>```markdown</c> (or <c>md</c>,
     /// or plain) fence, which keeps the code blocks inside it; else the trimmed answer.
     /// </summary>
-    public static string? Extract(string answer)
+    public static string Extract(string answer)
     {
         var text = answer.ReplaceLineEndings("\n").Trim();
         var match = MarkdownFenceRegex.Instance.Match(text);

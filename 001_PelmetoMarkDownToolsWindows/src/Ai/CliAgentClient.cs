@@ -34,28 +34,21 @@ public sealed class CliAgentClient : IAiClient
         {
             return null;
         }
-        try
+        if (Path.IsPathRooted(command) || command.Contains(Path.DirectorySeparatorChar)
+            || command.Contains(Path.AltDirectorySeparatorChar))
         {
-            if (Path.IsPathRooted(command) || command.Contains(Path.DirectorySeparatorChar)
-                || command.Contains(Path.AltDirectorySeparatorChar))
-            {
-                return File.Exists(command) ? Path.GetFullPath(command) : null;
-            }
-            // On Windows a bare name is tried with each executable extension only: npm puts a
-            // shell script without extension next to the .cmd, and that cannot be started.
-            string[] names = !OperatingSystem.IsWindows() || Path.HasExtension(command)
-                ? [command]
-                : (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD")
-                    .Split(';', StringSplitOptions.RemoveEmptyEntries).Select(ext => command + ext).ToArray();
-            var folders = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
-                .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
-            return folders.SelectMany(folder => names.Select(name => Path.Combine(folder.Trim('"'), name)))
-                .FirstOrDefault(File.Exists);
+            return File.Exists(command) ? Path.GetFullPath(command) : null;
         }
-        catch (ArgumentException)
-        {
-            return null;
-        }
+        // On Windows a bare name is tried with each executable extension only: npm puts a
+        // shell script without extension next to the .cmd, and that cannot be started.
+        string[] names = !OperatingSystem.IsWindows() || Path.HasExtension(command)
+            ? [command]
+            : (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD")
+                .Split(';', StringSplitOptions.RemoveEmptyEntries).Select(ext => command + ext).ToArray();
+        var folders = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
+            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
+        return folders.SelectMany(folder => names.Select(name => Path.Combine(folder.Trim('"'), name)))
+            .FirstOrDefault(File.Exists);
     }
 
     /// <inheritdoc/>
