@@ -6,9 +6,8 @@ using Pelmeto.MarkDownTools.Core.Settings;
 namespace Pelmeto.MarkDownTools.Core.Tests;
 
 /// <summary>New documents, practices and solutions from the templates the app ships (copied to the test output).</summary>
-public sealed class CreationTests : IDisposable
+public sealed class CreationTests : TempFolderTest
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("mdtools-new-").FullName;
     private readonly string _folder;
     private readonly AppSettings _settings = new();
     private readonly DocumentFactory _factory;
@@ -16,13 +15,9 @@ public sealed class CreationTests : IDisposable
     public CreationTests()
     {
         // A course folder, so practice and solution get a scope and a path.
-        _folder = Directory.CreateDirectory(Path.Combine(_root, "SQL_Dev", "Day1")).FullName;
+        _folder = Directory.CreateDirectory(At("SQL_Dev/Day1")).FullName;
         _factory = new DocumentFactory(_settings, new TemplateLocator(null, Path.Combine(AppContext.BaseDirectory, "Templates")));
     }
-
-    public void Dispose() => Directory.Delete(_root, true);
-
-    private static DocumentInfo Info(string path) => DocumentInfo.Load(path);
 
     [Theory]
     [InlineData(DocumentKind.Common, "ND-CD", true)]
@@ -34,7 +29,7 @@ public sealed class CreationTests : IDisposable
         var created = _factory.Create(new NewDocumentRequest(kind, _folder, "My Doc", "EN", resources));
 
         Assert.Equal(Path.Combine(_folder, "My Doc.md"), created.FilePath);
-        var info = Info(created.FilePath);
+        var info = DocumentInfo.Load(created.FilePath);
         Assert.Equal("My Doc", info.Title);
         Assert.Equal(type, info.Type);
         Assert.Equal("EN", info.Header!["Language"]);
@@ -54,14 +49,14 @@ public sealed class CreationTests : IDisposable
     public void Solution_ForPractice_CarriesItsReference_AndOverwritesOnlyWhenAsked()
     {
         var practice = _factory.Create(new NewDocumentRequest(DocumentKind.Practice, _folder, "Joins", "", false));
-        string id = Info(practice.FilePath).Header!["Practice.Id"]!;
+        string id = DocumentInfo.Load(practice.FilePath).Header!["Practice.Id"]!;
 
         var plan = _factory.PlanSolution(practice.FilePath);
         var solution = _factory.CreateSolution(plan, overwrite: false);
 
         Assert.Equal("Day1_Joins_Solution", plan.Title);
         Assert.Equal(_settings.NewDocument.Language, plan.Language);
-        var info = Info(solution.FilePath);
+        var info = DocumentInfo.Load(solution.FilePath);
         Assert.Equal("ND-PSS", info.Type);
         Assert.Equal("Day1_Joins_Solution", info.Title);
         Assert.Equal(id, info.Header!["Practice.Id"]);
@@ -87,12 +82,11 @@ public sealed class CreationTests : IDisposable
     [Fact]
     public void FromCustomTemplate_KeepsItsType()
     {
-        string template = Path.Combine(_root, "template_md_letter.md");
-        File.WriteAllText(template, "<!-- SECTION DOCUMENT HEADER -->\n# x\n```json\n{\n  Title: x,\n  Type: LETTER,\n  Language: DE\n}\n```\n");
+        string template = At("template_md_letter.md", "<!-- SECTION DOCUMENT HEADER -->\n# x\n```json\n{\n  Title: x,\n  Type: LETTER,\n  Language: DE\n}\n```\n");
 
         var created = _factory.CreateFromTemplate(template, _folder, "Letter", "FR", false);
 
-        var info = Info(created.FilePath);
+        var info = DocumentInfo.Load(created.FilePath);
         Assert.Equal(("Letter", "LETTER", "FR"), (info.Title, info.Type, info.Header!["Language"]));
         Assert.StartsWith("<!-- SECTION DOCUMENT HEADER -->\n# Letter\n", File.ReadAllText(created.FilePath));
     }
@@ -104,9 +98,9 @@ public sealed class CreationTests : IDisposable
 
         Assert.Throws<DocumentCreationException>(() => _factory.Create(new NewDocumentRequest(DocumentKind.Common, _folder, "Doc.", "", false)));
         Assert.Throws<DocumentCreationException>(() => _factory.Create(new NewDocumentRequest(DocumentKind.Common, _folder, "Doc", "", false)));
-        Assert.Throws<DocumentCreationException>(() => _factory.CreateBlank(Path.Combine(_root, "nope"), "New", ""));
+        Assert.Throws<DocumentCreationException>(() => _factory.CreateBlank(At("nope"), "New", ""));
         Assert.Throws<DocumentCreationException>(() => _factory.PlanSolution(common.FilePath));
-        var noTemplates = new DocumentFactory(_settings, new TemplateLocator(null, _root));
+        var noTemplates = new DocumentFactory(_settings, new TemplateLocator(null, Root));
         Assert.Throws<DocumentCreationException>(() => noTemplates.Create(new NewDocumentRequest(DocumentKind.Codelib, _folder, "Lib", "", false)));
         Assert.False(File.Exists(Path.Combine(_folder, "Lib.md")));
     }

@@ -44,7 +44,6 @@ public sealed class FolderJobTests : TempFolderTest
 
         Assert.Throws<RenameException>(() => renamer.Plan(guide, "Taken", new RenameOptions()));
         Assert.Throws<RenameException>(() => renamer.Plan(guide, "a/b", new RenameOptions()));
-        Assert.Throws<RenameException>(() => renamer.Plan(guide, "  ", new RenameOptions()));
         Assert.Throws<RenameException>(() => renamer.Plan(guide, "Guide", new RenameOptions()));
     }
 

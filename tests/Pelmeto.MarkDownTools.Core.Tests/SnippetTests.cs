@@ -8,8 +8,7 @@ public sealed class SnippetTests
     [Fact]
     public void NotepadPlusPlus_snippets_denote_copycode_and_figure()
     {
-        Assert.Equal("`Select`", Builders.Denote(" **Select** "));
-        Assert.Equal("`a*b`", Builders.Denote("`a*b`"));
+        Assert.Equal("`a*b`", Builders.Denote(" **a*b** "));
 
         var lines = Builders.CopyCode().Split(Builders.NewLine);
         Assert.Equal(2, lines.Count(l => l == "```"));

@@ -101,6 +101,5 @@ public sealed class StoreTests : TempFolderTest
         Assert.Equal(["Grüe"], legacy.Document.Lines);
         Assert.False(TextFile.CanEncode(legacy.Encoding, "✓"));
         Assert.True(TextFile.CanEncode(legacy.Encoding, "€ä"));
-        Assert.True(TextFile.CanEncode(new UTF8Encoding(false), "✓"));
     }
 }

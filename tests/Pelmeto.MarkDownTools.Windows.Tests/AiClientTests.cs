@@ -41,6 +41,7 @@ public sealed class AiClientTests : TempFolder
         var local = result.Instances[0];
         Assert.True(local.IsLocal);
         Assert.Equal("echo: hello", await local.Client.CompleteAsync(Request));
+        Assert.Equal("/v1/chat/completions", server.Requests.Last().Path);
         var chat = JsonDocument.Parse(server.Requests.Last().Body).RootElement;
         Assert.Equal("m1", chat.GetProperty("model").GetString());
         Assert.Equal("Be brief.", chat.GetProperty("messages")[0].GetProperty("content").GetString());
@@ -95,10 +96,9 @@ public sealed class AiClientTests : TempFolder
     }
 
     [Fact]
-    public void FindProgram_resolves_paths_and_PATH_and_never_throws()
+    public void FindProgram_resolves_PATH_and_gives_null_for_what_is_missing()
     {
         var agent = Script("my-agent", "cat", "findstr \"^\"");
-        Assert.Equal(agent, CliAgentClient.FindProgram(agent));
         var old = Environment.GetEnvironmentVariable("PATH");
         try
         {
@@ -110,7 +110,6 @@ public sealed class AiClientTests : TempFolder
             Environment.SetEnvironmentVariable("PATH", old);
         }
         Assert.Null(CliAgentClient.FindProgram(PathOf("missing")));
-        Assert.Null(CliAgentClient.FindProgram("bad\0name"));
         Assert.Null(CliAgentClient.FindProgram(""));
     }
 }

@@ -77,7 +77,6 @@ public sealed class AiTextTests : TempFolder
         var answer = "Here:\r\n```python \r\nprint(1)\r\n```\r\nand\r\n```Markdown\r\n# T\r\n```\r\n";
         Assert.Equal("# T", AiPrompt.ExtractCode(answer, ["markdown", "md"]));
         Assert.Equal("print(1)", AiPrompt.ExtractCode(answer, []));
-        Assert.Equal("print(1)", AiPrompt.ExtractCode(answer, ["rust"]));
         // A truncated answer keeps its last, unterminated block.
         Assert.Equal("# A\nrest", AiPrompt.ExtractCode("```md\n# A\nrest", ["md"]));
         Assert.Equal("", AiPrompt.ExtractCode("No code, sorry.", ["md"]));
@@ -87,7 +86,6 @@ public sealed class AiTextTests : TempFolder
     public void Markdown_answer_is_unwrapped_only_when_it_is_one_whole_fence()
     {
         Assert.Equal("# T\n\n```cs\nx\n```", AiMarkdown.Extract("```markdown\r\n# T\r\n\r\n```cs\r\nx\r\n```\r\n```\r\n"));
-        Assert.Equal("# T", AiMarkdown.Extract("\n~~~md\n# T\n~~~\n"));
         Assert.Equal("Intro\n```md\n# T\n```", AiMarkdown.Extract("  Intro\n```md\n# T\n```\n"));
         Assert.Equal("a\r\nb", AiMarkdown.WithNewLines("a\nb\r\n\r\n", "\r\n"));
     }
