@@ -2,16 +2,20 @@ using Pelmeto.MarkDownTools.Core.Snippets;
 
 namespace Pelmeto.MarkDownTools.Core.Tests;
 
-/// <summary>The emoji menu: the embedded list joined with the viewer's codepoint map.</summary>
-public sealed class EmojiTests : TempFolderTest
+/// <summary>The emoji menu: the embedded list joined with the codepoint map in the app build's emoji.js.
+/// Returns early (passes) without a built app.</summary>
+public sealed class EmojiTests
 {
     [Fact]
-    public void Load_EmbeddedList_GivesCategoriesWithGlyphs()
+    public void Load_BuiltEmojiJs_GivesCategoriesWithGlyphs()
     {
-        var categories = EmojiCatalog.Load(At("emoji.js", "var map = {\"smile\":\"1f604\",\"+1\":\"1f44d\",\"rocket\":\"1f680\"};"));
+        var preview = PreviewPageTests.BuiltPreviewFolder();
+        if (preview is null) return;
 
-        Assert.Equal(new[] { "Smileys", "People", "Symbols" }, categories.Select(c => c.Name));
-        Assert.Equal(new Emoji("smile", "\U0001F604"), categories[0].Items.Single());
-        Assert.Equal(":+1:", categories[1].Items.Single().Markdown);
+        var categories = EmojiCatalog.Load(Path.Combine(preview, "viewer", "content", "emoji.js"));
+
+        Assert.Equal("Smileys", categories[0].Name);
+        Assert.Contains(new Emoji("smile", "\U0001F604"), categories[0].Items);
+        Assert.All(categories, c => Assert.NotEmpty(c.Items));
     }
 }

@@ -19,10 +19,10 @@ public sealed class PreviewPageTests : TempFolderTest
 
     private const string Markdown = "# Intro *here*\n\nSee [setup](#setup--use) and [gone](#nowhere).\n\n## Setup & `use`\n\n"
         + "| Name | Value |\n|---|---|\n| a | 1 |\n\n```js\nfunction add(a, b) { return a + b; }\n```\n\n"
-        + "```mermaid\ngraph TD\n  A --> B\n```\n\nEuler: $e^{i\\pi} + 1 = 0$\n";
+        + "```mermaid\ngraph TD\n  A --> B\n```\n\nEuler: $e^{i\\pi} + 1 = 0$ :smile:\n";
 
     [Fact]
-    public async Task Render_DrawsAnchorsTableCodeDiagramFormula_AndExportsTheHtml()
+    public async Task Render_DrawsAnchorsTableCodeDiagramFormulaEmoji_AndExportsTheHtml()
     {
         var preview = BuiltPreviewFolder();
         if (!File.Exists(Chromium) || preview is null) return;
@@ -51,6 +51,7 @@ public sealed class PreviewPageTests : TempFolderTest
         Assert.Contains("<span class=\"token keyword\">function</span>", dom);
         Assert.Matches("<pre class=\"mermaid\"[^>]*><svg", dom);
         Assert.Contains("<mjx-container", dom);
+        Assert.Contains("\U0001F604", dom);
         Assert.Equal(["nowhere"], json.RootElement.GetProperty("broken").EnumerateArray().Select(e => e.GetString()));
         var html = json.RootElement.GetProperty("html").GetString()!;
         Assert.StartsWith("<!DOCTYPE html>", html);
@@ -60,7 +61,7 @@ public sealed class PreviewPageTests : TempFolderTest
     }
 
     /// <summary>The Preview folder of an app build, or null when the app has not been built.</summary>
-    private static string? BuiltPreviewFolder()
+    internal static string? BuiltPreviewFolder()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "PelmetoMarkDownTools.sln"))) dir = dir.Parent;
