@@ -24,6 +24,8 @@ public sealed class TextArea : Control
             AcceptsTab = true,
             // Undo goes through the document's undo stack (see TextAreaInputHandler).
             IsUndoEnabled = false,
+            // A selection made while another window or the search box has the focus stays visible.
+            IsInactiveSelectionHighlightEnabled = true,
             BorderThickness = new Thickness(0),
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,

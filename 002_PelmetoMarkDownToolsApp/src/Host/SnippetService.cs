@@ -8,9 +8,9 @@ using Pelmeto.MarkDownTools.Core.Snippets;
 namespace Pelmeto.MarkDownTools.App.Host;
 
 /// <summary>
-/// The snippets of the "Insert snippet" menu and of the <c>snippet</c> command: one set under two call
-/// forms. The built-in ones are the Notepad++ actions' <c>copycode</c>, <c>denote</c> and <c>figure</c>; the
-/// formatting ones are the <c>*.md</c> files in <see cref="FormattingFolder"/>, named by their file name.
+/// The snippets of the <c>snippet</c> command and of the "Insert snippet" menu. The built-in ones are the
+/// Notepad++ actions' <c>copycode</c>, <c>denote</c> and <c>figure</c>, for the command only; the formatting
+/// ones, for both, are the <c>*.md</c> files in <see cref="FormattingFolder"/>, named by their file name.
 /// </summary>
 public static class SnippetService
 {
@@ -35,8 +35,8 @@ public static class SnippetService
             .Order(StringComparer.Ordinal),
     ];
 
-    /// <summary>The names for the window's "Insert snippet" menu.</summary>
-    public static IReadOnlyList<string> InsertNames => Names;
+    /// <summary>The names for the window's "Insert snippet" menu: the formatting snippets.</summary>
+    public static IReadOnlyList<string> InsertNames { get; } = [.. Names.Where(n => !BuiltIn.ContainsKey(n))];
 
     /// <summary>The snippet's text, with the editor's line breaks.</summary>
     /// <exception cref="SnippetInputException">No snippet has that name.</exception>
