@@ -147,4 +147,20 @@ public sealed class DocumentJobTests : TempFolderTest
         Assert.Single(store.List());
         Assert.Equal(first.FileName, store.Current);
     }
+
+    [Fact]
+    public void SavePoints_PreviousAfterEditingAnOlderPoint_ReturnsToIt_AndNonMarkdownDocumentsAreListed()
+    {
+        var file = At("sp.md", "v1");
+        var store = new SavePointStore(file);
+        var first = store.Add();
+        File.WriteAllText(file, "v2");
+        store.Add();
+        store.SwitchTo(first);
+        File.WriteAllText(file, "v1 edited");
+
+        Assert.Equal(first.FileName, store.Previous()!.FileName);
+        Assert.Equal("v1", File.ReadAllText(file));
+        Assert.Equal(1, new SavePointStore(At("notes.txt", "x")).Add().Index);
+    }
 }

@@ -36,6 +36,19 @@ public sealed class FolderJobTests : TempFolderTest
     }
 
     [Fact]
+    public void Rename_NamedResourceFolderWithCapitals_RewritesItsReferences()
+    {
+        var guide = At("Guide.md", Document("Guide", "![a](_resource_Guide/a.png)"));
+        At("_resource_Guide/a.png", "png");
+        var renamer = new DocumentRenamer();
+
+        renamer.Execute(renamer.Plan(guide, "Manual", new RenameOptions(ResourceFolderName: "_resource_Guide")));
+
+        Assert.Contains("(_resource_manual/a.png)", File.ReadAllText(At("Manual.md")));
+        Assert.True(File.Exists(At("_resource_manual/a.png")));
+    }
+
+    [Fact]
     public void Rename_InvalidOrTakenName_Throws()
     {
         var guide = At("Guide.md", "# Guide");
@@ -88,6 +101,17 @@ public sealed class FolderJobTests : TempFolderTest
         Assert.Contains("Author: Ben,", File.ReadAllText(a));
         Assert.Contains("Author: Anna,", File.ReadAllText(Path.Combine(result.BackupFolder, "a.md")));
         Assert.Throws<ArgumentException>(() => BulkModifier.PlanSetHeaderField(Root, "a:b", "x"));
+    }
+
+    [Fact]
+    public void Bulk_SetHeaderField_QuotedJsonKeys_KeepsTheQuotes()
+    {
+        var a = At("a.md", Document("A", "x", header: "\"Author\": \"Anna\","));
+
+        var result = new BulkModifier().Execute(BulkModifier.PlanSetHeaderField(Root, "Author", "Ben"));
+
+        Assert.Equal(1, result.Written);
+        Assert.Contains("\"Author\": \"Ben\",", File.ReadAllText(a));
     }
 
     [Fact]

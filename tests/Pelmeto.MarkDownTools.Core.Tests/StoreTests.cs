@@ -24,6 +24,12 @@ public sealed class StoreTests : TempFolderTest
         Assert.Equal("ND-PSP", loaded.Settings.TypeCodes["practice"]);
         Assert.True(File.Exists(store.Path + SettingsStore.BackupSuffix));
 
+        // Keys that differ only in case load as one entry instead of failing the load.
+        File.WriteAllText(store.Path, "{ \"typeCodes\": { \"s01\": \"A\", \"S01\": \"B\" }, \"shortcuts\": { \"Save\": [\"Ctrl+S\"], \"save\": [] } }");
+        var twice = store.Load().Settings;
+        Assert.Equal("A", twice.TypeCodes["S01"]);
+        Assert.Equal(["Ctrl+S"], twice.Shortcuts["save"]);
+
         File.WriteAllText(store.Path, "{ \"uiLanguage\": ");
         var broken = store.Load();
         Assert.NotNull(broken.Problem);

@@ -13,5 +13,7 @@ public sealed class TextTableTests
         Assert.NotNull(result);
         Assert.Equal(TableSeparator.Semicolon, result.Separator);
         Assert.Equal("| Name   | Count |\r\n| :----- | :---- |\r\n| Apples | 12    |", result.Markdown);
+        // An explicit tab is kept, even where detection would pick another separator.
+        Assert.Equal(TableSeparator.Tab, TextTable.Convert("a;b\tc\nd;e\n", new TextTableOptions { Separator = TableSeparator.Tab })!.Separator);
     }
 }

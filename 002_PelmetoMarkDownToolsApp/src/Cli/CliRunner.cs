@@ -41,11 +41,11 @@ public sealed class CommandLine
     {
         var cmd = new CommandLine();
         var i = 0;
-        // A first argument that starts with "--", or is "-?" or "/?", is not a command. In that
-        // case parsing begins at index 0, and the command stays null unless help or version fills
-        // it later.
+        // A first argument that starts with "--", or is "-?", "/?" or "-h", is not a command. In
+        // that case parsing begins at index 0, and the command stays null unless help or version
+        // fills it later.
         if (args.Count > 0 && !args[0].StartsWith("--", StringComparison.Ordinal) && args[0] != "-?"
-            && args[0] != "/?")
+            && args[0] != "/?" && args[0] != "-h")
         {
             cmd.Command = args[0].ToLowerInvariant();
             i = 1;
@@ -152,8 +152,10 @@ public sealed class CliRunner
     {
         try
         {
-            // With the help flag set, any command prints the help text instead of running.
-            if (cmd.HasFlag("help") && cmd.Command != "help")
+            // With the help flag set, any command prints the help text instead of running, except
+            // the version that the version flag chose.
+            if (cmd.HasFlag("help") && cmd.Command != "help"
+                && !(cmd.Command == "version" && cmd.HasFlag("version")))
             {
                 Out(HelpText);
                 return Ok;

@@ -93,6 +93,9 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         ApplyLeft();
         ApplyPanes();
         InitializeZoom();
+        // Observed here, as on every later switch, so its reloads keep the position even without
+        // a preview.
+        Observe(viewModel.Document);
         ShowInEditor(viewModel.Document);
 
         Closing += OnClosing;

@@ -142,10 +142,20 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// <summary>"Sauver avant de continuer ?" — vrai pour continuer.</summary>
     private bool AskSave(ProfileRow row) => _dialogs.AskSave(Loc.F("Profile_SaveQuestion", row.Name)) switch
     {
-        SaveChoice.Save => SaveAs(row.Name),
+        SaveChoice.Save => SaveAs(row.Name) && ReloadLater(),
         SaveChoice.Discard => true,
         _ => false,
     };
+
+    /// <summary>
+    /// Rebuilds the rows once the current switch is done, so the row saved at the prompt shows
+    /// what is stored; true to continue.
+    /// </summary>
+    private bool ReloadLater()
+    {
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Load());
+        return true;
+    }
 
     /// <summary>
     /// Closing is allowed with no selection or no edits; otherwise the save prompt decides.

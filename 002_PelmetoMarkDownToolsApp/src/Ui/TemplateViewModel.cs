@@ -96,8 +96,12 @@ public sealed partial class TemplateViewModel : ObservableObject
         switch (_dialogs.AskSave(Loc.F("Template_SaveQuestion", TemplateLocator.DisplayName(row.FileName))))
         {
             // Returns false when the write fails, so the caller keeps the edits instead of losing
-            // them.
-            case SaveChoice.Save:    return SaveAs(row.FileName, Text);
+            // them. The rows are rebuilt once the current switch is done, so the saved row shows
+            // the stored file.
+            case SaveChoice.Save:
+                if (!SaveAs(row.FileName, Text)) return false;
+                System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)(() => Load()));
+                return true;
             case SaveChoice.Discard:  return true;
             // Cancel and any other answer stop the action that asked.
             default:                  return false;
@@ -179,12 +183,13 @@ public sealed partial class TemplateViewModel : ObservableObject
         var file = TemplateLocator.FileNameFor(name);
         // Dropping the selection without prompting: the caller has already handled or carried over
         // the edits.
+        var previous = Selected;
         _reverting = true;
         Selected = null;
         _reverting = false;
-        // If the write fails the list reloads on the previous selection.
+        // If the write fails the previous selection comes back as it was, with the editor text.
         if (SaveAs(file, text)) Load(file);
-        else Load();
+        else { _reverting = true; Selected = previous; _reverting = false; }
     }
 
     private static string Skeleton()

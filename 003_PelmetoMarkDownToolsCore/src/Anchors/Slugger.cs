@@ -53,7 +53,10 @@ public static partial class Slugger
         s = HtmlTag().Replace(s, string.Empty);
         s = Strong().Replace(s, m => m.Groups["t"].Value);
         s = Emphasis().Replace(s, m => m.Groups["t"].Value);
-        s = Replacements().Replace(s, "©");
+        s = Replacements().Replace(s, m => m.Value.ToLowerInvariant() switch
+        {
+            "(c)" => "©", "(r)" => "®", "(tm)" => "™", _ => "±",
+        });
         // Three hyphens become an em dash before the en-dash rules run, so "a---b" gives "a—b".
         // "1--2" and "a -- b" give en dashes.
         s = EmDash().Replace(s, "$1—");

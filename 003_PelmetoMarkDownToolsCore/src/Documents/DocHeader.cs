@@ -34,10 +34,11 @@ public sealed partial class DocHeader
     public string? this[string key] => _entries.TryGetValue(key, out var e) ? e.Value : null;
 
     /// <summary>
-    /// The lazy value stops before trailing spaces and a comma, which the tail group captures, so
-    /// an edit replaces the value and leaves the comma.
+    /// Keys and values may stand in JSON's quotes, which stay outside the groups. The lazy value
+    /// stops before the quote that closes an opening one, and before trailing spaces and a comma,
+    /// which the tail group captures, so an edit replaces the value and leaves quotes and comma.
     /// </summary>
-    [GeneratedRegex(@"^(?<indent>\s*)(?<key>[A-Za-z_][A-Za-z0-9_]*)\s*:\s?(?<value>.*?)(?<tail>\s*,?\s*)$")]
+    [GeneratedRegex(@"^(?<indent>\s*)""?(?<key>[A-Za-z_][A-Za-z0-9_]*)""?\s*:\s?(?<quote>""?)(?<value>.*?)\k<quote>(?<tail>\s*,?\s*)$")]
     private static partial Regex Entry();
 
     public static DocHeader? Parse(TextDocument document)
@@ -99,8 +100,7 @@ public sealed partial class DocHeader
         if (!m.Success) return false;
 
         Group g = m.Groups["value"];
-        // The value is inserted verbatim; quoting is the caller's, since the old quotes are part
-        // of the replaced group.
+        // The value is inserted verbatim between the old quotes, if there were any.
         document.SetLine(entry.Line, line[..g.Index] + value + line[(g.Index + g.Length)..]);
         return true;
     }

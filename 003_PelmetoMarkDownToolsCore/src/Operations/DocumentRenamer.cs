@@ -305,9 +305,9 @@ public sealed class DocumentRenamer(
         TextDocument doc, string oldFolder, string newFolder,
         List<LineChange> changes, List<string> messages)
     {
-        // Only lower-case tokens are matched, ordinally, so a reference spelled with capitals is
-        // left as it is.
-        string oldToken = oldFolder.ToLowerInvariant()
+        // The old folder is matched ignoring case, as the file system finds it, so a reference
+        // spelled with capitals is rewritten too.
+        string oldToken = oldFolder
             .Replace(" ", "%20", StringComparison.Ordinal) + "/";
         string newToken = newFolder.ToLowerInvariant()
             .Replace(" ", "%20", StringComparison.Ordinal) + "/";
@@ -323,8 +323,8 @@ public sealed class DocumentRenamer(
             }
             string before = doc[i];
             string after = before
-                .Replace("\"" + oldToken, "\"" + newToken, StringComparison.Ordinal)
-                .Replace("(" + oldToken, "(" + newToken, StringComparison.Ordinal);
+                .Replace("\"" + oldToken, "\"" + newToken, StringComparison.OrdinalIgnoreCase)
+                .Replace("(" + oldToken, "(" + newToken, StringComparison.OrdinalIgnoreCase);
             if (after != before)
             {
                 replaced++;

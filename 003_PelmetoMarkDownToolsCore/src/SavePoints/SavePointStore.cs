@@ -62,7 +62,8 @@ public sealed partial class SavePointStore
 
         var state = LoadState();
         var located = new List<(string File, DateTime Stamp, bool Legacy)>();
-        foreach (var file in Directory.EnumerateFiles(Folder, "*.md"))
+        // Snapshots keep the document's extension, so a document that is not .md finds its own.
+        foreach (var file in Directory.EnumerateFiles(Folder, "*" + Path.GetExtension(DocumentPath)))
         {
             var name = Path.GetFileName(file);
             if (TryParseTimestamp(file, name, out var stamp, out var legacy))
@@ -146,12 +147,12 @@ public sealed partial class SavePointStore
 
     public SavePoint? Previous()
     {
-        // This runs before the list is read, so an auto-snapshot it adds is counted. Stepping back
-        // from that snapshot lands on the point that was current before.
-        SecureUnsavedChanges();
+        // The current point is read before unsaved changes are secured. When that adds an
+        // auto-snapshot, stepping back from it lands on the point that was current before.
         var list = List();
         var current = list.FirstOrDefault(s => s.FileName == Current) ?? list.LastOrDefault();
-        var target = current is null ? null : list.LastOrDefault(s => s.Index < current.Index);
+        var target = SecureUnsavedChanges() is not null ? current
+            : current is null ? null : list.LastOrDefault(s => s.Index < current.Index);
         return target is null ? null : SwitchTo(target);
     }
 
@@ -276,7 +277,7 @@ public sealed partial class SavePointStore
         var newName = Path.GetFileName(to.DocumentPath);
         var renamed = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        foreach (var file in Directory.EnumerateFiles(to.Folder, "*.md"))
+        foreach (var file in Directory.EnumerateFiles(to.Folder, "*" + Path.GetExtension(from.DocumentPath)))
         {
             var name = Path.GetFileName(file);
             var separator = name.IndexOf('_', StringComparison.Ordinal);

@@ -134,11 +134,12 @@ public sealed class SettingsStore
                 ? defaults.TemplatesFolder
                 : s.TemplatesFolder,
             // Case-insensitive, like the defaults: a type code from a file name
-            // such as "s01" or "S02" matches in any case.
+            // such as "s01" or "S02" matches in any case. Of keys that differ only in case the
+            // first is kept.
             TypeCodes = s.TypeCodes is null
                 ? defaults.TypeCodes
                 : new Dictionary<string, string>(
-                    s.TypeCodes, StringComparer.OrdinalIgnoreCase),
+                    s.TypeCodes.DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase),
             CourseNames = s.CourseNames ?? defaults.CourseNames,
             ResourceFolderNameTemplate = s.ResourceFolderNameTemplate ?? defaults.ResourceFolderNameTemplate,
             SavePointFolderTemplate = s.SavePointFolderTemplate ?? defaults.SavePointFolderTemplate,
@@ -161,7 +162,9 @@ public sealed class SettingsStore
                 MarkdownIt = s.Viewer.MarkdownIt ?? defaults.Viewer.MarkdownIt,
                 Content = s.Viewer.Content ?? defaults.Viewer.Content,
             };
-        normalized.Pdf = s.Pdf ?? defaults.Pdf;
+        normalized.Pdf = s.Pdf is null
+            ? defaults.Pdf
+            : s.Pdf with { Paper = s.Pdf.Paper ?? defaults.Pdf.Paper };
 
         normalized.Setup = s.Setup is null
             ? defaults.Setup
@@ -186,11 +189,12 @@ public sealed class SettingsStore
         // width becomes 300.
         normalized.Layout = (s.Layout ?? defaults.Layout).Normalized();
         // Entries with a null list are dropped, while an empty list is kept because it disables
-        // the command. The copy makes command lookup case-insensitive.
+        // the command. The copy makes command lookup case-insensitive; of commands that differ only
+        // in case the first is kept.
         normalized.Shortcuts = s.Shortcuts is null
             ? defaults.Shortcuts
             : new Dictionary<string, List<string>>(
-                s.Shortcuts.Where(kv => kv.Value is not null),
+                s.Shortcuts.Where(kv => kv.Value is not null).DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase),
                 StringComparer.OrdinalIgnoreCase);
         return normalized;
     }

@@ -46,6 +46,6 @@ namespace Pelmeto.MarkDownTools.Core.Updates
         }
 
         // 1.9 and 1.9.0 are the same release: pad the unspecified components with 0 for like-for-like comparisons.
-        public static Version Normalize(Version v) => new(v.Major, Math.Max(v.Minor, 0), Math.Max(v.Build, 0));
+        public static Version Normalize(Version v) => new(v.Major, Math.Max(v.Minor, 0), Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
     }
 }
