@@ -65,7 +65,7 @@ public sealed class PreviewPageTests : TempFolderTest
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "PelmetoMarkDownTools.sln"))) dir = dir.Parent;
-        var bin = dir is null ? null : Path.Combine(dir.FullName, "002_PelmetoMarkDownToolsApp", "src", "bin");
+        var bin = dir is null ? null : Path.Combine(dir.FullName, "src", "Pelmeto.MarkDownTools.App", "bin");
         return bin is null || !Directory.Exists(bin) ? null : Directory
             .EnumerateDirectories(bin, "Preview", SearchOption.AllDirectories)
             .FirstOrDefault(p => File.Exists(Path.Combine(p, "nafmd", "preview.js")));
