@@ -1,14 +1,5 @@
 namespace Pelmeto.MarkDownTools.Core.Settings;
 
-/// <summary>Which layer a profile was found in.</summary>
-public enum ProfileSource
-{
-    /// <summary>The user layer.</summary>
-    User,
-    /// <summary>The installation layer.</summary>
-    App
-}
-
 /// <summary>Why a keyboard shortcut was not accepted.</summary>
 public enum ShortcutProblem
 {

@@ -1,13 +1,5 @@
 namespace Pelmeto.MarkDownTools.Core.Snippets
 {
-    public enum TableAlignment
-    {
-        Left,
-        Center,
-        Right,
-        Auto
-    }
-
     public enum TableSeparator
     {
         /// <summary>

@@ -1,12 +1,5 @@
 namespace Pelmeto.MarkDownTools.Core.Text
 {
-    public enum DiffKind
-    {
-        Equal,
-        Removed,
-        Added
-    }
-
     public enum InlineStyle
     {
         /// <summary>

@@ -1,0 +1,10 @@
+namespace Pelmeto.MarkDownTools.Core.Snippets
+{
+    public enum TableAlignment
+    {
+        Left,
+        Center,
+        Right,
+        Auto
+    }
+}

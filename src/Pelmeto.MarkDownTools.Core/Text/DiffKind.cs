@@ -1,0 +1,9 @@
+namespace Pelmeto.MarkDownTools.Core.Text
+{
+    public enum DiffKind
+    {
+        Equal,
+        Removed,
+        Added
+    }
+}
