@@ -219,33 +219,3 @@ public static partial class Snippets
 	/// </summary>
 	private static string Shorten(string s) => s.Length > 60 ? s[..57] + "..." : s;
 }
-
-/// <summary>Layout options of a text-to-table conversion.</summary>
-public sealed record TextTableOptions
-{
-	/// <summary>Separator of the source text.</summary>
-	public TableSeparator Separator { get; init; } = TableSeparator.Auto;
-
-	/// <summary>The free separator string when <see cref="Separator"/> is Other.</summary>
-	public string Other { get; init; } = string.Empty;
-
-	/// <summary>Use the first line as the table header.</summary>
-	public bool FirstLineIsHeader { get; init; } = true;
-
-	/// <summary>Cell alignment.</summary>
-	public TableAlignment Alignment { get; init; } = TableAlignment.Left;
-
-	public bool Quotes { get; init; } = true;
-
-	/// <summary>Trim leading and trailing blanks of cells and header names.</summary>
-	public bool Trim { get; init; } = true;
-
-	/// <summary>Pad all cells of a column to one common width.</summary>
-	public bool Pad { get; init; } = true;
-
-	/// <summary>Prefix of generated header names.</summary>
-	public string HeadingPrefix { get; init; } = "Spalte ";
-}
-
-/// <summary>Result of a table rendering: the Markdown plus the detected layout.</summary>
-public sealed record TextTableResult(string Markdown, int Columns, int Rows, TableSeparator Separator);
