@@ -12,17 +12,17 @@ public sealed record Emoji(string Shortcode, string Glyph)
     public string Markdown => ":" + Shortcode + ":";
 }
 
-/// <summary>One ### group from the gist, in the gist's own order.</summary>
+/// <summary>One ### group from the shortcode list, in the list's own order.</summary>
 public sealed record EmojiCategory(string Name, IReadOnlyList<Emoji> Items);
 
 /// <summary>Emoji picker data: the bundled categorised markdown tables joined with the emoji.js codepoint map into
 /// shortcode + glyph. Shortcodes without a resolvable codepoint sequence are dropped.</summary>
 public static partial class EmojiCatalog
 {
-    private const string ResourceName = "Pelmeto.MarkDownTools.Core.Emoji.gistfile1.md";
+    private const string ResourceName = "Pelmeto.MarkDownTools.Core.Emoji.shortcodes.md";
 
     /// <summary>The bundled categorised markdown (### headings followed by shortcode tables).</summary>
-    public static string GistMarkdown()
+    public static string ShortcodeMarkdown()
     {
         using var stream = typeof(EmojiCatalog).Assembly.GetManifestResourceStream(ResourceName)
             ?? throw new InvalidOperationException("Missing resource " + ResourceName);
@@ -56,7 +56,7 @@ public static partial class EmojiCatalog
 
     /// <summary>Joins the categorised markdown with the codepoint map; each shortcode appears once per category and only
     /// where its codepoints resolve to a glyph.</summary>
-    public static IReadOnlyList<EmojiCategory> Parse(string gistMarkdown, IReadOnlyDictionary<string, string> codepoints)
+    public static IReadOnlyList<EmojiCategory> Parse(string shortcodeMarkdown, IReadOnlyDictionary<string, string> codepoints)
     {
         var result = new List<EmojiCategory>();
         string? name = null;
@@ -71,7 +71,7 @@ public static partial class EmojiCatalog
             seen.Clear();
         }
 
-        foreach (string raw in gistMarkdown.Split('\n'))
+        foreach (string raw in shortcodeMarkdown.Split('\n'))
         {
             // Trim also drops the '\r' left by splitting CRLF text on '\n'.
             string line = raw.Trim();
@@ -104,7 +104,7 @@ public static partial class EmojiCatalog
     public static IReadOnlyList<EmojiCategory> Load(string emojiJsPath) =>
         !File.Exists(emojiJsPath)
             ? Array.Empty<EmojiCategory>()
-            : Parse(GistMarkdown(), ParseCodepoints(File.ReadAllText(emojiJsPath)));
+            : Parse(ShortcodeMarkdown(), ParseCodepoints(File.ReadAllText(emojiJsPath)));
 
     /// <summary><c>`:code:`</c> in a table row.</summary>
     [GeneratedRegex("`:([a-z0-9_+-]+):`")] private static partial Regex CodeCell();
