@@ -37,7 +37,7 @@ public static partial class Slugger
     [GeneratedRegex(@"\((?:c|r|tm)\)|\+-", RegexOptions.IgnoreCase)]
     private static partial Regex Replacements();
 
-    /// <summary>The plain text a heading renders to: markup, typography and code spans stripped (003, 008).</summary>
+    /// <summary>The plain text a heading renders to: markup, typography and code spans stripped.</summary>
     public static string InlineText(string markdown)
     {
         var codes = new List<string>();
@@ -107,7 +107,7 @@ public static partial class Slugger
 
     /// <summary>
     /// Anchors for a document's headings, in order, with marked.js's duplicate naming: repeats get the
-    /// suffix -1, -2 … (016, 162).
+    /// suffix -1, -2 and so on.
     /// </summary>
     public static IReadOnlyList<string> UniqueAnchors(IEnumerable<string> headingMarkdown)
     {

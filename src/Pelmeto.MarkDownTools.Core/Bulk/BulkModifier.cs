@@ -22,7 +22,7 @@ public sealed class BulkModifier
     /// <param name="time">The clock used to name backups; the system clock by default.</param>
     public BulkModifier(TimeProvider? time = null) => _time = time ?? TimeProvider.System;
 
-    /// <summary>The Markdown documents of <paramref name="folder"/> in folder then name order (007).</summary>
+    /// <summary>The Markdown documents of <paramref name="folder"/> in folder then name order.</summary>
     public static IReadOnlyList<string> Documents(string folder)
     {
         void Collect(DirectoryInfo dir, List<string> files)

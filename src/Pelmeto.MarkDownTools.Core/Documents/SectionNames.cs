@@ -2,7 +2,7 @@ namespace Pelmeto.MarkDownTools.Core.Documents;
 
 /// <summary>
 /// Canonical names of the five building blocks, and the six sections bounded by markers.
-/// TOC and FIGURETOC are generated (rule 6.7 of the core) and have no marker.
+/// TOC and FIGURETOC are generated and have no marker.
 /// </summary>
 public static class SectionNames
 {
