@@ -37,9 +37,8 @@ public static partial class Headings
     /// <summary>Headings in document order, ignoring any inside a code fence.</summary>
     public static IReadOnlyList<MdHeading> Parse(TextDocument document)
     {
-        IReadOnlyList<string> lines = document.Lines;
         // The mask has one entry per line, so it is indexed by the same i as the document.
-        bool[] fenced = CodeFences.Mask(lines);
+        bool[] fenced = CodeFences.Mask(document.Lines);
         var headings = new List<MdHeading>();
 
         for (int i = 0; i < document.Count; i++)

@@ -88,12 +88,11 @@ public static class SectionTemplate
 
         // Inserting before the earliest common block keeps the new section ahead of every later
         // common section present.
-        int last = sections
+        return sections
             .Where(s => CommonOrder.Contains(s.Name, StringComparer.OrdinalIgnoreCase))
             .Select(s => s.BlockStart)
             .DefaultIfEmpty(document.Count)
             .Min();
-        return last;
     }
 
     /// <summary>

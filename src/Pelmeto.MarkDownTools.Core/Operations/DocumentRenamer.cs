@@ -18,10 +18,7 @@ public sealed class DocumentRenamer(
     string resourceFolderTemplate = "_resource_<DOC_TITLE>",
     TimeProvider? time = null)
 {
-    /// <summary>
-    /// Mutable field, but nothing in this class ever reassigns it after construction.
-    /// </summary>
-    private string _resourceFolderTemplate = resourceFolderTemplate;
+    private readonly string _resourceFolderTemplate = resourceFolderTemplate;
     private readonly TimeProvider _time = time ?? TimeProvider.System;
 
     /// <summary>

@@ -392,6 +392,6 @@ public sealed partial class SavePointStore
     /// </summary>
     private sealed record State(string? Current, Dictionary<string, string> Comments)
     {
-        public static State Empty => new((string?)null, new Dictionary<string, string>(StringComparer.Ordinal));
+        public static State Empty => new(null, new Dictionary<string, string>(StringComparer.Ordinal));
     }
 }

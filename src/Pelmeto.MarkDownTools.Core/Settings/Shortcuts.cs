@@ -137,11 +137,9 @@ public static class Shortcuts
 			// Known aliases map to their single spelling. Any other key keeps its own text with
 			// only the first letter raised, so "left" becomes "Left" but "pagedown" still goes
 			// through the alias table.
-			var token = KeyAliases.TryGetValue(raw, out var aliased)
+			key = KeyAliases.TryGetValue(raw, out var aliased)
 				? aliased
 				: char.ToUpperInvariant(raw[0]) + raw[1..];
-
-			key = token;
 		}
 
 		if (key is null)
