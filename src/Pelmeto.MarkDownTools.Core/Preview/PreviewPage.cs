@@ -44,7 +44,7 @@ public static class PreviewPage
         };
         // With no preview settings passed, a default PreviewSettings supplies the alert, container
         // and copy-code flags.
-        var px = extensions ?? new PreviewSettings();
+        var preview = extensions ?? new PreviewSettings();
         var config = new Config(
             theme,
             dark ? "dark" : "light",
@@ -53,7 +53,7 @@ public static class PreviewPage
                 settings.Content.Syntax, settings.Content.Toc),
             settings.MarkdownIt,
             assetPrefix,
-            px.Alerts, px.Containers, px.CopyCodeInPreview, px.CopyCodeInExport,
+            preview.Alerts, preview.Containers, preview.CopyCodeInPreview, preview.CopyCodeInExport,
             CoreText.T("Preview_CopyCode"), CoreText.T("Preview_CodeCopied"),
             CoreText.T("Preview_ResizeImage"));
 

@@ -186,12 +186,12 @@ public static class Shortcuts
 
 		// Only F1 to F24 pass this test. "F25" or a key named "Foo" fails the number test and
 		// still needs a modifier.
-		var hardwareKey = key.Length >= 2 && key[0] == 'F' && int.TryParse(key[1..], out var number)
+		var functionKey = key.Length >= 2 && key[0] == 'F' && int.TryParse(key[1..], out var number)
 			&& number is >= 1 and <= 24;
 
 		var browserKey = key.StartsWith("Browser", StringComparison.Ordinal);
 
-		return hasControl || hardwareKey || browserKey
+		return hasControl || functionKey || browserKey
 			? ShortcutProblem.None
 			: ShortcutProblem.NeedsModifier;
 	}

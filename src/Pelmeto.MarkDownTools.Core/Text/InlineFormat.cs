@@ -204,9 +204,9 @@ public static partial class InlineFormat
     {
         // Split and Matches use the same pattern, so the separator list has one fewer item than
         // the line list, and the original \r\n, \n or \r is written back between lines.
-        var breaks = LineBreak().Split(selected);
+        var rawLines = LineBreak().Split(selected);
         var separators = LineBreak().Matches(selected).Select(m => m.Value).ToList();
-        var lines = breaks.Select(Split).ToList();
+        var lines = rawLines.Select(Split).ToList();
         // A blank line or one holding only a prefix gets null, so it is copied back unchanged and
         // left out of the all-lines test.
         var cores = lines.Select(l => l.CoreText.Length == 0 ? null : (Parsed?)Parse(l.CoreText)).ToList();
@@ -385,14 +385,14 @@ public static partial class InlineFormat
         var prefix = (p.Mark ? Mark : string.Empty) + (p.Strike ? Strike : string.Empty);
         // The closing markers are in reverse order of the prefix, for example ==~~x~~== with both
         // set, so the pairs nest properly.
-        var strike = (p.Strike ? Strike : string.Empty) + (p.Mark ? Mark : string.Empty);
+        var suffix = (p.Strike ? Strike : string.Empty) + (p.Mark ? Mark : string.Empty);
         var colourOpen = p.Color is null ? string.Empty : ColorSpanOpen(p.Color);
         // The prefix length is where the core starts inside the wrapped text. With bold and
         // underline set it is 2 + 3 = 5.
         var prefixLength = prefix.Length + emphasis.Length + colourOpen.Length + (p.Underline ? UOpen.Length : 0);
         var wrapped = prefix + emphasis + colourOpen + (p.Underline ? UOpen : string.Empty)
             + p.Core
-            + (p.Underline ? UClose : string.Empty) + (p.Color is null ? string.Empty : SpanClose) + emphasis + strike;
+            + (p.Underline ? UClose : string.Empty) + (p.Color is null ? string.Empty : SpanClose) + emphasis + suffix;
         return (wrapped, prefixLength);
     }
 
