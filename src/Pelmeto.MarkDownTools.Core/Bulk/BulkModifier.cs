@@ -84,7 +84,7 @@ public sealed class BulkModifier
     /// <summary>Copies the whole folder into a timestamped backup under <c>_Backup</c>.</summary>
     public string Backup(string folder)
     {
-        var backupRoot = Path.Combine(folder, "_Backup");
+        var backupRoot = Path.Combine(folder, DocumentFolder.BulkBackupFolder);
         var stamp = _time.GetLocalNow()
             .ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
         var target = Path.Combine(backupRoot, "Backup_" + stamp);
@@ -156,7 +156,7 @@ public sealed class BulkModifier
             file.CopyTo(Path.Combine(target, file.Name), overwrite: false);
         foreach (var dir in source.EnumerateDirectories())
         {
-            if (skipBackupRoot && dir.Name.Equals("_Backup", StringComparison.OrdinalIgnoreCase))
+            if (skipBackupRoot && dir.Name.Equals(DocumentFolder.BulkBackupFolder, StringComparison.OrdinalIgnoreCase))
                 continue;
             if ((dir.Attributes & FileAttributes.ReparsePoint) != 0)
                 continue;

@@ -1,3 +1,5 @@
+using Pelmeto.MarkDownTools.Core.SavePoints;
+
 namespace Pelmeto.MarkDownTools.Core.Documents;
 
 /// <summary>
@@ -58,6 +60,6 @@ public static class DocumentFolder
     /// </summary>
     public static bool IsHelperFolder(string folderName) =>
         folderName.Equals(BulkBackupFolder, StringComparison.OrdinalIgnoreCase)
-        || folderName.StartsWith("_backup_", StringComparison.OrdinalIgnoreCase)
+        || folderName.StartsWith(SavePointStore.FolderPrefix, StringComparison.OrdinalIgnoreCase)
         || folderName.StartsWith("_resource_", StringComparison.OrdinalIgnoreCase);
 }

@@ -38,8 +38,8 @@ public sealed class DocumentRenamer(
         // directory.
         string folder = Path.GetDirectoryName(Path.GetFullPath(documentPath))!;
         return new DirectoryInfo(folder).EnumerateDirectories()
-            .Where(d => !d.Name.Equals("_Backup", StringComparison.OrdinalIgnoreCase)
-                     && !d.Name.StartsWith("_backup_", StringComparison.OrdinalIgnoreCase))
+            .Where(d => !d.Name.Equals(DocumentFolder.BulkBackupFolder, StringComparison.OrdinalIgnoreCase)
+                     && !d.Name.StartsWith(SavePointStore.FolderPrefix, StringComparison.OrdinalIgnoreCase))
             .Select(d => d.Name)
             .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
