@@ -11,7 +11,7 @@ namespace Pelmeto.MarkDownTools.Core.Preview;
 /// and heading anchors.
 ///
 /// The viewer scripts and styles are shared by the VS Code extension and the
-/// desktop app (they are served in Pelmeto.MarkDownTools.App/Resources/Wwwroot/viewer/), so this page references them
+/// desktop app (they ship in Pelmeto.MarkDownTools.App/Preview/viewer/), so this page references them
 /// rather than carrying its own copies. A plugin that ships its own viewer
 /// serves that copy under whatever prefix it chooses and passes it here as
 /// <paramref name="assetPrefix"/> — the document's own rendering stays the

@@ -13,9 +13,9 @@ public sealed record PreviewSettings
     public const string StandardProfile = "Standard";
 
     /// <summary>
-    /// Profile name, matching a template in Content\: <c>Standard</c> uses the plain
-    /// template; any other name loads <c>&lt;name&gt;-template.html</c> from the folder next
-    /// to the executable.
+    /// Style profile name, resolved by <see cref="StyleProfileStore"/>: <c>Standard</c> is the
+    /// built-in profile without overrides; any other name loads <c>&lt;name&gt;.css</c> from the
+    /// user or the app's Profiles folder.
     /// </summary>
     public string Profile { get; init; } = StandardProfile;
 
