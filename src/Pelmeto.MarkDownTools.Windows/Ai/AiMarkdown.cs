@@ -1,9 +1,9 @@
-using System.Text.RegularExpressions.Generated;
+using System.Text.RegularExpressions;
 
 namespace Pelmeto.MarkDownTools.Windows.Ai;
 
 /// <summary>Markdown answers as the editor takes them.</summary>
-public static class AiMarkdown
+public static partial class AiMarkdown
 {
     /// <summary>The text with every line break as <paramref name="newline"/> and no trailing line breaks.</summary>
     public static string WithNewLines(string text, string newline) =>
@@ -16,7 +16,11 @@ public static class AiMarkdown
     public static string Extract(string answer)
     {
         var text = answer.ReplaceLineEndings("\n").Trim();
-        var match = MarkdownFenceRegex.Instance.Match(text);
+        var match = MarkdownFence().Match(text);
         return match.Success ? match.Groups["body"].Value : text;
     }
+
+    [GeneratedRegex(@"\A(?<fence>`{3,}|~{3,})[ \t]*(?<lang>markdown|md)?[ \t]*\n(?<body>.*)\n\k<fence>[ \t]*\z",
+        RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    private static partial Regex MarkdownFence();
 }

@@ -1,10 +1,9 @@
 using System.Text.RegularExpressions;
-using System.Text.RegularExpressions.Generated;
 
 namespace Pelmeto.MarkDownTools.Windows.Ai;
 
 /// <summary>Builds requests and reads code out of answers.</summary>
-public static class AiPrompt
+public static partial class AiPrompt
 {
     /// <summary>
     /// The request for a prompt; a context is appended in a fence longer than any backtick run
@@ -28,7 +27,7 @@ public static class AiPrompt
     /// </summary>
     public static string ExtractCode(string answer, IReadOnlyList<string> languages)
     {
-        var blocks = CodeFenceRegex.Instance.Matches(answer.ReplaceLineEndings("\n"));
+        var blocks = CodeFence().Matches(answer.ReplaceLineEndings("\n"));
         if (blocks.Count == 0)
         {
             return string.Empty;
@@ -37,4 +36,7 @@ public static class AiPrompt
             languages.Contains(b.Groups["lang"].Value.Trim(), StringComparer.OrdinalIgnoreCase));
         return (preferred ?? blocks[0]).Groups["code"].Value;
     }
+
+    [GeneratedRegex(@"```(?<lang>[^\n`]*)\n(?<code>.*?)(?:\n```|\z)", RegexOptions.Singleline)]
+    private static partial Regex CodeFence();
 }
