@@ -258,7 +258,7 @@ public partial class AiPromptWindow : Window
         }
 
         var what = SendContext ? "Der Prompt und " + _window.ContextName + " werden" : "Der Prompt wird";
-        var target = instance.Route == AiRoute.Ai
+        var target = instance.Route == AiRoute.LocalServer
             ? "an den Server " + instance.Detail
             : "an " + instance.Name.Split(" · ")[0] + " (Cloud)";
         CloudNoticeText.Text = what + " " + target +

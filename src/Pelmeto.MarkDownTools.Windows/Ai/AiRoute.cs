@@ -5,7 +5,6 @@ public enum AiRoute
 {
     /// <summary>An OpenAI-compatible model server, on this machine or in the network.</summary>
     LocalServer,
-    Ai = LocalServer,
 
     /// <summary>A command-line agent that signs in with the user's subscription.</summary>
     CliAgent,
