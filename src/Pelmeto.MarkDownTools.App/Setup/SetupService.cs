@@ -111,7 +111,7 @@ public sealed class SetupService(
         string detail = string.Join(Environment.NewLine, statuses.Select(s =>
         {
             string name = Name(s.Entry);
-            string text = s.State == EntryState.Ok ? Loc.F("Setup_ShellOk", s.FoundIn == RegistrationScope.LocalMachine ? "HKLM" : "HKCU")
+            string text = s.State == EntryState.Ok ? Loc.F("Setup_ShellOk", s.FoundIn == RegistrationScope.Machine ? "HKLM" : "HKCU")
                 : s.State == EntryState.Missing ? Loc.T("Setup_ShellMissing")
                 : Loc.F("Setup_ShellOther", s.CurrentCommand!);
             return Loc.F("Setup_ShellEntry", name, text);
@@ -137,7 +137,7 @@ public sealed class SetupService(
 
     private CheckResult CheckViewerInstalled()
     {
-        string policy = EdgeExtensionPolicy.IsSet(RegistrationScope.LocalMachine) ? Loc.T("Setup_PolicyMachine")
+        string policy = EdgeExtensionPolicy.IsSet(RegistrationScope.Machine) ? Loc.T("Setup_PolicyMachine")
             : EdgeExtensionPolicy.IsSet(RegistrationScope.CurrentUser) ? Loc.T("Setup_PolicyUser") : Loc.T("Setup_PolicyNone");
         string? version = Viewer.InstalledVersion();
         // Both a version and storage are required, because configuration writes into that storage
@@ -256,7 +256,7 @@ public sealed class SetupService(
         // The policy is written only when neither machine nor user scope has it. An existing
         // machine policy is never duplicated under HKCU, and rerunning leaves the user key as it
         // is.
-        if (!EdgeExtensionPolicy.IsSet(RegistrationScope.LocalMachine)
+        if (!EdgeExtensionPolicy.IsSet(RegistrationScope.Machine)
             && !EdgeExtensionPolicy.IsSet(RegistrationScope.CurrentUser))
         {
             string key = EdgeExtensionPolicy.Set(RegistrationScope.CurrentUser);

@@ -1,19 +1,13 @@
 namespace Pelmeto.MarkDownTools.Windows.Integration;
 
-/// <summary>
-/// The registry hive an entry is written to or found in. The aliases name the same hive, because
-/// <see cref="ShellRegistration.Root"/> sends everything but <see cref="Machine"/> to HKCU.
-/// </summary>
+/// <summary>The registry hive an entry is written to or found in.</summary>
 public enum RegistrationScope
 {
     /// <summary>HKEY_CURRENT_USER.</summary>
     CurrentUser = 0,
-    User = CurrentUser,
 
     /// <summary>HKEY_LOCAL_MACHINE.</summary>
     Machine = 1,
-    LocalMachine = Machine,
-    AllUsers = Machine,
 }
 
 /// <summary>How one shell entry stands against the command it should run.</summary>

@@ -56,7 +56,7 @@ public static class ShellRegistration
             // The per-user hive is checked first because its classes take precedence over the
             // machine's. The machine hive is consulted only when the user has no non-empty
             // command.
-            var (command, foundIn) = ReadCommand(user, entry, RegistrationScope.User);
+            var (command, foundIn) = ReadCommand(user, entry, RegistrationScope.CurrentUser);
             if (command == null)
             {
                 (command, foundIn) = ReadCommand(machine, entry, RegistrationScope.Machine);
