@@ -106,12 +106,12 @@ public sealed class SetupService(
         List<ShellEntryStatus> statuses = [.. ShellRegistration.Check(Exe).Where(s => filter(s.Entry))];
         // Ok only when every entry is Ok, and an empty filter result also counts as Ok. Any
         // Missing entry outranks entries that point at another command, which give only a Warning.
-        CheckLevel level = statuses.All(s => s.State == EntryState.Ok) ? CheckLevel.Ok
+        CheckLevel level = statuses.All(s => s.State == EntryState.Registered) ? CheckLevel.Ok
             : statuses.Any(s => s.State == EntryState.Missing) ? CheckLevel.Error : CheckLevel.Warning;
         string detail = string.Join(Environment.NewLine, statuses.Select(s =>
         {
             string name = Name(s.Entry);
-            string text = s.State == EntryState.Ok ? Loc.F("Setup_ShellOk", s.FoundIn == RegistrationScope.Machine ? "HKLM" : "HKCU")
+            string text = s.State == EntryState.Registered ? Loc.F("Setup_ShellOk", s.FoundIn == RegistrationScope.Machine ? "HKLM" : "HKCU")
                 : s.State == EntryState.Missing ? Loc.T("Setup_ShellMissing")
                 : Loc.F("Setup_ShellOther", s.CurrentCommand!);
             return Loc.F("Setup_ShellEntry", name, text);

@@ -18,7 +18,6 @@ public enum EntryState
 
     /// <summary>The command runs this program with the expected arguments.</summary>
     Registered,
-    Ok = Registered,
 
     /// <summary>A command exists but points elsewhere or uses other arguments.</summary>
     Different,
