@@ -33,7 +33,7 @@ public sealed class NppExecSetupTests : TempFolder
 
         Assert.Equal(["NppExec.ini", "npes_saved.txt"], Directory.GetFiles(backup).Select(Path.GetFileName).Order(StringComparer.Ordinal));
         Assert.Equal("::mine\r\necho mine\r\n", File.ReadAllText(Path.Combine(backup, "npes_saved.txt")));
-        Assert.Equal(NppSetupState.Configured, setup.State(Scripts));
+        Assert.Equal(NppSetupState.SetUp, setup.State(Scripts));
         var saved = File.ReadAllText(setup.ScriptsFile);
         Assert.StartsWith("::mine\r\necho mine\r\n::naf_md_open\r\n", saved);
         Assert.Equal(Encoding.Unicode.Preamble.ToArray(), File.ReadAllBytes(setup.ScriptsFile)[..2]);
@@ -61,7 +61,7 @@ public sealed class NppExecSetupTests : TempFolder
     [Fact]
     public void State_tells_a_missing_plugin_and_changed_scripts_apart()
     {
-        Assert.Equal(NppSetupState.NoNppExec, Setup(withPlugin: false).State(Scripts));
+        Assert.Equal(NppSetupState.NppExecMissing, Setup(withPlugin: false).State(Scripts));
 
         var setup = Setup();
         setup.Install(Scripts, PathOf("backup"));

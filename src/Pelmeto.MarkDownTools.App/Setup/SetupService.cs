@@ -185,9 +185,9 @@ public sealed class SetupService(
         NppSetupState state = setup.State(NppScripts);
         (CheckLevel level, string detail, SetupAction action) = state switch
         {
-            NppSetupState.Configured => (CheckLevel.Ok, Loc.F("Setup_NppOk", setup.ScriptsFile), SetupAction.None),
-            NppSetupState.NotInstalled => (CheckLevel.Warning, Loc.T("Setup_NppMissing"), SetupAction.None),
-            NppSetupState.NoNppExec => (CheckLevel.Warning, Loc.T("Setup_NppExecMissing"), SetupAction.None),
+            NppSetupState.SetUp => (CheckLevel.Ok, Loc.F("Setup_NppOk", setup.ScriptsFile), SetupAction.None),
+            NppSetupState.NotepadPlusPlusMissing => (CheckLevel.Warning, Loc.T("Setup_NppMissing"), SetupAction.None),
+            NppSetupState.NppExecMissing => (CheckLevel.Warning, Loc.T("Setup_NppExecMissing"), SetupAction.None),
             NppSetupState.Outdated => (CheckLevel.Warning, Loc.T("Setup_NppOutdated"), SetupAction.SetupNotepadPlusPlus),
             _ => (CheckLevel.Warning, Loc.T("Setup_NppNotSetUp"), SetupAction.SetupNotepadPlusPlus),
         };

@@ -5,18 +5,15 @@ public enum NppSetupState
 {
     /// <summary>Notepad++ was not found.</summary>
     NotepadPlusPlusMissing,
-    NotInstalled = NotepadPlusPlusMissing,
 
     /// <summary>The NppExec plugin is not installed.</summary>
     NppExecMissing,
-    NoNppExec = NppExecMissing,
 
     /// <summary>None of the scripts is there.</summary>
     NotSetUp,
 
     /// <summary>Every script and menu entry is as it should be.</summary>
     SetUp,
-    Configured = SetUp,
 
     /// <summary>Some scripts or menu entries are missing or differ.</summary>
     Outdated,
