@@ -79,20 +79,20 @@ public static class EdgeExtensionPolicy
     /// </summary>
     public static int Remove(RegistryKey list)
     {
-        // Despite the name this holds every numbered value, ours and not; the count difference
-        // against keep is what tells whether anything matched.
-        var ours = Numbered(list).OrderBy(v => v.Index).ToList();
+        // Every numbered value, ours and not; the count difference against keep is what tells
+        // whether anything matched.
+        var numbered = Numbered(list).OrderBy(v => v.Index).ToList();
         // Value and kind are captured before any deletion, because the values are rewritten under
         // new names afterwards.
-        var keep = ours.Where(v => !IsOurs(list.GetValue(v.Name)))
+        var keep = numbered.Where(v => !IsOurs(list.GetValue(v.Name)))
                        .Select(v => (v.Index, value: list.GetValue(v.Name)!, kind: list.GetValueKind(v.Name)))
                        .ToList();
         // Nothing of ours was found, so the list is left untouched rather than renumbered.
-        if (ours.Count == keep.Count)
+        if (numbered.Count == keep.Count)
             return 0;
         // All numbered values go first, so a rewrite under a new name can never collide with an
         // old name still in place.
-        foreach (var v in ours)
+        foreach (var v in numbered)
         {
             list.DeleteValue(v.Name, throwOnMissingValue: false);
         }
@@ -103,7 +103,7 @@ public static class EdgeExtensionPolicy
             list.SetValue(n.ToString(System.Globalization.CultureInfo.InvariantCulture), value, kind);
             n++;
         }
-        return ours.Count - keep.Count;
+        return numbered.Count - keep.Count;
     }
 
     public static int Remove(RegistrationScope scope)
