@@ -129,7 +129,7 @@ public sealed class NppExecSetup
 
         // Only our own menu entries count; the user's are left out.
         bool menu = same &&
-                    MenuEntries().Count(e => e.Item2.StartsWith(Prefix, StringComparison.Ordinal)) == desired.Count;
+                    MenuEntries().Count(e => e.Name.StartsWith(Prefix, StringComparison.Ordinal)) == desired.Count;
         return menu ? NppSetupState.SetUp : NppSetupState.Outdated;
     }
 
