@@ -3,7 +3,7 @@ using Pelmeto.MarkDownTools.Windows.Integration;
 
 namespace Pelmeto.MarkDownTools.Windows.Edge;
 
-/// <summary>The mdvx extension as Edge is told to install it.</summary>
+/// <summary>The Markdown Viewer extension as Edge is told to install it.</summary>
 /// <remarks>
 /// <para>
 /// The force-install list is how Microsoft expects an extension to be rolled out on a managed

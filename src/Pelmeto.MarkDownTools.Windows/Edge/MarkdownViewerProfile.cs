@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Pelmeto.MarkDownTools.Windows.Edge;
 
 /// <summary>
-/// Whether a profile's mdvx settings match what the installer writes.
+/// Whether a profile's Markdown Viewer settings match what the installer writes.
 /// </summary>
 public sealed record ViewerConfigResult(ViewerConfigState State, IReadOnlyList<string> DifferentKeys);
 
