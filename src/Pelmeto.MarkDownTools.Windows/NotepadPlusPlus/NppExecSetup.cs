@@ -249,7 +249,7 @@ public sealed class NppExecSetup
     {
         if (!File.Exists(IniFile)) { return []; }
 
-        (List<string> _, List<string> user, List<string> __) = SplitIni(TextFile.Load(IniFile).Document.Lines);
+        (_, List<string> user, _) = SplitIni(TextFile.Load(IniFile).Document.Lines);
 
         return user.Select(ParseMenuLine).Where(e => e is not null).Select(e => e!.Value).ToList();
     }
