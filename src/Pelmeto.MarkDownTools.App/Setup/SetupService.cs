@@ -106,12 +106,12 @@ public sealed class SetupService(
         List<ShellEntryStatus> statuses = [.. ShellRegistration.Check(Exe).Where(s => filter(s.Entry))];
         // Ok only when every entry is Ok, and an empty filter result also counts as Ok. Any
         // Missing entry outranks entries that point at another command, which give only a Warning.
-        CheckLevel level = statuses.All(s => s.State == EntryState.Ok) ? CheckLevel.Ok
+        CheckLevel level = statuses.All(s => s.State == EntryState.Registered) ? CheckLevel.Ok
             : statuses.Any(s => s.State == EntryState.Missing) ? CheckLevel.Error : CheckLevel.Warning;
         string detail = string.Join(Environment.NewLine, statuses.Select(s =>
         {
             string name = Name(s.Entry);
-            string text = s.State == EntryState.Ok ? Loc.F("Setup_ShellOk", s.FoundIn == RegistrationScope.LocalMachine ? "HKLM" : "HKCU")
+            string text = s.State == EntryState.Registered ? Loc.F("Setup_ShellOk", s.FoundIn == RegistrationScope.Machine ? "HKLM" : "HKCU")
                 : s.State == EntryState.Missing ? Loc.T("Setup_ShellMissing")
                 : Loc.F("Setup_ShellOther", s.CurrentCommand!);
             return Loc.F("Setup_ShellEntry", name, text);
@@ -137,7 +137,7 @@ public sealed class SetupService(
 
     private CheckResult CheckViewerInstalled()
     {
-        string policy = EdgeExtensionPolicy.IsSet(RegistrationScope.LocalMachine) ? Loc.T("Setup_PolicyMachine")
+        string policy = EdgeExtensionPolicy.IsSet(RegistrationScope.Machine) ? Loc.T("Setup_PolicyMachine")
             : EdgeExtensionPolicy.IsSet(RegistrationScope.CurrentUser) ? Loc.T("Setup_PolicyUser") : Loc.T("Setup_PolicyNone");
         string? version = Viewer.InstalledVersion();
         // Both a version and storage are required, because configuration writes into that storage
@@ -185,9 +185,9 @@ public sealed class SetupService(
         NppSetupState state = setup.State(NppScripts);
         (CheckLevel level, string detail, SetupAction action) = state switch
         {
-            NppSetupState.Configured => (CheckLevel.Ok, Loc.F("Setup_NppOk", setup.ScriptsFile), SetupAction.None),
-            NppSetupState.NotInstalled => (CheckLevel.Warning, Loc.T("Setup_NppMissing"), SetupAction.None),
-            NppSetupState.NoNppExec => (CheckLevel.Warning, Loc.T("Setup_NppExecMissing"), SetupAction.None),
+            NppSetupState.SetUp => (CheckLevel.Ok, Loc.F("Setup_NppOk", setup.ScriptsFile), SetupAction.None),
+            NppSetupState.NotepadPlusPlusMissing => (CheckLevel.Warning, Loc.T("Setup_NppMissing"), SetupAction.None),
+            NppSetupState.NppExecMissing => (CheckLevel.Warning, Loc.T("Setup_NppExecMissing"), SetupAction.None),
             NppSetupState.Outdated => (CheckLevel.Warning, Loc.T("Setup_NppOutdated"), SetupAction.SetupNotepadPlusPlus),
             _ => (CheckLevel.Warning, Loc.T("Setup_NppNotSetUp"), SetupAction.SetupNotepadPlusPlus),
         };
@@ -256,7 +256,7 @@ public sealed class SetupService(
         // The policy is written only when neither machine nor user scope has it. An existing
         // machine policy is never duplicated under HKCU, and rerunning leaves the user key as it
         // is.
-        if (!EdgeExtensionPolicy.IsSet(RegistrationScope.LocalMachine)
+        if (!EdgeExtensionPolicy.IsSet(RegistrationScope.Machine)
             && !EdgeExtensionPolicy.IsSet(RegistrationScope.CurrentUser))
         {
             string key = EdgeExtensionPolicy.Set(RegistrationScope.CurrentUser);

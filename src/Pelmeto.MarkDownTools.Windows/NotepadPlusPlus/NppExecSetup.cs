@@ -129,7 +129,7 @@ public sealed class NppExecSetup
 
         // Only our own menu entries count; the user's are left out.
         bool menu = same &&
-                    MenuEntries().Count(e => e.Item2.StartsWith(Prefix, StringComparison.Ordinal)) == desired.Count;
+                    MenuEntries().Count(e => e.Name.StartsWith(Prefix, StringComparison.Ordinal)) == desired.Count;
         return menu ? NppSetupState.SetUp : NppSetupState.Outdated;
     }
 
@@ -249,7 +249,7 @@ public sealed class NppExecSetup
     {
         if (!File.Exists(IniFile)) { return []; }
 
-        (List<string> _, List<string> user, List<string> __) = SplitIni(TextFile.Load(IniFile).Document.Lines);
+        (_, List<string> user, _) = SplitIni(TextFile.Load(IniFile).Document.Lines);
 
         return user.Select(ParseMenuLine).Where(e => e is not null).Select(e => e!.Value).ToList();
     }
