@@ -268,7 +268,7 @@ public sealed class PreviewHost : IDisposable
         var settings = AppState.Settings;
         var viewer = settings.Viewer;
         var profile = AppState.Profiles.Resolve(profileName ?? settings.Preview.Profile);
-        return PreviewPage.Build(viewer, title, "/__nafmd/", profile, settings.Preview);
+        return PreviewPage.Build(viewer, title, PreviewPaths.AssetPrefix, profile, settings.Preview);
     }
 
     private async Task<ImageInfo> ImageInfoAsync(string sourceUri)
@@ -309,7 +309,7 @@ public sealed class PreviewHost : IDisposable
     {
         // Only images served from the virtual host that map to an existing local file count.
         // Remote or data images return null.
-        if (Uri.TryCreate(sourceUri, UriKind.Absolute, out var uri) && uri.Host == "nafmd.local")
+        if (Uri.TryCreate(sourceUri, UriKind.Absolute, out var uri) && uri.Host == PreviewPaths.Host)
         {
             var path = PreviewPaths.FromUrlPath(uri.AbsolutePath);
             if (path is not null && File.Exists(path)) return path;
@@ -337,7 +337,7 @@ public sealed class PreviewHost : IDisposable
 
         if (DiagramEditRequested is not null)
         {
-            var diagram = Pelmeto.MarkDownTools.Core.Figures.DrawIoFiles.SourceOf(image);
+            var diagram = DrawIoFiles.SourceOf(image);
             if (diagram is not null)
             {
                 var edit = env.CreateContextMenuItem(
@@ -371,7 +371,7 @@ public sealed class PreviewHost : IDisposable
             var source = CurrentText();
             // The width is looked up in the current source text, so the checked preset matches the
             // editor even before it is saved. It is null when the image is not found.
-            var current = ImageWidths.Locate(source, _documentPath!, image, occurrence)?.WidthPercent;
+            var current = ImageWidths.Locate(source, _documentPath, image, occurrence)?.WidthPercent;
             var width = env.CreateContextMenuItem(Loc.T("Image_WidthMenu"), null,
                 CoreWebView2ContextMenuItemKind.Submenu);
             foreach (var preset in ImageWidths.Presets)
@@ -417,7 +417,7 @@ public sealed class PreviewHost : IDisposable
 
         // Only requests to the nafmd.local virtual host reach OnResourceRequested. Other URLs go
         // to the network as usual.
-        _core.AddWebResourceRequestedFilter("https://nafmd.local/*", CoreWebView2WebResourceContext.All);
+        _core.AddWebResourceRequestedFilter(PreviewPaths.Origin + "/*", CoreWebView2WebResourceContext.All);
         _core.WebResourceRequested += OnResourceRequested;
         _core.NavigationStarting += OnNavigationStarting;
         _core.NewWindowRequested += (_, e) => { e.Handled = true; HandleLink(e.Uri); };
@@ -465,7 +465,7 @@ public sealed class PreviewHost : IDisposable
             if (items.Count > inserted && items[inserted].Kind != CoreWebView2ContextMenuItemKind.Separator)
                 items.Insert(inserted, env.CreateContextMenuItem(string.Empty, null, CoreWebView2ContextMenuItemKind.Separator));
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException
+        catch (Exception ex) when (ex is InvalidOperationException or COMException
                                         or JsonException)
         {
             // No menu edits this time; the built-in menu still shows.
@@ -580,7 +580,7 @@ public sealed class PreviewHost : IDisposable
         // Only navigation to the page of the current document proceeds. Every other navigation is
         // cancelled and handed to HandleLink.
         if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)
-            && uri.Host == "nafmd.local"
+            && uri.Host == PreviewPaths.Host
             && string.Equals(PreviewPaths.FromUrlPath(uri.AbsolutePath), _documentPath, StringComparison.OrdinalIgnoreCase))
             return;
 
@@ -601,7 +601,7 @@ public sealed class PreviewHost : IDisposable
                 break;
             // This case comes before the generic https case so that links to the virtual host open
             // locally instead of in the shell.
-            case "https" when uri.Host == "nafmd.local":
+            case "https" when uri.Host == PreviewPaths.Host:
                 OpenLocal(PreviewPaths.FromUrlPath(uri.AbsolutePath));
                 break;
             case "file":
@@ -705,8 +705,8 @@ public sealed class PreviewHost : IDisposable
                     ZoomRequested?.Invoke(Math.Sign(dir.GetInt32()));
                 break;
             case "scroll":
-                if (root.TryGetProperty("line", out var line2) && line2.ValueKind == JsonValueKind.Number)
-                    Scrolled?.Invoke(line2.GetDouble(), root.TryGetProperty("atEnd", out var atEnd) && atEnd.ValueKind == JsonValueKind.True);
+                if (root.TryGetProperty("line", out var scrollLine) && scrollLine.ValueKind == JsonValueKind.Number)
+                    Scrolled?.Invoke(scrollLine.GetDouble(), root.TryGetProperty("atEnd", out var atEnd) && atEnd.ValueKind == JsonValueKind.True);
                 break;
             case "export":
                 if (root.TryGetProperty("html", out var html)) _exported?.TrySetResult(html.GetString() ?? string.Empty);
