@@ -18,7 +18,7 @@ public static class Program
         ConsoleHost.Initialize();
         // The installer entry point bypasses settings, language and activation entirely and
         // receives only the arguments after "msi".
-        if (args.Length > 0 && args[0].Equals("msi", StringComparison.OrdinalIgnoreCase))
+        if (args.Length > 0 && args[0].Equals(InstallerActions.Command, StringComparison.OrdinalIgnoreCase))
             return InstallerActions.Run(args.Skip(1).ToArray());
 
         AppState.Load();

@@ -500,9 +500,9 @@ public sealed class CliRunner
                 // A machine-wide install only sets the Edge policy. The guarded case must stay
                 // before the plain "install" case, or it would never match.
                 case "install" when scope == RegistrationScope.Machine:
-                    var dword = EdgeExtensionPolicy.Set(RegistrationScope.Machine);
+                    var valueName = EdgeExtensionPolicy.Set(RegistrationScope.Machine);
                     return Print(Loc.F("Setup_PolicySet",
-                        "HKLM\\SOFTWARE\\Policies\\Microsoft\\Edge\\ExtensionInstallForcelist", dword));
+                        "HKLM\\" + EdgeExtensionPolicy.KeyPath, valueName));
                 case "install":
                     // Configuring only runs if the install succeeded, because && short-circuits.
                     return Run(setup.InstallViewerAsync()) && Run(setup.ConfigureViewerAsync()) ? Ok : Error;

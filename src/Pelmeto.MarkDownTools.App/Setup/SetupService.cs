@@ -259,8 +259,8 @@ public sealed class SetupService(
         if (!EdgeExtensionPolicy.IsSet(RegistrationScope.LocalMachine)
             && !EdgeExtensionPolicy.IsSet(RegistrationScope.CurrentUser))
         {
-            string key = EdgeExtensionPolicy.Set(RegistrationScope.CurrentUser);
-            report(Loc.F("Setup_PolicySet", @"HKCU\SOFTWARE\Policies\Microsoft\Edge\ExtensionInstallForcelist", key));
+            string valueName = EdgeExtensionPolicy.Set(RegistrationScope.CurrentUser);
+            report(Loc.F("Setup_PolicySet", @"HKCU\" + EdgeExtensionPolicy.KeyPath, valueName));
         }
 
         MarkdownViewerProfile viewer = Viewer;
