@@ -27,7 +27,7 @@ public sealed record AiResultAction(
     bool? WithContext = null);
 
 /// <summary>
-/// The prompt window's host knowledge (ADR 169): texts, highlighting, result actions
+/// The prompt window's host knowledge: texts, highlighting, result actions
 /// and the context that may be sent along.
 /// </summary>
 public sealed class AiPromptWindowOptions

@@ -110,7 +110,7 @@ public partial class AiSettingsWindow : Window
         ShowStatus(null, Loc.T("AiSet_SaveHint"));
     }
 
-    /// <summary>Applies the AI ​​catalog values ​​to the default instance view state.</summary>
+    /// <summary>Applies the AI catalog values to the default instance view state.</summary>
     private void UpdateDefaultText(IReadOnlyList<AiInstance>? found)
     {
         var id = _settings.LastInstance;
@@ -120,7 +120,7 @@ public partial class AiSettingsWindow : Window
         DefaultText.Text = Loc.F("AiSet_Default", name);
     }
 
-    /// <summary>Performs an action to determine the availability of the AI ​​instance.</summary>
+    /// <summary>Performs an action to determine the availability of the AI instance.</summary>
     private async void Test_Click(object sender, RoutedEventArgs e)
     {
         // A second click while a test runs acts as Cancel; the running call ends through its token
@@ -220,7 +220,7 @@ public partial class AiSettingsWindow : Window
         _settings.CliAgents = _agents.Select(a => a.ToConfig()).ToList();
     }
 
-    /// <summary>Reads the configured AI ​​service into the UI/system state.</summary>
+    /// <summary>Reads the configured AI service into the UI/system state.</summary>
     private void RefreshCloud() => CloudGrid.ItemsSource = _settings.CloudServices.Select(s => new CloudRow(s, KeyState(s))).ToList();
 
     /// <summary>Describes where the API key of a cloud service comes from.</summary>
