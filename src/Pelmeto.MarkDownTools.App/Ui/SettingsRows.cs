@@ -10,6 +10,6 @@ namespace Pelmeto.MarkDownTools.App.Ui;
 public sealed record LanguageOption(string Code, string Display);
 
 /// <summary>
-/// Row view-model for the About window's Templates tab.
+/// Row view-model for the templates list of the settings dialog.
 /// </summary>
 public sealed record TemplateRow(string Name, string Source, string Path);
