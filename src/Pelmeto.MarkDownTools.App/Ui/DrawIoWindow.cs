@@ -116,8 +116,8 @@ public sealed class DrawIoWindow : Window
         + "<iframe id=\"f\" src=\"" + embed.AbsoluteUri + "\" allow=\"clipboard-read; clipboard-write\"></iframe>"
         + "<script>"
         + "var f = document.getElementById('f');"
-        + "window.addEventListener('message', function (e) { if (e.source === f.contentWindow && e.origin === 'https://embed.diagrams.net' && typeof e.data === 'string') window.chrome.webview.postMessage(e.data); });"
-        + "window.chrome.webview.addEventListener('message', function (e) { f.contentWindow.postMessage(e.data, 'https://embed.diagrams.net'); });"
+        + "window.addEventListener('message', function (e) { if (e.source === f.contentWindow && e.origin === '" + DrawIoFiles.EmbedOrigin + "' && typeof e.data === 'string') window.chrome.webview.postMessage(e.data); });"
+        + "window.chrome.webview.addEventListener('message', function (e) { f.contentWindow.postMessage(e.data, '" + DrawIoFiles.EmbedOrigin + "'); });"
         + "</script></body></html>";
 
     private void Send(JsonObject message) =>

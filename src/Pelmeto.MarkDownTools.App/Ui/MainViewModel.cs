@@ -1180,7 +1180,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case "existing":
                 // The open file is offered as the practice only when its header type is ND-PSP.
                 // Otherwise the field starts empty.
-                SolutionForExistingPractice(Document?.Info is { Type: "ND-PSP" } ? Document.FilePath : null);
+                SolutionForExistingPractice(Document?.Info is { Type: HeaderNumbering.PracticeTypeCode } ? Document.FilePath : null);
                 break;
 
             case "only":
@@ -1374,21 +1374,21 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         switch (result.Action)
         {
-            case "replace" when Document != null && Editor is { } editor:
+            case AiActions.Replace when Document != null && Editor is { } editor:
                 // A document that ended with a line break still ends with one after the replace.
                 // shown is not null here, because Document is checked in the case guard.
                 editor.ReplaceAll(shown!.EndsWith('\n') ? text + newline : text);
                 StatusText = Loc.T("Ai_Replaced");
                 break;
 
-            case "insert" when Document != null && Editor is { } editor:
+            case AiActions.Insert when Document != null && Editor is { } editor:
                 editor.InsertAtCaret(text);
                 StatusText = Loc.T("Ai_Inserted");
                 break;
 
             // A new document from the AI text gets one trailing line break in the document's
             // style.
-            case "new":
+            case AiActions.NewDocument:
                 NewDocumentWithText(Loc.T("Ai_NewTitle"), text + newline);
                 break;
 
@@ -1648,7 +1648,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // Clipboard images always become PNG, starting from the name "screenshot".
-        NewResourceImage(Document, Loc.T("Image_Title"), Loc.T("Image_Intro"), "screenshot", ".png",
+        NewResourceImage(Document, Loc.T("Image_Title"), Loc.T("Image_Intro"), ResourceImages.DefaultName, ".png",
             path => ClipboardService.SaveImageAsPng(path));
     });
 
@@ -2463,7 +2463,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 {
                     return value;
                 }
-                _dialogs.Error(Loc.F("Image_WidthInvalid", answer, 1, 100));
+                _dialogs.Error(Loc.F("Image_WidthInvalid", answer, ImageWidths.Min, ImageWidths.Max));
                 suggestion = answer;
             }
         }
@@ -2536,7 +2536,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         FormValues? form = _dialogs.Form(Loc.T("DrawIo_NewTitle"),
             new FormField[]
             {
-                new TextField("name", Loc.T("DrawIo_Name"), "diagram"),
+                new TextField("name", Loc.T("DrawIo_Name"), DrawIoFiles.DefaultName),
                 new CheckField("insert", Loc.T("DrawIo_InsertPng"), true)
             },
             f => File.Exists(Path.Combine(folder, DrawIoFiles.NextFileName(existing, f.Text("name"))))

@@ -645,7 +645,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         RememberShare();
         // Narrower widths, such as the collapsed strip, are not remembered as the width to reopen
         // with.
-        if (ViewModel.Layout.ShowLeft && LeftColumn.ActualWidth >= 160)
+        if (ViewModel.Layout.ShowLeft && LeftColumn.ActualWidth >= LayoutSettings.MinLeftWidth)
             _leftWidth = LeftColumn.ActualWidth; // so the exit restores the width and not just the visibility
         _fullScreen = (WindowStyle, WindowState, ResizeMode);
         MainMenu.Visibility = Visibility.Collapsed;
@@ -765,12 +765,12 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         if (LeftColumn.ActualWidth < CollapseLimit)
         {
             // reopening restores the width from before the drag
-            _leftWidth = Math.Max(_beforeDrag.Left, 160);
+            _leftWidth = Math.Max(_beforeDrag.Left, LayoutSettings.MinLeftWidth);
             ViewModel.Layout.ShowLeft = false;
         }
         else
         {
-            _leftWidth = Math.Max(LeftColumn.ActualWidth, 160);
+            _leftWidth = Math.Max(LeftColumn.ActualWidth, LayoutSettings.MinLeftWidth);
             LeftColumn.Width = new GridLength(_leftWidth);
         }
     }
@@ -805,7 +805,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         if (show)
         {
             LeftColumn.MinWidth = 0;
-            LeftColumn.Width = new GridLength(Math.Max(_leftWidth, 160));
+            LeftColumn.Width = new GridLength(Math.Max(_leftWidth, LayoutSettings.MinLeftWidth));
             LeftPanel.Visibility = Visibility.Visible;
             LeftStrip.Visibility = Visibility.Collapsed;
             LeftSplitter.Visibility = Visibility.Visible;
@@ -813,7 +813,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         else
         {
             // remember the width for reopening
-            if (LeftColumn.ActualWidth >= 160 && LeftPanel.IsVisible)
+            if (LeftColumn.ActualWidth >= LayoutSettings.MinLeftWidth && LeftPanel.IsVisible)
                 _leftWidth = LeftColumn.ActualWidth;
             LeftColumn.MinWidth = 0;
             LeftColumn.Width = GridLength.Auto;
@@ -859,7 +859,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         if (!ViewModel.EnsureAllSaved()) { e.Cancel = true; return; } // the user answered cancel
         ViewModel.SaveSession();
         RememberShare();
-        if (ViewModel.Layout.ShowLeft && LeftColumn.ActualWidth >= 160)
+        if (ViewModel.Layout.ShowLeft && LeftColumn.ActualWidth >= LayoutSettings.MinLeftWidth)
             _leftWidth = LeftColumn.ActualWidth;
         ViewModel.SaveLayout(ViewModel.Layout.ToSettings(_leftWidth, _editorShare));
     }
