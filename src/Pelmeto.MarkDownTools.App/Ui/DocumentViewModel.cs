@@ -96,12 +96,12 @@ public sealed partial class DocumentViewModel : ObservableObject
                 Buffer.Text = Text;
             }
 
-            if (!this.loaded)
+            if (!loadedOnce)
             {
                 // Only the first load clears the undo stack, so undo survives a reload after our
                 // own save.
                 Buffer.UndoStack.ClearAll();
-                this.loaded = true;
+                loadedOnce = true;
             }
 
             // Marks the current state as saved even when the text did not change, so IsDirty turns
@@ -169,7 +169,7 @@ public sealed partial class DocumentViewModel : ObservableObject
     private bool isDirty;
 
     private bool loading;
-    private bool loaded;
+    private bool loadedOnce;
     private DateTime loadedWriteTime;
     private string structureKey = string.Empty;
 

@@ -162,11 +162,11 @@ public sealed class DrawIoWindow : Window
                 _dirty = true;
                 break;
             case "save":
-                var xml1 = (string?)message["xml"];
+                var savedXml = (string?)message["xml"];
                 // A save without XML is dropped, leaving the file, dirty flag and result
                 // untouched.
-                if (xml1 is null) break;
-                Write(_path, Encoding.UTF8.GetBytes(xml1));
+                if (savedXml is null) break;
+                Write(_path, Encoding.UTF8.GetBytes(savedXml));
                 Result = Result with { Saved = true };
                 _dirty = false;
                 // A save with exit set closes only after the PNG is written, so the window never

@@ -2059,17 +2059,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             return;
         }
-        BulkPlan? task = plan();
-        if (task == null)
+        BulkPlan? bulkPlan = plan();
+        if (bulkPlan == null)
         {
             return; // Form canceled
         }
 
         // Only the files that change are previewed and written
-        List<PreviewFile> changed = task.Changed.Select(f => PreviewFiles.From(f.Edit, Loc.F("Bulk_Count", f.Count))).ToList();
+        List<PreviewFile> changed = bulkPlan.Changed.Select(f => PreviewFiles.From(f.Edit, Loc.F("Bulk_Count", f.Count))).ToList();
         List<string> lines = [
             Loc.F("Bulk_PlanSummary", changed.Count, BulkModifier.Documents(CurrentFolder!).Count),
-            .. task.Skipped
+            .. bulkPlan.Skipped
         ];
 
         if (changed.Count == 0)
@@ -2087,7 +2087,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return; // Canceled or left empty
         }
 
-        BulkResult result = new BulkModifier().Execute(task, confirmed.Select(f => f.Path));
+        BulkResult result = new BulkModifier().Execute(bulkPlan, confirmed.Select(f => f.Path));
         StatusText = title + ": " + string.Join(" ", result.Messages);
         AfterWrite();
     });
@@ -2572,12 +2572,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>Opens a diagram source in the dialog and handles saving, cancelling and closing for every entry point</summary>
     private void EditDiagramAt(string path, bool insert)
     {
-        (DiagramResult result, string? intervention) = _dialogs.Diagram(path, false);
+        (DiagramResult result, string? error) = _dialogs.Diagram(path, false);
 
         // The editor failed before anything was saved, and the user has to be told
-        if (intervention != null && !result.Saved)
+        if (error != null && !result.Saved)
         {
-            _dialogs.Error(intervention);
+            _dialogs.Error(error);
             return;
         }
 
@@ -2697,9 +2697,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     _ => null
                 };
                 // An unknown style name does nothing.
-                if (chosen is { } style2)
+                if (chosen is { } inlineStyle)
                 {
-                    Editor.FormatSelection(style2, null);
+                    Editor.FormatSelection(inlineStyle, null);
                 }
                 break;
         }
