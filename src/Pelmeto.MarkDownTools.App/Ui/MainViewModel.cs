@@ -92,11 +92,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _dialogs = dialogs;
         _statusText = Loc.T("Status_Ready");
         _history = new NavigationHistory(MaxMemorized);
-        OpenDocuments = [];
-        _selectedProfile = AppState.Settings.Preview.Profile;
-        ProfileNames = [];
         Layout = new LayoutState(AppState.Settings.Layout);
-        Documents = [];
         RecentFiles = [];
         NewTemplates = [];
         _lastTextColor = TextColors.Default;

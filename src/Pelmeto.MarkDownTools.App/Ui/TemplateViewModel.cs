@@ -100,7 +100,7 @@ public sealed partial class TemplateViewModel : ObservableObject
             // the stored file.
             case SaveChoice.Save:
                 if (!SaveAs(row.FileName, Text)) return false;
-                System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)(() => Load()));
+                System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Load());
                 return true;
             case SaveChoice.Discard:  return true;
             // Cancel and any other answer stop the action that asked.
@@ -263,12 +263,12 @@ public sealed partial class TemplateViewModel : ObservableObject
             // The list has already moved to the new row, so the old one is put back on a later
             // dispatcher turn; setting it here, inside the change notification, would not reach
             // the ListBox.
-            System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)(() =>
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
             {
                 _reverting = true;
                 Selected = Templates.FirstOrDefault(r => r.FileName == oldValue.FileName);
                 _reverting = false;
-            }));
+            });
             return;
         }
         // The baseline is the file on disk, so IsModified compares the editor against what was
