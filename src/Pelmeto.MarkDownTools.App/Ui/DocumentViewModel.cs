@@ -59,12 +59,12 @@ public sealed partial class DocumentViewModel : ObservableObject
     public string Name => Path.GetFileNameWithoutExtension(FilePath);
 
     /// <summary>Whether a save point is selected.</summary>
-    public bool HasSavePoint => SelectedSavePoint is not null;
+    public bool HasSelectedSavePoint => SelectedSavePoint is not null;
 
     /// <summary>The document's save points. A fresh store per call.</summary>
     public SavePointStore Store => new(FilePath);
 
-    /// <summary>Whether the last write actually changed the document's save points – set by the caller, who knows the sync direction.</summary>
+    /// <summary>Whether a save point of the file as it was has been taken before its first save here – set by the caller that saves.</summary>
     public bool SavePointTaken { get; set; }
 
     /// <summary>Raised before a reload replaces the text.</summary>
@@ -162,7 +162,7 @@ public sealed partial class DocumentViewModel : ObservableObject
     private string summary = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSavePoint))]
+    [NotifyPropertyChangedFor(nameof(HasSelectedSavePoint))]
     private SavePointRow? selectedSavePoint;
 
     [ObservableProperty]

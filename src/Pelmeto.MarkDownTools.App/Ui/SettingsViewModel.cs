@@ -32,7 +32,7 @@ public sealed partial class SettingsViewModel : CommunityToolkit.Mvvm.ComponentM
 
         _templatesFolder = settings.TemplatesFolder;
         // The backing field was assigned directly above, so OnTemplatesFolderChanged never fired
-        // and the list must be filled here. This has to come after line 35, because
+        // and the list must be filled here. This has to come after that assignment, because
         // RefreshTemplates reads TemplatesFolder. Templates is already usable at this point since
         // property initializers run before the constructor body.
         RefreshTemplates();
