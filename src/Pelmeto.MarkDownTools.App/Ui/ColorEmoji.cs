@@ -60,8 +60,8 @@ public static class ColorEmoji
     /// </summary>
     public static DrawingImage? Drawing(string glyph)
     {
-        var (typeface, fonts) = Font.Value;
-        if (typeface is null || fonts is null)
+        var (typeface, colorTable) = Font.Value;
+        if (typeface is null || colorTable is null)
             return null;
 
         // Variation selectors are skipped, so text with or without one maps to the same glyph.
@@ -82,7 +82,7 @@ public static class ColorEmoji
         // Only a single code point is looked up; sequences such as flags or joined emoji come back
         // null and use the text fallback.
         if (codepoints.Count != 1 || !typeface.CharacterToGlyphMap.TryGetValue(codepoints[0], out index) ||
-            (layers = fonts.Layers(index)) is null)
+            (layers = colorTable.Layers(index)) is null)
             return null;
 
         var group = new DrawingGroup();
