@@ -59,12 +59,12 @@ public sealed partial class DocumentViewModel : ObservableObject
     public string Name => Path.GetFileNameWithoutExtension(FilePath);
 
     /// <summary>Whether a save point is selected.</summary>
-    public bool HasSavePoint => SelectedSavePoint is not null;
+    public bool HasSelectedSavePoint => SelectedSavePoint is not null;
 
     /// <summary>The document's save points. A fresh store per call.</summary>
     public SavePointStore Store => new(FilePath);
 
-    /// <summary>Whether the last write actually changed the document's save points – set by the caller, who knows the sync direction.</summary>
+    /// <summary>Whether a save point of the file as it was has been taken before its first save here – set by the caller that saves.</summary>
     public bool SavePointTaken { get; set; }
 
     /// <summary>Raised before a reload replaces the text.</summary>
@@ -96,12 +96,12 @@ public sealed partial class DocumentViewModel : ObservableObject
                 Buffer.Text = Text;
             }
 
-            if (!this.loaded)
+            if (!loadedOnce)
             {
                 // Only the first load clears the undo stack, so undo survives a reload after our
                 // own save.
                 Buffer.UndoStack.ClearAll();
-                this.loaded = true;
+                loadedOnce = true;
             }
 
             // Marks the current state as saved even when the text did not change, so IsDirty turns
@@ -162,14 +162,14 @@ public sealed partial class DocumentViewModel : ObservableObject
     private string summary = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSavePoint))]
+    [NotifyPropertyChangedFor(nameof(HasSelectedSavePoint))]
     private SavePointRow? selectedSavePoint;
 
     [ObservableProperty]
     private bool isDirty;
 
     private bool loading;
-    private bool loaded;
+    private bool loadedOnce;
     private DateTime loadedWriteTime;
     private string structureKey = string.Empty;
 

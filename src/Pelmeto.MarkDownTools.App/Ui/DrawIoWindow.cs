@@ -116,8 +116,8 @@ public sealed class DrawIoWindow : Window
         + "<iframe id=\"f\" src=\"" + embed.AbsoluteUri + "\" allow=\"clipboard-read; clipboard-write\"></iframe>"
         + "<script>"
         + "var f = document.getElementById('f');"
-        + "window.addEventListener('message', function (e) { if (e.source === f.contentWindow && e.origin === 'https://embed.diagrams.net' && typeof e.data === 'string') window.chrome.webview.postMessage(e.data); });"
-        + "window.chrome.webview.addEventListener('message', function (e) { f.contentWindow.postMessage(e.data, 'https://embed.diagrams.net'); });"
+        + "window.addEventListener('message', function (e) { if (e.source === f.contentWindow && e.origin === '" + DrawIoFiles.EmbedOrigin + "' && typeof e.data === 'string') window.chrome.webview.postMessage(e.data); });"
+        + "window.chrome.webview.addEventListener('message', function (e) { f.contentWindow.postMessage(e.data, '" + DrawIoFiles.EmbedOrigin + "'); });"
         + "</script></body></html>";
 
     private void Send(JsonObject message) =>
@@ -162,11 +162,11 @@ public sealed class DrawIoWindow : Window
                 _dirty = true;
                 break;
             case "save":
-                var xml1 = (string?)message["xml"];
+                var savedXml = (string?)message["xml"];
                 // A save without XML is dropped, leaving the file, dirty flag and result
                 // untouched.
-                if (xml1 is null) break;
-                Write(_path, Encoding.UTF8.GetBytes(xml1));
+                if (savedXml is null) break;
+                Write(_path, Encoding.UTF8.GetBytes(savedXml));
                 Result = Result with { Saved = true };
                 _dirty = false;
                 // A save with exit set closes only after the PNG is written, so the window never

@@ -92,11 +92,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _dialogs = dialogs;
         _statusText = Loc.T("Status_Ready");
         _history = new NavigationHistory(MaxMemorized);
-        OpenDocuments = [];
-        _selectedProfile = AppState.Settings.Preview.Profile;
-        ProfileNames = [];
         Layout = new LayoutState(AppState.Settings.Layout);
-        Documents = [];
         RecentFiles = [];
         NewTemplates = [];
         _lastTextColor = TextColors.Default;
@@ -1180,7 +1176,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case "existing":
                 // The open file is offered as the practice only when its header type is ND-PSP.
                 // Otherwise the field starts empty.
-                SolutionForExistingPractice(Document?.Info is { Type: "ND-PSP" } ? Document.FilePath : null);
+                SolutionForExistingPractice(Document?.Info is { Type: HeaderNumbering.PracticeTypeCode } ? Document.FilePath : null);
                 break;
 
             case "only":
@@ -1374,21 +1370,21 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         switch (result.Action)
         {
-            case "replace" when Document != null && Editor is { } editor:
+            case AiActions.Replace when Document != null && Editor is { } editor:
                 // A document that ended with a line break still ends with one after the replace.
                 // shown is not null here, because Document is checked in the case guard.
                 editor.ReplaceAll(shown!.EndsWith('\n') ? text + newline : text);
                 StatusText = Loc.T("Ai_Replaced");
                 break;
 
-            case "insert" when Document != null && Editor is { } editor:
+            case AiActions.Insert when Document != null && Editor is { } editor:
                 editor.InsertAtCaret(text);
                 StatusText = Loc.T("Ai_Inserted");
                 break;
 
             // A new document from the AI text gets one trailing line break in the document's
             // style.
-            case "new":
+            case AiActions.NewDocument:
                 NewDocumentWithText(Loc.T("Ai_NewTitle"), text + newline);
                 break;
 
@@ -1648,7 +1644,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // Clipboard images always become PNG, starting from the name "screenshot".
-        NewResourceImage(Document, Loc.T("Image_Title"), Loc.T("Image_Intro"), "screenshot", ".png",
+        NewResourceImage(Document, Loc.T("Image_Title"), Loc.T("Image_Intro"), ResourceImages.DefaultName, ".png",
             path => ClipboardService.SaveImageAsPng(path));
     });
 
@@ -2059,17 +2055,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             return;
         }
-        BulkPlan? task = plan();
-        if (task == null)
+        BulkPlan? bulkPlan = plan();
+        if (bulkPlan == null)
         {
             return; // Form canceled
         }
 
         // Only the files that change are previewed and written
-        List<PreviewFile> changed = task.Changed.Select(f => PreviewFiles.From(f.Edit, Loc.F("Bulk_Count", f.Count))).ToList();
+        List<PreviewFile> changed = bulkPlan.Changed.Select(f => PreviewFiles.From(f.Edit, Loc.F("Bulk_Count", f.Count))).ToList();
         List<string> lines = [
             Loc.F("Bulk_PlanSummary", changed.Count, BulkModifier.Documents(CurrentFolder!).Count),
-            .. task.Skipped
+            .. bulkPlan.Skipped
         ];
 
         if (changed.Count == 0)
@@ -2087,7 +2083,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return; // Canceled or left empty
         }
 
-        BulkResult result = new BulkModifier().Execute(task, confirmed.Select(f => f.Path));
+        BulkResult result = new BulkModifier().Execute(bulkPlan, confirmed.Select(f => f.Path));
         StatusText = title + ": " + string.Join(" ", result.Messages);
         AfterWrite();
     });
@@ -2463,7 +2459,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 {
                     return value;
                 }
-                _dialogs.Error(Loc.F("Image_WidthInvalid", answer, 1, 100));
+                _dialogs.Error(Loc.F("Image_WidthInvalid", answer, ImageWidths.Min, ImageWidths.Max));
                 suggestion = answer;
             }
         }
@@ -2536,7 +2532,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         FormValues? form = _dialogs.Form(Loc.T("DrawIo_NewTitle"),
             new FormField[]
             {
-                new TextField("name", Loc.T("DrawIo_Name"), "diagram"),
+                new TextField("name", Loc.T("DrawIo_Name"), DrawIoFiles.DefaultName),
                 new CheckField("insert", Loc.T("DrawIo_InsertPng"), true)
             },
             f => File.Exists(Path.Combine(folder, DrawIoFiles.NextFileName(existing, f.Text("name"))))
@@ -2572,12 +2568,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>Opens a diagram source in the dialog and handles saving, cancelling and closing for every entry point</summary>
     private void EditDiagramAt(string path, bool insert)
     {
-        (DiagramResult result, string? intervention) = _dialogs.Diagram(path, false);
+        (DiagramResult result, string? error) = _dialogs.Diagram(path, false);
 
         // The editor failed before anything was saved, and the user has to be told
-        if (intervention != null && !result.Saved)
+        if (error != null && !result.Saved)
         {
-            _dialogs.Error(intervention);
+            _dialogs.Error(error);
             return;
         }
 
@@ -2697,9 +2693,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     _ => null
                 };
                 // An unknown style name does nothing.
-                if (chosen is { } style2)
+                if (chosen is { } inlineStyle)
                 {
-                    Editor.FormatSelection(style2, null);
+                    Editor.FormatSelection(inlineStyle, null);
                 }
                 break;
         }
