@@ -27,7 +27,9 @@
     s = s.replace(/(\*\*|__)(?=\S)(.+?)(?<=\S)\1/g, '$2');
     s = s.replace(/(?<![\w*])\*(?=\S)(.+?)(?<=\S)\*(?![\w*])|(?<![\w_])_(?=\S)(.+?)(?<=\S)_(?![\w_])/g,
       function (_, a, b) { return a !== undefined ? a : b; });
-    s = s.replace(/\((?:c|r|tm)\)|\+-/gi, '©');
+    s = s.replace(/\((?:c|r|tm)\)|\+-/gi, function (m) {
+      return { '(c)': '©', '(r)': '®', '(tm)': '™' }[m.toLowerCase()] || '±';
+    });
     s = s.replace(/(^|[^-])---(?=[^-]|$)/g, '$1—');
     s = s.replace(/(^|\s)--(?=\s|$)/g, '$1–');
     s = s.replace(/(^|[^-\s])--(?=[^-\s]|$)/g, '$1–');
