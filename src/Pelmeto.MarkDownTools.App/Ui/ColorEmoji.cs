@@ -98,7 +98,7 @@ public static class ColorEmoji
             var run = new GlyphRun(typeface, 0, false, Em, 1f, new ushort[] { layer.Glyph }, origin, new double[] { typeface.AdvanceWidths[layer.Glyph] * Em }, null, null, null, null, null, null);
 
             var brush = layer.Argb is { } color
-                ? new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)(color >> 24), (byte)(color >> 16), (byte)(color >> 8), (byte)color))
+                ? new SolidColorBrush(Color.FromArgb((byte)(color >> 24), (byte)(color >> 16), (byte)(color >> 8), (byte)color))
                 : Brushes.Black;
             brush.Freeze();
 

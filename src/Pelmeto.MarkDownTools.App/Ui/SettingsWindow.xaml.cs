@@ -85,7 +85,7 @@ public partial class SettingsWindow : Window
                 Process.Start(new ProcessStartInfo(Uri) { UseShellExecute = true });
             }
         }
-        catch (System.ComponentModel.Win32Exception ex)
+        catch (Win32Exception ex)
         {
             MessageBox.Show(this, ex.Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
         }

@@ -64,5 +64,5 @@ public partial class TemplateWindow : Window
         if (!_vm.CanClose()) e.Cancel = true;
     }
 
-    private void Close_Click(object sender, System.Windows.RoutedEventArgs e) => Close();
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }
