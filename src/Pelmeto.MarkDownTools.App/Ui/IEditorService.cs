@@ -33,7 +33,7 @@ public interface IEditorService
     int? CaretLine(DocumentViewModel doc);
 
     /// <summary>Replaces the whole document with <paramref name="text"/> in one step.
-    /// Find and replace uses it.</summary>
+    /// The AI prompt's replace action uses it.</summary>
     void ReplaceAll(string text);
     /// <summary>Puts <paramref name="text"/> in at the caret, replacing a selection if
     /// there is one.</summary>

@@ -7,7 +7,7 @@ namespace Pelmeto.MarkDownTools.App.Ui;
 /// single html or pdf file.</summary>
 public interface IPreviewService
 {
-    /// <summary>Writes the document as a very simple page - or a pdf of the same.
+    /// <summary>Writes the document as the page the preview shows - or a pdf of the same.
     /// Returns where it was saved.</summary>
     Task<string> ExportAsync(string documentPath, ExportFormat format);
 

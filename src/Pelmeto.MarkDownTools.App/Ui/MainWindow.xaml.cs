@@ -359,7 +359,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         }
     }
 
-    /// <summary>From Format tab: style the selection, or place empty tags and a cursor between.</summary>
+    /// <summary>From the format buttons and keys: style the selection, or place empty tags and a cursor between.</summary>
     public void FormatSelection(InlineStyle style, string? color = null)
     {
         var edit = InlineFormat.Apply(Editor.Text, Editor.SelectionStart, Editor.SelectionLength, style, color);
@@ -370,7 +370,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         if (ViewModel.Layout.ShowEditor) Editor.TextArea.Focus();
     }
 
-    /// <summary>Replace All in the Replace window: the whole text is replaced as one undo step.</summary>
+    /// <summary>The AI prompt's replace action: the whole text is replaced as one undo step.</summary>
     public void ReplaceAll(string text)
     {
         Editor.Document.Replace(0, Editor.Document.TextLength, text);

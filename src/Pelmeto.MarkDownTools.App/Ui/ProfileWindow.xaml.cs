@@ -5,7 +5,7 @@ using ICSharpCode.AvalonEdit.Highlighting;
 namespace Pelmeto.MarkDownTools.App.Ui;
 
 /// <summary>
-/// Gestionnaire de profils : choisir, modifier (fusion par clés), sauver,
+/// Gestionnaire de profils : choisir, modifier (thème et CSS), sauver,
 /// dupliquer, créer, supprimer. Modal — comme les autres dialogues, le
 /// profil est pris au pied de la lettre en fermant.
 /// </summary>

@@ -12,7 +12,7 @@ public sealed record TemplateListRow(TemplateInfo Info, bool OverridesApp, bool 
 {
     public string FileName => Info.Name;
 
-    /// <summary>True for the AI-export templates, shown with a marker so they are easy to tell apart from the
+    /// <summary>True for the preset document-type templates, shown with a marker so they are easy to tell apart from the
     /// ordinary templates.</summary>
     public bool IsType => TemplateLocator.IsTypeTemplate(Info.Name);
 
