@@ -658,10 +658,10 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
         LeftColumn.Width = new(0);
         // If the preview is shown, only the preview is kept. Otherwise only the editor fills the
         // area.
-        var singlePane = ViewModel.Layout.ShowPreview;
-        EditorColumn.Width = singlePane ? new(0) : new(1, GridUnitType.Star);
-        PreviewColumn.Width = singlePane ? new(1, GridUnitType.Star) : new(0);
-        Editor.Visibility = singlePane ? Visibility.Collapsed : Visibility.Visible;
+        var previewOnly = ViewModel.Layout.ShowPreview;
+        EditorColumn.Width = previewOnly ? new(0) : new(1, GridUnitType.Star);
+        PreviewColumn.Width = previewOnly ? new(1, GridUnitType.Star) : new(0);
+        Editor.Visibility = previewOnly ? Visibility.Collapsed : Visibility.Visible;
         PaneSplitter.Visibility = Visibility.Collapsed;
         PanesHidden.Visibility = Visibility.Collapsed; // only meaningful with both panes hidden
         if (!FullScreenKeepsFrame)
@@ -673,7 +673,7 @@ public partial class MainWindow : Window, IPreviewService, IEditorService
             WindowState = WindowState.Maximized;
         }
         ShowFullScreenHint();
-        if (singlePane) PreviewView.Focus(); else Editor.Focus();
+        if (previewOnly) PreviewView.Focus(); else Editor.Focus();
     }
 
     public void ExitFullScreen()
