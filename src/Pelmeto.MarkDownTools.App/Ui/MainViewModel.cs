@@ -2622,7 +2622,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _dialogs.OpenWithShell(url.AbsoluteUri);
         }
         // Browser failed - not the dialog
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             _dialogs.Error(Loc.F("Help_LinkFailed", url.AbsoluteUri));
         }
@@ -2869,7 +2869,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         catch (OperationCanceledException)
         {
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DocumentCreationException or RenameException or SnippetInputException or ArgumentException or NumberingStartNotFoundException or SectionNotFoundException or System.Text.RegularExpressions.RegexMatchTimeoutException or System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DocumentCreationException or RenameException or SnippetInputException or ArgumentException or NumberingStartNotFoundException or SectionNotFoundException or System.Text.RegularExpressions.RegexMatchTimeoutException or Win32Exception or InvalidOperationException)
         {
             Fail(ex);
             if (ex is DocumentChangedException)
