@@ -2745,8 +2745,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         Run(() =>
         {
-            IReadOnlySet<string> editor = Editor?.EditorKeys ?? new HashSet<string>();
-            IReadOnlyDictionary<string, IReadOnlyList<string>>? changed = _dialogs.EditShortcuts(CurrentShortcuts, editor);
+            IReadOnlySet<string> editorKeys = Editor?.EditorKeys ?? new HashSet<string>();
+            IReadOnlyDictionary<string, IReadOnlyList<string>>? changed = _dialogs.EditShortcuts(CurrentShortcuts, editorKeys);
             if (changed == null)
             {
                 return;
