@@ -2307,7 +2307,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         StatusText = Loc.F(sample ? "Math_InsertedSample" : "Math_InsertedSkeleton", MathName(id));
     });
 
-    // Search, frame number and emoji
+    // Search and replace
 
     [RelayCommand]
     private void Search()
@@ -2332,7 +2332,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // Snippets, references and diagrams
 
-    /// <summary>One <c>MD00Snippet</c> from <c>Assets/Snippets/Formatting</c>, at the caret</summary>
+    /// <summary>One formatting snippet from <c>Assets/Snippets/Formatting</c>, at the caret</summary>
     [RelayCommand]
     private void InsertSnippet(string? name) => Run(() =>
     {
