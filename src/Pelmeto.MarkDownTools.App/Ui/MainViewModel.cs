@@ -2307,7 +2307,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         StatusText = Loc.F(sample ? "Math_InsertedSample" : "Math_InsertedSkeleton", MathName(id));
     });
 
-    // Search, frame number and emoji
+    // Search and replace
 
     [RelayCommand]
     private void Search()
@@ -2332,7 +2332,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // Snippets, references and diagrams
 
-    /// <summary>One <c>MD00Snippet</c> from <c>Assets/Snippets/Formatting</c>, at the caret</summary>
+    /// <summary>One formatting snippet from <c>Assets/Snippets/Formatting</c>, at the caret</summary>
     [RelayCommand]
     private void InsertSnippet(string? name) => Run(() =>
     {
@@ -2622,7 +2622,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _dialogs.OpenWithShell(url.AbsoluteUri);
         }
         // Browser failed - not the dialog
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             _dialogs.Error(Loc.F("Help_LinkFailed", url.AbsoluteUri));
         }
@@ -2745,8 +2745,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         Run(() =>
         {
-            IReadOnlySet<string> editor = Editor?.EditorKeys ?? new HashSet<string>();
-            IReadOnlyDictionary<string, IReadOnlyList<string>>? changed = _dialogs.EditShortcuts(CurrentShortcuts, editor);
+            IReadOnlySet<string> editorKeys = Editor?.EditorKeys ?? new HashSet<string>();
+            IReadOnlyDictionary<string, IReadOnlyList<string>>? changed = _dialogs.EditShortcuts(CurrentShortcuts, editorKeys);
             if (changed == null)
             {
                 return;
@@ -2869,7 +2869,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         catch (OperationCanceledException)
         {
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DocumentCreationException or RenameException or SnippetInputException or ArgumentException or NumberingStartNotFoundException or SectionNotFoundException or System.Text.RegularExpressions.RegexMatchTimeoutException or System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DocumentCreationException or RenameException or SnippetInputException or ArgumentException or NumberingStartNotFoundException or SectionNotFoundException or System.Text.RegularExpressions.RegexMatchTimeoutException or Win32Exception or InvalidOperationException)
         {
             Fail(ex);
             if (ex is DocumentChangedException)
