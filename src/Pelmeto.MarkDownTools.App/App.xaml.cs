@@ -47,7 +47,7 @@ namespace Pelmeto.MarkDownTools.App
             // Requests from later launches arrive on a background listener, so they are marshalled
             // to the UI thread; the token stops listening on exit.
             SingleInstance.ListenAsync(
-                request => Dispatcher.BeginInvoke(new Action(() => OnSecondStart(window, request))),
+                request => Dispatcher.BeginInvoke(() => OnSecondStart(window, request)),
                 _stop.Token);
             ActivationGate.RenewLoopAsync();
 

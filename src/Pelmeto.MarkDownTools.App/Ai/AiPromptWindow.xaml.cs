@@ -390,7 +390,7 @@ public partial class AiPromptWindow : Window
         };
     }
 
-    private void ResultEditor_TextChanged(object sender, System.EventArgs e) => UpdateButtons();
+    private void ResultEditor_TextChanged(object sender, EventArgs e) => UpdateButtons();
 
     /// <summary>The host's result actions with their buttons.</summary>
     private readonly List<(AiResultAction Action, System.Windows.Controls.Button Button)> _actions = new();

@@ -237,7 +237,7 @@ public sealed class SetupService(
             report(Loc.T("Setup_Cancelled"));
             return false;
         }
-        catch (Exception ex) when (ex is IOException or System.Security.SecurityException
+        catch (Exception ex) when (ex is IOException or SecurityException
             or UnauthorizedAccessException or Win32Exception or InvalidOperationException)
         {
             report(Loc.F("Setup_Failed", ex.Message));
