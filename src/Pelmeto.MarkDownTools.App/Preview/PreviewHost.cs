@@ -29,7 +29,7 @@ public sealed class PreviewHost : IDisposable
     private TaskCompletionSource<bool>? _loaded;
     private TaskCompletionSource<IReadOnlyList<string>>? _rendered;
     private TaskCompletionSource<string>? _exported;
-    private (string, int) _lastImage = (string.Empty, 0);
+    private (string Source, int Index) _lastImage = (string.Empty, 0);
 
     /// <summary>Context-menu commands the host adds to the preview context menu.</summary>
     public IReadOnlyList<(string Id, string Header)> ContextCommands { get; set; } =
@@ -297,7 +297,7 @@ public sealed class PreviewHost : IDisposable
         }
 
         // Fallback: the position the page last reported for this image.
-        var fallback = string.Equals(_lastImage.Item1, sourceUri, StringComparison.Ordinal) ? _lastImage.Item2 : 0;
+        var fallback = string.Equals(_lastImage.Source, sourceUri, StringComparison.Ordinal) ? _lastImage.Index : 0;
         return new ImageInfo(fallback, false, false);
     }
 
@@ -398,7 +398,7 @@ public sealed class PreviewHost : IDisposable
         return added;
     }
 
-    // -- The (single) message loop ------------------------------------------------------------
+    // -- WebView2 setup and events -----------------------------------------------------------
 
     private async Task InitializeCoreAsync()
     {
@@ -449,7 +449,7 @@ public sealed class PreviewHost : IDisposable
                 }
             }
 
-            // Must run after the image branch: its Image items are added under 'More tools'.
+            // Must run after the image branch, which may add the shadow entry under 'More tools'.
             RemoveEmptyMoreTools(items);
 
             foreach (var (id, header) in ContextCommands)
