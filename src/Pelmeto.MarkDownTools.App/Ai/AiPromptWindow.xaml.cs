@@ -65,23 +65,23 @@ public partial class AiPromptWindow : Window
     private static readonly Brush SuccessBrush = new SolidColorBrush(Color.FromRgb(0x05, 0x96, 0x69));
 
     private readonly AiOptions _options;
-    private readonly AiPromptWindowOptions _window;
+    private readonly AiPromptWindowOptions _windowOptions;
     private AiSettings _settings;
     private CancellationTokenSource? _running;
     private bool _resultHasContext;
 
-    public AiPromptWindow(AiOptions options, AiPromptWindowOptions window)
+    public AiPromptWindow(AiOptions options, AiPromptWindowOptions windowOptions)
     {
         InitializeComponent();
 
         _options = options;
-        _window = window;
-        Title = window.Title;
-        PromptHint.Text = window.PromptHint;
-        DisclaimerText.Text = window.Disclaimer;
-        ResultEditor.SyntaxHighlighting = window.Highlighting;
-        ResultLabel.Text = window.ResultLabel;
-        ResultEditor.WordWrap = window.WrapResult;
+        _windowOptions = windowOptions;
+        Title = windowOptions.Title;
+        PromptHint.Text = windowOptions.PromptHint;
+        DisclaimerText.Text = windowOptions.Disclaimer;
+        ResultEditor.SyntaxHighlighting = windowOptions.Highlighting;
+        ResultLabel.Text = windowOptions.ResultLabel;
+        ResultEditor.WordWrap = windowOptions.WrapResult;
         // Code blocks are typed code - the prose editors default to real tabs
         ResultEditor.Options.ConvertTabsToSpaces = true;
 
@@ -91,13 +91,13 @@ public partial class AiPromptWindow : Window
         Width = Math.Min(Width, area.Width * 0.9);
         Height = Math.Min(Height, area.Height * 0.9);
 
-        var context = !string.IsNullOrWhiteSpace(window.Context);
+        var context = !string.IsNullOrWhiteSpace(windowOptions.Context);
         ContextOption.Visibility = context ? Visibility.Visible : Visibility.Collapsed;
-        ContextLabel.Text = window.ContextLabel ?? "Kontext mitsenden";
+        ContextLabel.Text = windowOptions.ContextLabel ?? "Kontext mitsenden";
         // When there is context, it is sent by default; the user has to opt out.
         ContextOption.IsChecked = context;
 
-        foreach (var action in window.Actions)
+        foreach (var action in windowOptions.Actions)
         {
             var button = new System.Windows.Controls.Button
             {
@@ -257,7 +257,7 @@ public partial class AiPromptWindow : Window
             return;
         }
 
-        var what = SendContext ? "Der Prompt und " + _window.ContextName + " werden" : "Der Prompt wird";
+        var what = SendContext ? "Der Prompt und " + _windowOptions.ContextName + " werden" : "Der Prompt wird";
         var target = instance.Route == AiRoute.LocalServer
             ? "an den Server " + instance.Detail
             : "an " + instance.Name.Split(" · ")[0] + " (Cloud)";
@@ -300,7 +300,7 @@ public partial class AiPromptWindow : Window
         // The checkbox is read once at send time, so the result is later tagged with what was
         // actually sent.
         var withContext = SendContext;
-        var request = AiPrompt.Build(_options, PromptBox.Text, withContext ? _window.Context : null);
+        var request = AiPrompt.Build(_options, PromptBox.Text, withContext ? _windowOptions.Context : null);
 
         using var cancel = new CancellationTokenSource();
         _running = cancel;
@@ -326,7 +326,7 @@ public partial class AiPromptWindow : Window
             // An answer without code leaves the previous result and its context flag untouched.
             if (code.Length == 0)
             {
-                ShowStatus(false, _window.EmptyAnswer);
+                ShowStatus(false, _windowOptions.EmptyAnswer);
                 return;
             }
 
@@ -335,7 +335,7 @@ public partial class AiPromptWindow : Window
             _resultHasContext = withContext;
             ResultEditor.Text = code;
             ResultEditor.ScrollToHome();
-            ShowStatus(true, $"Fertig nach {watch.Elapsed.TotalSeconds:0} s. {_window.ReviewHint}");
+            ShowStatus(true, $"Fertig nach {watch.Elapsed.TotalSeconds:0} s. {_windowOptions.ReviewHint}");
             // Only an instance that produced code is remembered.
             RememberInstance(instance);
         }
