@@ -92,10 +92,10 @@ public partial class AiSettingsWindow : Window
     /// <summary>Occurs when Search is clicked.</summary>
     private async void Search_Click(object sender, RoutedEventArgs e) => await DiscoverAsync();
 
-    /// <summary>Updates the assigned UI state for the instance list selection changed.</summary>
+    /// <summary>Updates the buttons for the instance now selected.</summary>
     private void InstanceList_SelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateButtons();
 
-    /// <summary>Occurs when InstanceList Mouse Double Click is clicked.</summary>
+    /// <summary>A double click on an instance makes it the default, like "Set as default".</summary>
     private void InstanceList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => SetDefault_Click(sender, e);
 
     /// <summary>Occurs when Set Default is clicked.</summary>
@@ -110,7 +110,7 @@ public partial class AiSettingsWindow : Window
         ShowStatus(null, Loc.T("AiSet_SaveHint"));
     }
 
-    /// <summary>Applies the AI catalog values to the default instance view state.</summary>
+    /// <summary>Shows the default instance by its name among <paramref name="found"/>.</summary>
     private void UpdateDefaultText(IReadOnlyList<AiInstance>? found)
     {
         var id = _settings.LastInstance;
@@ -120,7 +120,7 @@ public partial class AiSettingsWindow : Window
         DefaultText.Text = Loc.F("AiSet_Default", name);
     }
 
-    /// <summary>Performs an action to determine the availability of the AI instance.</summary>
+    /// <summary>Sends the selected instance a short test prompt and shows its answer, or cancels a running test.</summary>
     private async void Test_Click(object sender, RoutedEventArgs e)
     {
         // A second click while a test runs acts as Cancel; the running call ends through its token
@@ -149,7 +149,7 @@ public partial class AiSettingsWindow : Window
         finally { _test = null; TestButton.Content = Loc.T("AiSet_Test"); UpdateButtons(); }
     }
 
-    /// <summary>Updates the assigned UI state for the command buttons.</summary>
+    /// <summary>Enables the "Set as default" and Test buttons.</summary>
     private void UpdateButtons()
     {
         DefaultButton.IsEnabled = SelectedInstance != null;
@@ -158,7 +158,7 @@ public partial class AiSettingsWindow : Window
         TestButton.IsEnabled = _test != null || SelectedInstance != null;
     }
 
-    /// <summary>Adds a new item to the managed settings configuration.</summary>
+    /// <summary>Adds a local server row to the grid and starts editing it.</summary>
     private void AddServer_Click(object sender, RoutedEventArgs e) => AddRow(ServerGrid, _servers, new LocalServerConfig { Name = Loc.T("AiSet_NewServer"), Url = "http://localhost:8000/v1" });
 
     /// <summary>Occurs when RemoveServer is clicked.</summary>
@@ -167,7 +167,7 @@ public partial class AiSettingsWindow : Window
     /// <summary>Occurs when DefaultServers is clicked.</summary>
     private void DefaultServers_Click(object sender, RoutedEventArgs e) => AddMissing(_servers, AiSettings.CreateDefault().LocalServers, static s => s.Name);
 
-    /// <summary>Adds a new item to the managed settings configuration.</summary>
+    /// <summary>Adds an agent row to the grid and starts editing it.</summary>
     private void AddAgent_Click(object sender, RoutedEventArgs e) => AddRow(AgentGrid, _agents, new AgentRow { Name = Loc.T("AiSet_NewAgent") });
 
     /// <summary>Occurs when RemoveAgent is clicked.</summary>
@@ -176,7 +176,7 @@ public partial class AiSettingsWindow : Window
     /// <summary>Occurs when DefaultAgents is clicked.</summary>
     private void DefaultAgents_Click(object sender, RoutedEventArgs e) => AddMissing(_agents, AiSettings.CreateDefault().CliAgents.Select(AgentRow.From), static a => a.Name);
 
-    /// <summary>Adds a new item to the managed settings configuration.</summary>
+    /// <summary>Adds the row to the grid's collection, selects it and starts editing its first cell.</summary>
     private static void AddRow<T>(DataGrid grid, ObservableCollection<T> rows, T row)
     {
         rows.Add(row);
@@ -220,7 +220,7 @@ public partial class AiSettingsWindow : Window
         _settings.CliAgents = _agents.Select(a => a.ToConfig()).ToList();
     }
 
-    /// <summary>Reads the configured AI service into the UI/system state.</summary>
+    /// <summary>Fills the cloud grid from the configured cloud services.</summary>
     private void RefreshCloud() => CloudGrid.ItemsSource = _settings.CloudServices.Select(s => new CloudRow(s, KeyState(s))).ToList();
 
     /// <summary>Describes where the API key of a cloud service comes from.</summary>
@@ -243,10 +243,10 @@ public partial class AiSettingsWindow : Window
         if (dialog.ShowDialog() == true) { RefreshCloud(); ShowStatus(null, Loc.T("AiSet_SaveHint")); }
     }
 
-    /// <summary>Occurs when CloudGrid Mouse Double Click is clicked.</summary>
+    /// <summary>A double click on a cloud service opens its dialog, like Configure.</summary>
     private void CloudGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => ConfigureCloud_Click(sender, e);
 
-    /// <summary>Removes the configured item values.</summary>
+    /// <summary>Removes the selected cloud service from the settings.</summary>
     private void RemoveCloud_Click(object sender, RoutedEventArgs e)
     {
         // The service is removed from the settings directly, unlike the grids, and takes effect
@@ -283,7 +283,7 @@ public partial class AiSettingsWindow : Window
         }
     }
 
-    /// <summary>Displays the status information in the MarkdownTools view.</summary>
+    /// <summary>Shows a status line in this window.</summary>
     private void ShowStatus(bool? success, string text)
     {
         StatusText.Text = text;
