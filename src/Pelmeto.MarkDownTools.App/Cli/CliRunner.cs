@@ -450,8 +450,8 @@ public sealed class CliRunner
             CheckLevel.Warning => "WARN",
             _ => "FAIL"
         };
-        // Follow-up lines of a detail are indented by nine spaces so they line up under the text
-        // after "[WARN] ".
+        // Follow-up lines of a detail are indented by nine spaces, so they stand in from the
+        // "[WARN] " prefix.
         var detail = result.Detail.Replace(Environment.NewLine,
             Environment.NewLine + "         ", StringComparison.Ordinal);
         return $"[{level}] {result.Title}: {detail}";

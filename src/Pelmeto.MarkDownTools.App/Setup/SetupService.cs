@@ -14,7 +14,8 @@ using Pelmeto.MarkDownTools.Windows.NotepadPlusPlus;
 namespace Pelmeto.MarkDownTools.App.Setup;
 
 /// <summary>
-/// Checks, fixes and repairs what the <c>setup</c> subcommands manage: shell registration, external
+/// Checks, fixes and repairs what the setup window and the <c>check</c>, <c>edge-viewer</c> and
+/// <c>notepadpp</c> commands manage: shell registration, external
 /// rendering tools configuration, extension installation and <c>Notepad++</c> scripts.
 /// </summary>
 /// <remarks>
@@ -357,7 +358,7 @@ public sealed class SetupService(
         }
         report(Loc.F("Setup_ViewerWritten", desired.Count, Profile));
 
-        // The per files switch is not a setting we can write: it is an extension permission,
+        // The file access switch is not a setting we can write: it is an extension permission,
         // and only its details page can grant it. Guide the user once Edge has the page open.
         if (wasRunning || viewer.FileAccessAllowed() != true)
             OpenExtensionPage(edge);
