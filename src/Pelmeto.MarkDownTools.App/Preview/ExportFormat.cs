@@ -1,5 +1,5 @@
 namespace Pelmeto.MarkDownTools.App.Preview;
-/// <summary>What an export writes: a very simple HTML page, or a PDF of the same.</summary>
+/// <summary>What an export writes: the preview as one self-contained HTML page, or as a PDF.</summary>
 public enum ExportFormat
 {
     /// <summary>

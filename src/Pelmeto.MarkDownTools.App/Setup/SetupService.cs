@@ -52,7 +52,7 @@ public sealed class SetupService(
     private static IReadOnlyList<KeyValuePair<string, string>> DesiredViewerState =>
         MarkdownViewerState.Build(AppState.Settings.Viewer);
 
-    /// <summary>The Notepad++ scripts for every button and shortcut this settings file defines.</summary>
+    /// <summary>The Notepad++ scripts that run this program's actions, with their menu texts in the program language.</summary>
     public static IReadOnlyList<NppScript> NppScripts => NppExecSetup.Scripts(Exe, id => id switch
     {
         "open" => Loc.T("Npp_Open"),
@@ -105,7 +105,7 @@ public sealed class SetupService(
     private static CheckResult CheckShell(string id, string title, Func<ShellEntry, bool> filter)
     {
         List<ShellEntryStatus> statuses = [.. ShellRegistration.Check(Exe).Where(s => filter(s.Entry))];
-        // Ok only when every entry is Ok, and an empty filter result also counts as Ok. Any
+        // Ok only when every entry is Registered, and an empty filter result also counts as Ok. Any
         // Missing entry outranks entries that point at another command, which give only a Warning.
         CheckLevel level = statuses.All(s => s.State == EntryState.Registered) ? CheckLevel.Ok
             : statuses.Any(s => s.State == EntryState.Missing) ? CheckLevel.Error : CheckLevel.Warning;
