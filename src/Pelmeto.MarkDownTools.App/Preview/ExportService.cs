@@ -70,9 +70,9 @@ public static class ExportService
         // Explicit shutdown keeps the app alive when the hidden window closes, so shutdown happens
         // only in finally after the host is disposed.
         Application app = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        // Stays 1 unless the export completes, so any caught error or early exit gives a nonzero
+        // Stays Error unless the export completes, so any caught error or early exit gives a nonzero
         // code.
-        int exit = 1;
+        int exit = CliRunner.Error;
         app.Startup += async (_, _) =>
         {
             WebView2 web = new();
@@ -99,7 +99,7 @@ public static class ExportService
                 {
                     string written = await ExportAsync(host, documentPath, format, output);
                     report(written);
-                    exit = 0;
+                    exit = CliRunner.Ok;
                 }
             }
             catch (Exception ex) when (
