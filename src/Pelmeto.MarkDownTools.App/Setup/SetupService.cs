@@ -14,7 +14,8 @@ using Pelmeto.MarkDownTools.Windows.NotepadPlusPlus;
 namespace Pelmeto.MarkDownTools.App.Setup;
 
 /// <summary>
-/// Checks, fixes and repairs what the <c>setup</c> subcommands manage: shell registration, external
+/// Checks, fixes and repairs what the setup window and the <c>check</c>, <c>edge-viewer</c> and
+/// <c>notepadpp</c> commands manage: shell registration, external
 /// rendering tools configuration, extension installation and <c>Notepad++</c> scripts.
 /// </summary>
 /// <remarks>
@@ -51,7 +52,7 @@ public sealed class SetupService(
     private static IReadOnlyList<KeyValuePair<string, string>> DesiredViewerState =>
         MarkdownViewerState.Build(AppState.Settings.Viewer);
 
-    /// <summary>The Notepad++ scripts for every button and shortcut this settings file defines.</summary>
+    /// <summary>The Notepad++ scripts that run this program's actions, with their menu texts in the program language.</summary>
     public static IReadOnlyList<NppScript> NppScripts => NppExecSetup.Scripts(Exe, id => id switch
     {
         "open" => Loc.T("Npp_Open"),
@@ -104,7 +105,7 @@ public sealed class SetupService(
     private static CheckResult CheckShell(string id, string title, Func<ShellEntry, bool> filter)
     {
         List<ShellEntryStatus> statuses = [.. ShellRegistration.Check(Exe).Where(s => filter(s.Entry))];
-        // Ok only when every entry is Ok, and an empty filter result also counts as Ok. Any
+        // Ok only when every entry is Registered, and an empty filter result also counts as Ok. Any
         // Missing entry outranks entries that point at another command, which give only a Warning.
         CheckLevel level = statuses.All(s => s.State == EntryState.Registered) ? CheckLevel.Ok
             : statuses.Any(s => s.State == EntryState.Missing) ? CheckLevel.Error : CheckLevel.Warning;
@@ -237,7 +238,7 @@ public sealed class SetupService(
             report(Loc.T("Setup_Cancelled"));
             return false;
         }
-        catch (Exception ex) when (ex is IOException or System.Security.SecurityException
+        catch (Exception ex) when (ex is IOException or SecurityException
             or UnauthorizedAccessException or Win32Exception or InvalidOperationException)
         {
             report(Loc.F("Setup_Failed", ex.Message));
@@ -357,7 +358,7 @@ public sealed class SetupService(
         }
         report(Loc.F("Setup_ViewerWritten", desired.Count, Profile));
 
-        // The per files switch is not a setting we can write: it is an extension permission,
+        // The file access switch is not a setting we can write: it is an extension permission,
         // and only its details page can grant it. Guide the user once Edge has the page open.
         if (wasRunning || viewer.FileAccessAllowed() != true)
             OpenExtensionPage(edge);
