@@ -45,7 +45,7 @@ public sealed partial class DocHeader
     {
         // Without a "DOCUMENT HEADER" section the whole document is searched for the first json
         // fence.
-        var header = Sections.Find(Sections.Parse(document), "DOCUMENT HEADER");
+        var header = Sections.Find(Sections.Parse(document), SectionNames.DocumentHeader);
         int from = header?.ContentStart ?? 0;
         int until = header?.ContentEnd ?? document.Count;
 

@@ -12,8 +12,8 @@ public static class SectionTemplate
     /// <summary>The agreed order of the common multi-document sections.</summary>
     public static readonly string[] CommonOrder =
     [
-        "TOOLBAR", "DOCUMENT HEADER", "DECLARATION", "TOC", "ABSTRACT",
-        "CONTENT", "APPENDIX", "FIGURETOC", "END"
+        SectionNames.Toolbar, SectionNames.DocumentHeader, SectionNames.Declaration, SectionNames.Toc, SectionNames.Abstract,
+        SectionNames.Content, SectionNames.Appendix, SectionNames.FigureToc, SectionNames.End
     ];
 
     /// <summary>The marked block for one section: divider, marker, divider, blank line.</summary>
@@ -73,7 +73,7 @@ public static class SectionTemplate
     {
         // A fresh TOOLBAR has an empty body, so using its ContentEnd is avoided and the recorded
         // end after the blank line is used instead.
-        if (CommonOrder[index] == "DOCUMENT HEADER" && insertedEnd.TryGetValue("TOOLBAR", out int toolbarEnd))
+        if (CommonOrder[index] == SectionNames.DocumentHeader && insertedEnd.TryGetValue(SectionNames.Toolbar, out int toolbarEnd))
             return toolbarEnd;
 
         for (int i = index - 1; i >= 0; i--)
@@ -83,7 +83,7 @@ public static class SectionTemplate
                 return before.ContentEnd;
         }
 
-        if (CommonOrder[index] is "TOOLBAR" or "DOCUMENT HEADER")
+        if (CommonOrder[index] is SectionNames.Toolbar or SectionNames.DocumentHeader)
             return 0;
 
         // Inserting before the earliest common block keeps the new section ahead of every later
@@ -108,7 +108,7 @@ public static class SectionTemplate
         foreach (string name in CommonOrder)
         {
             building.AddRange(Block(name));
-            if (name == "CONTENT" && old.Count > 0)
+            if (name == SectionNames.Content && old.Count > 0)
             {
                 building.AddRange(old);
                 // The blank line separates the content from the APPENDIX block that follows.

@@ -170,8 +170,8 @@ public static partial class FigureNumbering
         TextDocument document, IReadOnlyList<MdFigure> figures)
     {
         // Throws when the document has no FIGURETOC section; nothing is changed in that case.
-        var section = Sections.Find(Sections.Parse(document), "FIGURETOC")
-            ?? throw new SectionNotFoundException("FIGURETOC");
+        var section = Sections.Find(Sections.Parse(document), SectionNames.FigureToc)
+            ?? throw new SectionNotFoundException(SectionNames.FigureToc);
 
         var content = TocContent(figures);
         // Captured before the replacement so the caller gets the old and new content side by side.

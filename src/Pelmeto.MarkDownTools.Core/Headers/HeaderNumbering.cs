@@ -111,7 +111,7 @@ public static partial class HeaderNumbering
             }
         }
 
-        string sectionName = start.SectionName ?? "ABSTRACT";
+        string sectionName = start.SectionName ?? SectionNames.Abstract;
         IReadOnlyList<MdSection> sections = Documents.Sections.Parse(document);
         MdSection? section = Documents.Sections.Find(sections, sectionName);
         if (section is null)

@@ -70,8 +70,8 @@ public static class TableOfContents
         // when the TOC section is also missing.
         IReadOnlyList<string> after = SectionContent(Entries(document, start));
 
-        MdSection toc = Documents.Sections.Find(Documents.Sections.Parse(document), "TOC")
-            ?? throw new SectionNotFoundException("TOC");
+        MdSection toc = Documents.Sections.Find(Documents.Sections.Parse(document), SectionNames.Toc)
+            ?? throw new SectionNotFoundException(SectionNames.Toc);
         // This copy is taken before ReplaceContent, so Before holds the old content.
         var before = document.Lines.Skip(toc.ContentStart).Take(toc.ContentLength).ToList();
 

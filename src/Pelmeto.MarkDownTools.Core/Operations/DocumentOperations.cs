@@ -35,7 +35,7 @@ public static class DocumentOperations
     {
         // Only when no TOC section exists are the common sections added. Without this, the update
         // below would only report that the TOC was not written.
-        if (Sections.Find(Sections.Parse(doc), "TOC") is null)
+        if (Sections.Find(Sections.Parse(doc), SectionNames.Toc) is null)
         {
             var added = SectionTemplate.EnsureCommon(doc);
             messages.Add(CoreText.F("Toc_SectionsAdded", string.Join(", ", added)));

@@ -338,7 +338,7 @@ public sealed class DocumentRenamer(
         IReadOnlyList<MdSection> sections = Sections.Parse(doc);
         // The title is only the first level-1 heading inside the "DOCUMENT HEADER" section;
         // headings elsewhere are ignored.
-        MdSection? header = Sections.Find(sections, "DOCUMENT HEADER");
+        MdSection? header = Sections.Find(sections, SectionNames.DocumentHeader);
         return header is null ? null
             : Headings.Parse(doc).FirstOrDefault(h => h.Level == 1
                 && h.Line >= header.ContentStart && h.Line < header.ContentEnd);

@@ -83,11 +83,11 @@ public static partial class Footnotes
         var document = TextDocument.Parse(marked);
         // Sections are parsed again after EnsureCommon because it changes the document, and line
         // indexes from the first parse would be stale.
-        var added = Sections.Find(Sections.Parse(document), "APPENDIX") is null
+        var added = Sections.Find(Sections.Parse(document), SectionNames.Appendix) is null
             ? SectionTemplate.EnsureCommon(document)
             : [];
 
-        var appendix = Sections.Find(Sections.Parse(document), "APPENDIX")
+        var appendix = Sections.Find(Sections.Parse(document), SectionNames.Appendix)
                        ?? throw new InvalidOperationException("APPENDIX missing after EnsureCommon");
 
         // Line breaks in the footnote text are joined with spaces so the definition stays on one
