@@ -29,7 +29,7 @@ public static partial class DrawIoFiles
     /// in the given language.
     /// </summary>
     public static Uri EmbedUrl(string language)
-        => new("https://embed.diagrams.net/?embed=1&proto=json&spin=1&libraries=1&noExitBtn=0&saveAndExit=0"
+        => new(EmbedOrigin + "/?embed=1&proto=json&spin=1&libraries=1&noExitBtn=0&saveAndExit=0"
             + "&lang=" + Uri.EscapeDataString(language));
 
     /// <summary>

@@ -22,7 +22,7 @@ public static class PreviewPage
     public static string Build(
         ViewerSettings settings,
         string title,
-        string assetPrefix = "/__nafmd/",
+        string assetPrefix = PreviewPaths.AssetPrefix,
         StyleProfile? profile = null,
         PreviewSettings? extensions = null)
     {

@@ -40,8 +40,8 @@ public static class ProtocolLinks
 
         // Relative: what follows the marker is the /Local/... path
         // PreviewPaths.FromUrlPath parses.
-        if (raw.StartsWith("nafmd.local/", StringComparison.OrdinalIgnoreCase))
-            return PreviewPaths.FromUrlPath(raw["nafmd.local".Length..]);
+        if (raw.StartsWith(PreviewPaths.Host + "/", StringComparison.OrdinalIgnoreCase))
+            return PreviewPaths.FromUrlPath(raw[PreviewPaths.Host.Length..]);
 
         // For example "C:/My%20Docs/A.md" becomes "C:\My Docs\A.md"; a trailing quote left by a
         // host is trimmed.
