@@ -1,14 +1,14 @@
 namespace Pelmeto.MarkDownTools.Core.Headers;
 
 /// <summary>
-/// A section whose numbering continues from another section's numbering.
+/// Where heading numbering, and the table of contents, begin: a given line, else the content of a section.
 /// </summary>
 public sealed record NumberingStart
 {
-    /// <summary>The name of the earlier section.</summary>
+    /// <summary>The section whose content numbering starts at; null for the default start.</summary>
     public string? SectionName { get; init; }
 
-    /// <summary>The document line the setting is read from.</summary>
+    /// <summary>The one-based line numbering starts at; when set it wins over <see cref="SectionName"/>.</summary>
     public int? Line { get; init; }
 
     /// <summary>

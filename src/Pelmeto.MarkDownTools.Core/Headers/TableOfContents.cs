@@ -5,7 +5,7 @@ using Pelmeto.MarkDownTools.Core.Text;
 namespace Pelmeto.MarkDownTools.Core.Headers;
 
 /// <summary>
-/// Raised when the <c>TOC</c> section is asked for and the document has none.
+/// Raised when a generated section (<c>TOC</c> or <c>FIGURETOC</c>) is asked for and the document has none.
 /// </summary>
 public sealed class SectionNotFoundException(string section) : Exception(section)
 {

@@ -29,8 +29,8 @@ public sealed class DocumentRenamer(
         => DocumentFolder.ResourceFolderPath(documentPath, _resourceFolderTemplate);
 
     /// <summary>
-    /// Every sub-folder of the document's own folder, as candidates when the
-    /// document has no resource folder that can be matched by name.
+    /// Every sub-folder of the document's own folder but the bulk backup and save-point
+    /// folders, as candidates when the document has no resource folder that can be matched by name.
     /// </summary>
     public static IReadOnlyList<string> CandidateResourceFolders(string documentPath)
     {

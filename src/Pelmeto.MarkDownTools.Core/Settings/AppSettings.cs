@@ -18,7 +18,7 @@ public sealed record AppSettings
     public string TemplatesFolder { init; get; } = DefaultTemplatesFolder;
 
     /// <summary>
-    /// Type codes mapped to the name of a project main folder (defaults to the Pelmeto project structure)
+    /// Document kinds (DocumentKind names) mapped to the type code a new document of that kind gets in its header
     /// </summary>
     public Dictionary<string, string> TypeCodes { init; get; } = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -133,8 +133,8 @@ public sealed class SettingsStore
             TemplatesFolder = string.IsNullOrWhiteSpace(s.TemplatesFolder)
                 ? defaults.TemplatesFolder
                 : s.TemplatesFolder,
-            // Case-insensitive, like the defaults: a type code from a file name
-            // such as "s01" or "S02" matches in any case. Of keys that differ only in case the
+            // Case-insensitive, like the defaults: a kind such as "practice" or
+            // "Practice" finds its type code in any case. Of keys that differ only in case the
             // first is kept.
             TypeCodes = s.TypeCodes is null
                 ? defaults.TypeCodes
