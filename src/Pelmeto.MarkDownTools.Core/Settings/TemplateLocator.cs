@@ -5,45 +5,45 @@ using Pelmeto.MarkDownTools.Core.Creation;
 namespace Pelmeto.MarkDownTools.Core.Settings;
 
 /// <summary>
-/// 模板定位器。 Locator for markdown template files.
+/// Locator for markdown template files.
 /// </summary>
-/// <param name="userFolder">用户模板文件夹；为 <see langword="null"/> 时没有可写的用户文件夹。 User templates folder; <see langword="null"/> means no writable user folder.</param>
-/// <param name="appFolder">应用安装目录下的模板文件夹。 Templates folder next to the application file (read-only).</param>
+/// <param name="userFolder">User templates folder; <see langword="null"/> means no writable user folder.</param>
+/// <param name="appFolder">Templates folder next to the application file (read-only).</param>
 public sealed class TemplateLocator(string? userFolder, string appFolder)
 {
     /// <summary>
-    /// 模板文件名模式。 File name pattern of templates.
+    /// File name pattern of templates.
     /// </summary>
     public const string Pattern = "template_md_*.md";
 
     /// <summary>
-    /// 应用安装目录下模板文件夹的名称。 Name of the templates subfolder under the app base directory.
+    /// Name of the templates subfolder under the app base directory.
     /// </summary>
     public const string AppSubfolder = "Templates";
 
     /// <summary>
-    /// 保存模板时生成的备份文件后缀。 Suffix of the backup file created when a template is saved.
+    /// Suffix of the backup file created when a template is saved.
     /// </summary>
     public const string BackupSuffix = ".bak";
 
     /// <summary>
-    /// 用户模板文件夹。 User templates folder.
+    /// User templates folder.
     /// </summary>
     public string? UserFolder { get; } = userFolder;
 
     /// <summary>
-    /// 应用安装目录下的模板文件夹。 Templates folder next to the application file (read-only).
+    /// Templates folder next to the application file (read-only).
     /// </summary>
     public string AppFolder { get; } = appFolder;
 
     /// <summary>
-    /// 获取应用安装目录下的模板文件夹路径。 Gets the templates folder path beside the app.
+    /// Gets the templates folder path beside the app.
     /// </summary>
     public static string AppTemplatesFolder(string appBaseDirectory) =>
         Path.Combine(appBaseDirectory, AppSubfolder);
 
     /// <summary>
-    /// 在指定文件夹中查找模板文件（先用户模板，再应用内置模板）。 Finds a template file by name.
+    /// Finds a template file by name.
     /// </summary>
     public TemplateInfo? Find(string fileName)
     {
@@ -61,7 +61,7 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 列出全部可用模板（用户模板优先于应用内置模板，且按文件名排序）。 Lists all templates; user templates override app templates.
+    /// Lists all templates; user templates override app templates.
     /// </summary>
     public IReadOnlyList<TemplateInfo> List()
     {
@@ -84,13 +84,13 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 判断是否为预设类型模板。 Whether the file is a preset type template.
+    /// Whether the file is a preset type template.
     /// </summary>
     public static bool IsTypeTemplate(string fileName) =>
         TypeTemplateNames.Contains(fileName, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// 预设类型模板的文件名。 File names of the preset type templates.
+    /// File names of the preset type templates.
     /// </summary>
     public static readonly string[] TypeTemplateNames =
     {
@@ -101,7 +101,7 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     };
 
     /// <summary>
-    /// 模板的显示名称（去掉 template_md_ 前缀和 .md 后缀）。 Display name of a template; strips the template_md_ prefix and .md suffix.
+    /// Display name of a template; strips the template_md_ prefix and .md suffix.
     /// </summary>
     public static string DisplayName(string fileName)
     {
@@ -115,12 +115,12 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 根据模板名称得到模板文件名（名称即模板文件名去掉 .md）。 Template file name for a template name.
+    /// Template file name for a template name.
     /// </summary>
     public static string FileNameFor(string name) => name.Trim() + ".md";
 
     /// <summary>
-    /// 列出全部 Markdown 模板（预设模板按固定顺序置顶，其余按显示名称排序）。 Lists all Markdown templates; preset ones first in their fixed order, the rest by display name.
+    /// Lists all Markdown templates; preset ones first in their fixed order, the rest by display name.
     /// </summary>
     public IReadOnlyList<TemplateInfo> ListAll()
     {
@@ -153,9 +153,9 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 将应用安装目录下、用户模板文件夹中尚不存在的模板复制过去。 Copies app templates that are missing from the user folder into it.
+    /// Copies app templates that are missing from the user folder into it.
     /// </summary>
-    /// <returns>被复制的模板文件名。 Names of the copied templates.</returns>
+    /// <returns>Names of the copied templates.</returns>
     public IReadOnlyList<string> SeedUserFolder()
     {
         List<string> copied = new();
@@ -185,19 +185,19 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 列出全部非预设类型的模板。 Lists all non-preset-type templates.
+    /// Lists all non-preset-type templates.
     /// </summary>
     public IReadOnlyList<TemplateInfo> ListCustom() =>
         ListAll().Where(t => !IsTypeTemplate(t.Name)).ToList();
 
     /// <summary>
-    /// 判断应用内置模板中是否存在指定文件名的模板。 Whether the app contains a template with the given file name.
+    /// Whether the app contains a template with the given file name.
     /// </summary>
     public bool HasAppTemplate(string fileName) =>
         File.Exists(Path.Combine(AppFolder, fileName));
 
     /// <summary>
-    /// 判断用户模板是否已被修改（与应用内置的同名模板不同）。 Whether a user template differs from its app counterpart.
+    /// Whether a user template differs from its app counterpart.
     /// </summary>
     public bool IsCustomized(string fileName)
     {
@@ -211,7 +211,7 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 在用户模板文件夹中保存具有指定文件名的模板（保存前先备份）。 Saves the text of a template in the user folder (backed up first).
+    /// Saves the text of a template in the user folder (backed up first).
     /// </summary>
     public TemplateInfo Save(string fileName, string text)
     {
@@ -237,7 +237,7 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 删除用户文件夹中的指定模板（会备份一份，便于恢复）。 Deletes a template in the user folder (backed up for restore).
+    /// Deletes a template in the user folder (backed up for restore).
     /// </summary>
     public bool Delete(string fileName)
     {
@@ -259,7 +259,7 @@ public sealed class TemplateLocator(string? userFolder, string appFolder)
     }
 
     /// <summary>
-    /// 校验模板文件名。返回 <see langword="null"/> 表示有效。 Validates a template file name; <see langword="null"/> when valid.
+    /// Validates a template file name; <see langword="null"/> when valid.
     /// </summary>
     public static string? ValidateFileName(string fileName)
     {
