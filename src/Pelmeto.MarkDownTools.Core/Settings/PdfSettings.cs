@@ -1,59 +1,24 @@
 namespace Pelmeto.MarkDownTools.Core.Settings;
 
 /// <summary>PDF-export settings (paper, layout, margins, header/footer, backgrounds).</summary>
+/// <remarks>
+/// Landscape is left false, so portrait is the default orientation; the margin defaults to 12
+/// mm on every side.
+/// </remarks>
 public sealed record PdfSettings
 {
     /// <summary>Known paper sizes; "A4" is the default.</summary>
     public static readonly string[] Papers = { "A4", "A3", "A5", "Letter", "Legal" };
 
-    // Backing fields (set only via `with` / the default constructor below).
-    private readonly string paper;
-    private readonly bool landscape;
-    private readonly double marginMm;
-    private readonly bool headerAndFooter;
-    private readonly bool backgrounds;
+    public string Paper { get; init; } = "A4";
 
-    /// <summary>
-    /// Landscape is left false, so portrait is the default orientation; the margin defaults to 12
-    /// mm on every side.
-    /// </summary>
-    public PdfSettings()
-    {
-        paper = "A4";
-        marginMm = 12;
-        headerAndFooter = true;
-        backgrounds = true;
-    }
+    public bool Landscape { get; init; }
 
-    public string Paper
-    {
-        get { return paper; }
-        init { paper = value; }
-    }
+    public double MarginMm { get; init; } = 12;
 
-    public bool Landscape
-    {
-        get { return landscape; }
-        init { landscape = value; }
-    }
+    public bool HeaderAndFooter { get; init; } = true;
 
-    public double MarginMm
-    {
-        get { return marginMm; }
-        init { marginMm = value; }
-    }
-
-    public bool HeaderAndFooter
-    {
-        get { return headerAndFooter; }
-        init { headerAndFooter = value; }
-    }
-
-    public bool Backgrounds
-    {
-        get { return backgrounds; }
-        init { backgrounds = value; }
-    }
+    public bool Backgrounds { get; init; } = true;
 
     /// <summary>
     /// Returns portrait width and height in inches; the match ignores case, and any name not
