@@ -36,7 +36,7 @@ public static class ExplorerTarget
         }
 
         // Blank or missing current folder yields null, telling callers there is nothing to reveal.
-        return string.IsNullOrWhiteSpace(currentFolder) || !folderExists(currentFolder!)
+        return string.IsNullOrWhiteSpace(currentFolder) || !folderExists(currentFolder)
             ? null
             : currentFolder;
     }

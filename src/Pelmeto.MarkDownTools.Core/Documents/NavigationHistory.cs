@@ -21,7 +21,7 @@ public sealed class NavigationHistory
 {
     private readonly List<NavigationLocation> _back = new();
     private readonly List<NavigationLocation> _forward = new();
-    private int _capacity;
+    private readonly int _capacity;
 
     public NavigationHistory(int capacity = 100) => _capacity = capacity;
 

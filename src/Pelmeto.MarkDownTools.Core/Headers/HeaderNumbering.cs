@@ -112,8 +112,8 @@ public static partial class HeaderNumbering
         }
 
         string sectionName = start.SectionName ?? SectionNames.Abstract;
-        IReadOnlyList<MdSection> sections = Documents.Sections.Parse(document);
-        MdSection? section = Documents.Sections.Find(sections, sectionName);
+        IReadOnlyList<MdSection> sections = Sections.Parse(document);
+        MdSection? section = Sections.Find(sections, sectionName);
         if (section is null)
         {
             // The message lists the section names that do exist, so the caller can pick one.

@@ -26,7 +26,7 @@ public static class TableOfContents
     public static IReadOnlyList<string> Entries(TextDocument document, NumberingStart start)
     {
         int startLine = HeaderNumbering.ResolveStart(document, start);
-        IReadOnlyList<MdHeading> headings = Documents.Headings.Parse(document);
+        IReadOnlyList<MdHeading> headings = Headings.Parse(document);
         // Anchors are computed over every heading, including those above the start. Duplicate-name
         // suffixes then count the same way for the whole document, and anchors[i] stays aligned
         // with headings[i].
@@ -70,12 +70,12 @@ public static class TableOfContents
         // when the TOC section is also missing.
         IReadOnlyList<string> after = SectionContent(Entries(document, start));
 
-        MdSection toc = Documents.Sections.Find(Documents.Sections.Parse(document), SectionNames.Toc)
+        MdSection toc = Sections.Find(Sections.Parse(document), SectionNames.Toc)
             ?? throw new SectionNotFoundException(SectionNames.Toc);
         // This copy is taken before ReplaceContent, so Before holds the old content.
         var before = document.Lines.Skip(toc.ContentStart).Take(toc.ContentLength).ToList();
 
-        Documents.Sections.ReplaceContent(document, toc, after);
+        Sections.ReplaceContent(document, toc, after);
         return (before, after);
     }
 }

@@ -25,7 +25,7 @@ public sealed class StyleProfileStore
 	/// <summary>Per-user roaming profiles folder.</summary>
 	public static string DefaultUserFolder
 		=> Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.ApplicationData ),
-			"Pelmeto", "MarkDownTools", StyleProfileStore.AppSubfolder );
+			"Pelmeto", "MarkDownTools", AppSubfolder );
 
 	/// <summary>The built-in profiles folder (<see cref="AppSubfolder"/> of the given base directory).</summary>
 	public static string AppProfilesFolder( string appBaseDirectory ) => Path.Combine( appBaseDirectory, AppSubfolder );
@@ -112,7 +112,7 @@ public sealed class StyleProfileStore
 		// The .bak copy is made before writing, so a failed write still leaves the previous
 		// content recoverable.
 		if ( File.Exists( profile.FilePath ) )
-			File.Copy( profile.FilePath!, profile.FilePath! + StyleProfileStore.BackupSuffix, overwrite: true );
+			File.Copy( profile.FilePath!, profile.FilePath! + BackupSuffix, overwrite: true );
 
 		// The text is written to a temporary file and then moved over the target, so a crash
 		// mid-write never leaves a half-written profile.
@@ -139,7 +139,7 @@ public sealed class StyleProfileStore
 
 		// The file is backed up before it is removed, so a deleted profile can still be recovered
 		// from its .bak copy.
-		File.Copy( path, path + StyleProfileStore.BackupSuffix, overwrite: true );
+		File.Copy( path, path + BackupSuffix, overwrite: true );
 		File.Delete( path );
 
 		return true;
@@ -155,7 +155,7 @@ public sealed class StyleProfileStore
 
 		// The length limit and the dot checks apply to the trimmed name, because that trimmed name
 		// becomes the file name.
-		return trimmed.Length > StyleProfileStore.MaxNameLength
+		return trimmed.Length > MaxNameLength
 			|| trimmed.IndexOfAny( Path.GetInvalidFileNameChars() ) >= 0
 			|| trimmed.StartsWith( '.' ) || trimmed.EndsWith( '.' )
 			? CoreText.F( "Profile_NameInvalid", trimmed )
