@@ -39,7 +39,7 @@ public static class MarkdownViewerState
     public static IReadOnlyList<KeyValuePair<string, string>> Build(ViewerSettings viewer)
     {
         var md = viewer.MarkdownIt;
-        var ct = viewer.Content;
+        var content = viewer.Content;
         // The list order is the write order the caller receives, and each value is rendered once
         // here so Differences compares the same text that gets written.
         return new List<KeyValuePair<string, JsonNode>>
@@ -53,12 +53,12 @@ public static class MarkdownViewerState
             new("themes", new JsonObject { ["width"] = viewer.Width }),
             new("content", new JsonObject
             {
-                ["autoreload"] = ct.Autoreload,
-                ["emoji"] = ct.Emoji,
-                ["mathjax"] = ct.Mathjax,
-                ["mermaid"] = ct.Mermaid,
-                ["syntax"] = ct.Syntax,
-                ["toc"] = ct.Toc
+                ["autoreload"] = content.Autoreload,
+                ["emoji"] = content.Emoji,
+                ["mathjax"] = content.Mathjax,
+                ["mermaid"] = content.Mermaid,
+                ["syntax"] = content.Syntax,
+                ["toc"] = content.Toc
             }),
             new("origins", new JsonObject
             {
