@@ -2,7 +2,7 @@ namespace Pelmeto.MarkDownTools.Core.Documents;
 
 /// <summary>
 /// Canonical names of the five building blocks, and the six sections bounded by markers.
-/// TOC and FIGURETOC are generated and have no marker.
+/// TOC and FIGURETOC are marked like the others; their content is generated.
 /// </summary>
 public static class SectionNames
 {
@@ -36,6 +36,6 @@ public static class SectionNames
     /// <summary>Generated figure list.</summary>
     public const string FigureToc = "FIGURETOC";
 
-    /// <summary>Running figure-number cascade.</summary>
+    /// <summary>The last section of the common order; the templates leave it empty.</summary>
     public const string End = "END";
 }

@@ -1,6 +1,6 @@
 namespace Pelmeto.MarkDownTools.Core.Settings;
 
-/// <summary>The values substituted into the frontmatter of new documents.</summary>
+/// <summary>The values filled into the header fields of new documents.</summary>
 public sealed record NewDocumentSettings
 {
     /// <summary>
