@@ -29,8 +29,8 @@ public sealed class DocumentRenamer(
         => DocumentFolder.ResourceFolderPath(documentPath, _resourceFolderTemplate);
 
     /// <summary>
-    /// Every sub-folder of the document's own folder, as candidates when the
-    /// document has no resource folder that can be matched by name.
+    /// Every sub-folder of the document's own folder but the bulk backup and save-point
+    /// folders, as candidates when the document has no resource folder that can be matched by name.
     /// </summary>
     public static IReadOnlyList<string> CandidateResourceFolders(string documentPath)
     {
@@ -338,7 +338,7 @@ public sealed class DocumentRenamer(
         IReadOnlyList<MdSection> sections = Sections.Parse(doc);
         // The title is only the first level-1 heading inside the "DOCUMENT HEADER" section;
         // headings elsewhere are ignored.
-        MdSection? header = Sections.Find(sections, "DOCUMENT HEADER");
+        MdSection? header = Sections.Find(sections, SectionNames.DocumentHeader);
         return header is null ? null
             : Headings.Parse(doc).FirstOrDefault(h => h.Level == 1
                 && h.Line >= header.ContentStart && h.Line < header.ContentEnd);
